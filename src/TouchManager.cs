@@ -1,0 +1,40 @@
+using UnityEngine;
+
+/// <summary>
+/// Keeps the last finished swipe gesture in a public field for other code to read.
+/// </summary>
+public class TouchManager : MonoBehaviour {
+
+	public Gesture gesture;
+
+
+	public void OnEnable(){
+		EasyTouch.On_SwipeStart += On_DragStart;
+		EasyTouch.On_SwipeEnd +=On_DragEnd;
+	}
+
+	public void OnDisable(){
+		EasyTouch.On_SwipeStart -= On_DragStart;
+		EasyTouch.On_SwipeEnd -=On_DragEnd;
+	}
+	/// <summary>
+	/// Also unsubscribes here; removing a handler that is not subscribed does nothing, so the
+	/// double removal after OnDisable is harmless.
+	/// </summary>
+	public void OnDestroy(){
+		EasyTouch.On_SwipeStart -= On_DragStart;
+		EasyTouch.On_SwipeEnd -=On_DragEnd;
+
+	}
+
+	public void On_DragStart(Gesture gesture){
+
+	}
+
+	public void On_DragEnd (Gesture g){
+
+		this.gesture=g;
+	}
+
+
+}
