@@ -2503,7 +2503,7 @@ public class BackEndManager : MonoBehaviour
         {
             tempHighestLevelWon = int.Parse(uLevelWon.Value);
 
-            if(MyPlayerPrefs.HasKey("highestLevelWon") && tempHighestLevelWon < MyPlayerPrefs.GetInt("highestLevelWon"))
+            if(MyPlayerPrefs.HasKey("HighestLevelWon") && tempHighestLevelWon < MyPlayerPrefs.GetInt("HighestLevelWon"))
             {
                 Debug.Log("PlayFabManager load data cancelled: current data has higher level won then PlayFab data");
                 return;
