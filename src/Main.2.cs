@@ -815,7 +815,7 @@ public partial class Main : MonoBehaviour {
 					currentBackTile = gridBackground[j, i].GetComponent<BackgroundTileScript>();
 					
 					// BACKGROUND SPECIAL TILES
-					if ( currentBackTile.type != BackgroundTileScript.backgroundTileType.Traversable ) {
+					if ( currentBackTile.type != BackgroundTileScript.TileType.Normal ) {
 						continue;
 					} // end if not Traversable
 					
@@ -866,7 +866,7 @@ public partial class Main : MonoBehaviour {
 					currentBackTile = gridBackground[j, i].GetComponent<BackgroundTileScript>();
 					
 					// BACKGROUND SPECIAL TILES
-					if ( currentBackTile.type != BackgroundTileScript.backgroundTileType.Traversable ) {
+					if ( currentBackTile.type != BackgroundTileScript.TileType.Normal ) {
 						continue;
 					} // end if not Traversable
 					
@@ -912,7 +912,7 @@ public partial class Main : MonoBehaviour {
                     currentBackTile = gridBackground[i, j].GetComponent<BackgroundTileScript>();
 					
 					// BACKGROUND SPECIAL TILES
-					if ( currentBackTile.type != BackgroundTileScript.backgroundTileType.Traversable ) {
+					if ( currentBackTile.type != BackgroundTileScript.TileType.Normal ) {
 						continue;
 					} // end if not Traversable
 					
@@ -956,7 +956,7 @@ public partial class Main : MonoBehaviour {
 					currentBackTile = gridBackground[i, j].GetComponent<BackgroundTileScript>();
 					
 					// BACKGROUND SPECIAL TILES
-					if ( currentBackTile.type != BackgroundTileScript.backgroundTileType.Traversable ) {
+					if ( currentBackTile.type != BackgroundTileScript.TileType.Normal ) {
 						continue;
 					} // end if not Traversable
 					

@@ -87,7 +87,7 @@ public partial class Main : MonoBehaviour {
 			// screen rather than a loss screen.
 			if (_numMovesScript.numMoves <= 0) {
 				result = WinLoseCondition.ranOutOfMoves;
-				_UIManager.ShowBuyMovesScreen(shuffled, numGems, numBolted, numRock);
+				_UIManager.ShowBuyMovesScreen(shuffled, numGems, numBolted, numRock, false);
 			}
 			else if (shuffled) {
 				// The legal-move search must use the same matching rule as play, so the level's
@@ -646,7 +646,7 @@ public partial class Main : MonoBehaviour {
 		// assign any overrides for the starting gems
 		if (startingOverride != null) {
 			foreach (StartingOverride item in startingOverride) {
-				if (item.gemType == GemScript.gemType.simple) {
+				if (item.gemType == GemScript.gemType.Simple) {
 					for (int i = 0; i <= _listOfGems.GetUpperBound(0); ++i) {
 						myGemScript = _listOfGems[i].GetComponent<GemScript>();
 						if (myGemScript.gemColor == item.gemColor) {
@@ -689,7 +689,7 @@ public partial class Main : MonoBehaviour {
 			int tempY = Random.Range(0, _gridHeight);
 			bts = gridBackground[tempX, tempY].GetComponent<BackgroundTileScript>();
 			for (int i = 0; i < numGemsToParse; ++i) {
-				while (grid[tempX, tempY] != null || bts.type != BackgroundTileScript.TileType.normal) {
+				while (grid[tempX, tempY] != null || bts.type != BackgroundTileScript.TileType.Normal) {
 					tempX = Random.Range(0, _gridWidth);
 					tempY = Random.Range(0, _gridHeight);
 					
@@ -813,7 +813,7 @@ public partial class Main : MonoBehaviour {
 				if (myGameObject != null) {
 					myGemScript = myGameObject.GetComponent<GemScript>();
 
-					if (myGemScript.type == GemScript.gemType.simple) {
+					if (myGemScript.type == GemScript.gemType.Simple) {
 						for (int k = 0; k <= _listOfGems.GetUpperBound(0); ++k) {
 							compareGemScript = _listOfGems[k].GetComponent<GemScript>();
 							if (myGemScript.gemColor == compareGemScript.gemColor) {

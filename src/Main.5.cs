@@ -85,7 +85,7 @@ public partial class Main : MonoBehaviour
 				
 				gem = gemObject.GetComponent<GemScript>();
 				
-				if(gem.type == GemScript.gemType.normal || gem.type == GemScript.gemType.AreaBomb || gem.type == GemScript.gemType.ColorBomb || gem.type == GemScript.gemType.Rock)
+				if(gem.type == GemScript.gemType.Simple || gem.type == GemScript.gemType.AreaBomb || gem.type == GemScript.gemType.ColorBomb || gem.type == GemScript.gemType.Rock)
 				{
 					ableToMove = CheckForSpaceAroundGem(gemObject, ref grid);
 					if(ableToMove)
@@ -369,9 +369,9 @@ public partial class Main : MonoBehaviour
 				
 				gridBackground[i, j].SetActive(true);
 				
-				// Only Breakable and NoSpawn tiles are recoloured, but every non-null tile is
+				// Only Normal and NoSpawn tiles are recoloured, but every non-null tile is
 				// activated.
-				if(gridBackground[i, j].GetComponent<BackgroundTileScript>().type == BackgroundTileScript.TileType.Breakable || 
+				if(gridBackground[i, j].GetComponent<BackgroundTileScript>().type == BackgroundTileScript.TileType.Normal || 
 					gridBackground[i, j].GetComponent<BackgroundTileScript>().type == BackgroundTileScript.TileType.NoSpawn) {
 					
 					spriteRender = gridBackground[i, j].GetComponent<SpriteRenderer>();

@@ -341,7 +341,7 @@ public partial class Main : MonoBehaviour {
         if (gridBackground[x, y] == null)
         { return false; }
         tileScript = gridBackground[x, y].GetComponent<BackgroundTileScript>();
-        if (tileScript.type == BackgroundTileScript.tileType.Normal)
+        if (tileScript.type == BackgroundTileScript.TileType.Normal)
         {
             if (grid[x, y] == null)
             {
@@ -351,7 +351,7 @@ public partial class Main : MonoBehaviour {
             {
                 gem = grid[x, y];
                 gemScript = gem.GetComponent<GemScript>();
-                if (gemScript.type == GemScript.gemType.Normal || gemScript.type == GemScript.gemType.Rock)
+                if (gemScript.type == GemScript.gemType.Simple || gemScript.type == GemScript.gemType.Rock)
                 {
                     isValid = true;
                 }
@@ -826,7 +826,7 @@ public partial class Main : MonoBehaviour {
     /// <summary>
     /// On rewind the direction is reversed, because gems go back the opposite way to how they came.
     /// </summary>
-    void UpdateGridPostMovement(Direction direction, ref GameObject[,] grid, bool rewind)
+    void UpdateGridPostMovement(Direction direction, ref GameObject[,] grid, bool rewind = false)
     {
         if (rewind)
         {

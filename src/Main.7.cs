@@ -129,7 +129,7 @@ public partial class Main : MonoBehaviour {
 					}
 
 					//score increments - do not need ifs like above b/c rocks cannot be bombs
-					if(tempGemScript.type == GemScript.gemType.Normal || tempGemScript.type == GemScript.gemType.Bolted) {
+					if(tempGemScript.type == GemScript.gemType.Simple || tempGemScript.type == GemScript.gemType.Bolted) {
 						// Example: increment 10, chain 3, long match gives 10*3*2 = 60 per gem.
 						scoreThisTurn += _scoreIncrement * scoreMultiplier * longMatchMultiplier;
 					}

@@ -537,7 +537,7 @@ public partial class Main : MonoBehaviour {
     /// Tutorial scenes only move on to the next step. Stars, saves, analytics and win or lose
     /// screens apply only after scene 7 or beyond the intro range.
     /// </summary>
-    public void ShowWinLoseScreen(bool showWin, int numMovesLeft, bool isGridFull, int numGemsLeft, int numBoltedGemsLeft, int numRockGemsLeft, bool forced) {
+    public void ShowWinLoseScreen(bool showWin, int numMovesLeft, bool isGridFull, int numGemsLeft, int numBoltedGemsLeft, int numRockGemsLeft, bool forced = false) {
         // lev is the player-facing level number, counted from the first scene after the tutorials.
         int lev = Application.loadedLevel-_UIManager.lastTutorialLevel;
         string analyticsProperty;

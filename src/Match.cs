@@ -29,7 +29,8 @@ public class Match : ScriptableObject {
 		Simple,
 		TorLMatch,
 		Long,
-		ExtraLong
+		ExtraLong,
+		None
 	}
 
 

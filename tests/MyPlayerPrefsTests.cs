@@ -54,6 +54,7 @@ public class MyPlayerPrefsTests
 		MyPlayerPrefs.SetInt("levelStars_3", 2);
 		MyPlayerPrefs.SavePlayerDataInPlayerPrefs();
 
+		UnityEngine.EngineLoop.Reset();
 		MyPlayerPrefs.currentSavedData = new JSONClass();
 		MyPlayerPrefs.LoadPlayerDataFromPlayerPrefs();
 		MyPlayerPrefs.RestoreLastPlayer();
