@@ -128,7 +128,7 @@ public partial class Main : MonoBehaviour {
 	/// phase.
 	/// </summary>
 	private void ResolveAndAnimateMatches(ref ArrayList matches) {
-		if (resolveState == ResolveState.resolved) {
+		if (resolveState == ResolveState.evaluating) {
 			ResolveMatches (ref matches, ref _arrayOfShapes);
 			CalculateMoveGems (directionOfGravity, ref _arrayOfShapes, ref matches);
 			AnimateGemMovement (ref _arrayOfShapes);
@@ -149,7 +149,7 @@ public partial class Main : MonoBehaviour {
 	/// stays resolved and the animate phases are skipped.
 	/// </summary>
 	private void ResolveAndAnimateImmediateEffects(ref ArrayList immediateEffectGems) {
-		if (resolveState == ResolveState.resolved) {
+		if (resolveState == ResolveState.evaluating) {
 			ResolveImmediateEffects (ref immediateEffectGems, ref _arrayOfShapes);
 			if (atLeastOneImmediateEffectThisStep == true) {
 				resolveState = ResolveState.resolving;
