@@ -27,8 +27,8 @@ namespace Example
             ui.lastIntroTutorialLevel = LastIntroTutorialLevel;
             ui.lastTutorialLevel = LastTutorialLevel;
             backEnd.uiManager = ui;
-            backEnd.connectString = "Connect";
-            backEnd.disconnectString = "Disconnect";
+            backEnd.connectString = "Connect to Facebook";
+            backEnd.disconnectString = "Disconnect from Facebook";
             backEnd.waitingString = "Waiting...";
 
             // the saga map first, so its level buttons exist before anything looks for them
@@ -69,7 +69,9 @@ namespace Example
             Add<WinScript>(ui.winScreen);
             Add<BuyMovesScript>(ui.buyMovesScreen);
             Add<FbButtonScript>(ui.playMenuScreen);
-            Add<FeedbackDialogScript>(ui.feedbackDialog);
+            Text warning = Add<FeedbackDialogScript>(ui.feedbackDialog).warningText;
+            warning.text = "Please write your feedback first.";
+            warning.gameObject.SetActive(false);
             Add<CounterLives>(ui.counterObject);
             Add<EncouragementScript>(ui.encouragementPanel);
             foreach (GameObject menu in new[] { ui.menuScreen, ui.mapMenuScreen })
@@ -81,7 +83,13 @@ namespace Example
                     Add<ToggleButtonScript>(toggle.gameObject);
             }
             Label(ui.menuScreen, "btn_toMap", "Map");
-            Label(ui.menuScreen, "btn_connectToFB_light", "Connect to Facebook");
+            // the menus' Facebook buttons say what FbButtonScript reads from the back end, as the play menu's does
+            foreach (GameObject menu in new[] { ui.menuScreen, ui.mapMenuScreen })
+            {
+                GameObject fbButton = Child(menu, "btn_connectToFB_light");
+                fbButton.AddComponent<Text>().text = "Connect to Facebook";
+                menu.AddComponent<FbButtonScript>().fbButton = fbButton;
+            }
             Label(ui.menuScreen, "btn_restart", "Restart");
             Label(ui.ConfirmExitLevelDialog, "btn_toMap", "Exit to Map");
             Label(ui.playMenuScreen, "btn_play", "Play");
@@ -179,7 +187,10 @@ namespace Example
             GemScript script = gem.AddComponent<GemScript>();
             script.type = type;
             script.gemColor = colour;
-            Child(gem, "symbol").AddComponent<SpriteRenderer>().sprite = Sprite("symbol_" + gem.name);
+            // the colour-blind symbol: hidden until the game shows it on the gems it makes in that mode
+            GameObject symbol = Child(gem, "symbol");
+            symbol.AddComponent<SpriteRenderer>().sprite = Sprite("symbol_" + gem.name);
+            symbol.SetActive(false);
             return gem;
         }
 

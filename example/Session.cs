@@ -215,8 +215,16 @@ namespace Example
                 int shown = new[] { b.star1, b.star2, b.star3 }.Count(s => s != null && s.activeSelf);
                 if (shown > 0) stars.Add(b.gameObject.GetComponentInChildren<Text>().text + ":" + new string('*', shown));
             }
+            // the player's own picture on the indicator; the buttons friends' pictures sit beside
+            SagaMapScript saga = ui.sagaMap.GetComponent<SagaMapScript>();
+            Sprite own = saga.mapIndicatorImage.sprite;
+            List<GameObject> frames = (saga.fbFriendPictureFrames ?? new List<GameObject>()).Where(f => f != null && f.activeSelf).ToList();
+            List<string> friends = buttons.Where(b => frames.Any(f => f.transform.localPosition.y == b.transform.localPosition.y))
+                .Select(b => b.gameObject.GetComponentInChildren<Text>().text).ToList();
             return "[sagaMap] " + buttons.Length + " levels, " + unlocked + " unlocked, next available " + ui.nextAvailableLevel
-                + (stars.Count > 0 ? ", stars " + string.Join(" ", stars) : "");
+                + (stars.Count > 0 ? ", stars " + string.Join(" ", stars) : "")
+                + (own != null && own != saga.defaultProfileSprite ? ", your picture" : "")
+                + (friends.Count > 0 ? ", friends beside " + string.Join(" ", friends) : "");
         }
 
         // the board, top row first: gem codes, "." empty, "_" gap, "#" blocker

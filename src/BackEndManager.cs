@@ -98,6 +98,10 @@ public class BackEndManager : MonoBehaviour
         currentFBFriendsProfilePictures = new Dictionary<int, Image>();
         FBFriendsProfilePicturesbyId = new Dictionary<string, Image>();
         CommandHandlers.RegisterCommandHandlers(this);
+        SoomlaStore.Initialize(new IAPStoreAssetsList());
+        StoreEvents.OnMarketPurchase += (pvi, payload, extra) => ValidateGoogleReceipt(extra["originalJson"], extra["signature"], pvi.ItemId);
+        StoreEvents.OnMarketPurchaseCancelled += (pvi) => { uiManager.HideLoadingScreenForPurchase(); uiManager.ShowFailedPurchaseScreen(Equals(pvi.ItemId, IAPStoreAssetsList.FIVE_MOVES_BOMB_PACK.ItemId)); };
+        StoreEvents.OnUnexpectedStoreError += (errorCode) => { uiManager.HideLoadingScreenForPurchase(); uiManager.ShowFailedPurchaseScreen(false); };
 
         if (FB.IsLoggedIn)
         {

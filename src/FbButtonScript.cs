@@ -1,7 +1,8 @@
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>
-/// Shows or hides the play menu's "connect to Facebook" button.
+/// Shows or hides a "connect to Facebook" button; its text says BackEndManager.buttonStatusString.
 /// </summary>
 public class FbButtonScript : MonoBehaviour {
 
@@ -13,5 +14,12 @@ public class FbButtonScript : MonoBehaviour {
 
 	public void HideFBButton () {
 		this.fbButton.SetActive (false);
+	}
+
+	void Update () {
+		Text label = this.fbButton.GetComponent<Text> ();
+		if (label != null && BackEndManager.instance != null) {
+			label.text = BackEndManager.instance.buttonStatusString;
+		}
 	}
 }

@@ -139,7 +139,7 @@ public static class MyPlayerPrefs
 							}
 						}
 					}
-					else if ( !string.IsNullOrEmpty( currentSavedData[ "default"][ myKey ]) )
+					else if ( !string.IsNullOrEmpty( currentSavedData[ "default"][ myKey ]) ) //TMPOFF2
 					{
 						SetString( myKey, (string) currentSavedData[ "default"][ myKey ]);
 					}

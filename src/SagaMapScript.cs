@@ -59,12 +59,12 @@ public class SagaMapScript : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Unlocks the button numbered by the scene index minus lastTutorialLevel and moves the
+	/// Unlocks the button numbered by HighestLevelWon minus lastTutorialLevel and moves the
 	/// indicator onto the next one, unlocking it when the 0.6 s tween ends.
 	/// </summary>
 	public void MoveMapIndicatorToNewLevel() {
 		//normalized map position is fraction of map scroll that is scrollable
-		int gap = Application.loadedLevel - this.uiManager.lastTutorialLevel;
+		int gap = MyPlayerPrefs.GetInt( "HighestLevelWon" ) - this.uiManager.lastTutorialLevel;
 		// Offset example: nextAvailableLevel 5 gives 340 - 50 = 290, subtracted from the
 		// indicator's y before dividing by content height.
 		float rebasedNormalizedMapIndicatorY = 340f - (this.uiManager.nextAvailableLevel * 10);

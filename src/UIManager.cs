@@ -995,9 +995,11 @@ public class UIManager : MonoBehaviour
 				// earlier level cannot count as done.
 				LeaderboardPanelScript.leaderBoardReadyToView = false;
 				leaderboardDone = false;
+				levelDoneLoading = false;
 
 				BackEndManager.levelToLoadLeaderBoard = nonTutorialLevel.ToString( );
 				BackEndManager.ResetFlagsForLoadingScreen( );
+				//TMPOFF BackEndManager.PFGetLeaderBoardForLevelToBeLoaded( );
 				Debug.Log("Showing LoadingScreen");
 				loadingScreenToGame.SetActive( true );
 				Application.LoadLevel( levelNum );
@@ -1247,10 +1249,10 @@ public class UIManager : MonoBehaviour
 		{	
 			int levelNum = Application.loadedLevel-lastTutorialLevel;
             AnalyticsManager.logEventWithParameters("buyMovesScreen_dontBuyButton_pressed", new Dictionary<string, string>{{"levelNum",LevelNumToString( levelNum, "level" )}});
-			// The lose screen is requested before swipes are re-enabled. Main's state ends as
-			// noInput after this call.
-			HideBuyMovesScreenAndShowLosingScreen( );
+			// Swipes are re-enabled before the lose screen is requested, so Main's state ends as
+			// winLoseScreen and the board takes no more moves.
 			UnpauseGameAndEnableSwipes( );
+			HideBuyMovesScreenAndShowLosingScreen( );
 		}
 		
 		public void HideBuyMovesScreen( )
@@ -1373,7 +1375,7 @@ public class UIManager : MonoBehaviour
 				
 				if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_toMap" ) )
 				{
-					startScreenMapButtonText = a.gameObject.GetComponentInChildren<Text>();
+					startScreenMapButtonText = a.gameObject.GetComponentInChildren<Text>(true);
 					// The dialog's button label is changed to match the action being confirmed.
 					startScreenMapButtonText.text = "Exit to Map";
 				}
@@ -1446,7 +1448,7 @@ public class UIManager : MonoBehaviour
 				
 				if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_toMap" ) )
 				{
-					startScreenMapButtonText = a.gameObject.GetComponentInChildren<Text>();
+					startScreenMapButtonText = a.gameObject.GetComponentInChildren<Text>(true);
 					startScreenMapButtonText.text = "Restart Level";
 				}
 					

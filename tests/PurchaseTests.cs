@@ -1,0 +1,78 @@
+using Soomla.Store;
+using Xunit;
+
+public class PurchaseTests
+{
+	// Level 1 started, its moves run out: the buy-moves screen.
+	static Example.Session OutOfMoves (bool online = true) {
+		Example.Session game = TestGame.Start(online: online);
+		game.Run("cmd SkipTutorial");
+		game.Run("press UIManager.LoadLevelFromMap 1");
+		game.Run("press UIManager.StartPlayingGame");
+		Assert.Contains("[buyMovesScreen]", game.Run("cmd ForceRunOutOfMoves"));
+		return game;
+	}
+
+	// No lives, Play on level 1's start screen: the buy-lives dialog.
+	static Example.Session NoLives () {
+		Example.Session game = TestGame.Start();
+		game.Run("cmd SkipTutorial");
+		game.Run("cmd SetLivesToZero");
+		game.Run("press UIManager.LoadLevelFromMap 1");
+		Assert.Contains("[BuyLivesDialog]", game.Run("press UIManager.StartPlayingGame"));
+		return game;
+	}
+
+	[Fact]
+	public void BuyingMovesUnpaidFailsAndOkReturnsToTheBuyMovesScreen () {
+		Example.Session game = OutOfMoves();
+		string screen = game.Run("press BackEndManager.BuyMoves");
+		Assert.Contains("[FailedPurchaseDialog]", screen);
+		Assert.DoesNotContain("[LoadingDialogDuringPurchase]", screen);
+		Assert.Contains("movesText=\"0\"", screen);
+		screen = game.Run("press UIManager.HideFailedPruchasedScreen");
+		Assert.DoesNotContain("[FailedPurchaseDialog]", screen);
+		Assert.Contains("[buyMovesScreen]", screen);
+	}
+
+	[Fact]
+	public void BuyingMovesNotSignedInFailsAtOnce () {
+		Example.Session game = OutOfMoves(online: false);
+		SoomlaStore.SetPaidForTest(true);
+		Assert.Contains("[FailedPurchaseDialog]", game.Run("press BackEndManager.BuyMoves"));
+		Assert.Contains("[buyMovesScreen]", game.Run("press UIManager.HideFailedPruchasedScreen"));
+	}
+
+	[Fact]
+	public void BuyingLivesUnpaidFails () {
+		Example.Session game = NoLives();
+		string screen = game.Run("press BackEndManager.BuyLives");
+		Assert.Contains("[FailedPurchaseDialog]", screen);
+		Assert.DoesNotContain("[BuyLivesDialog]", screen);
+		Assert.Contains("livesText=\"0\"", screen);
+		Assert.DoesNotContain("[buyMovesScreen]", game.Run("press UIManager.HideFailedPruchasedScreen"));
+	}
+
+	[Fact]
+	public void PaidMovesAddFiveMovesAndABombAndPlayResumes () {
+		Example.Session game = OutOfMoves();
+		SoomlaStore.SetPaidForTest(true);
+		string screen = game.Run("press BackEndManager.BuyMoves");
+		Assert.Contains("[MovesPurchaseSuccessDialog]", screen);
+		Assert.Contains("movesText=\"5\"", screen);
+		Assert.Contains("next: a\n", screen);
+		screen = game.Run("press UIManager.HideMovesPurchaseSuccessDialog");
+		Assert.DoesNotContain("[MovesPurchaseSuccessDialog]", screen);
+		Assert.Contains("movesText=\"4\"", game.Run("swipe up"));
+	}
+
+	[Fact]
+	public void PaidLivesAddFiveLives () {
+		Example.Session game = NoLives();
+		SoomlaStore.SetPaidForTest(true);
+		string screen = game.Run("press BackEndManager.BuyLives");
+		Assert.Contains("[BuyLivesSuccessDialog]", screen);
+		Assert.Contains("livesText=\"5\"", screen);
+		Assert.Equal(5, MyPlayerPrefs.GetInt("Lives"));
+	}
+}
