@@ -139,7 +139,7 @@ public static class MyPlayerPrefs
 							}
 						}
 					}
-					else if ( !string.IsNullOrEmpty( currentSavedData[ "default"][ myKey ]) ) //TMPOFF2
+					else if ( !string.IsNullOrEmpty( currentSavedData[ "default"][ myKey ]) && !myKey.Equals( "PlayFabID" ) ) // the new account keeps its own id
 					{
 						SetString( myKey, (string) currentSavedData[ "default"][ myKey ]);
 					}

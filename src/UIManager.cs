@@ -999,7 +999,7 @@ public class UIManager : MonoBehaviour
 
 				BackEndManager.levelToLoadLeaderBoard = nonTutorialLevel.ToString( );
 				BackEndManager.ResetFlagsForLoadingScreen( );
-				//TMPOFF BackEndManager.PFGetLeaderBoardForLevelToBeLoaded( );
+				BackEndManager.PFGetLeaderBoardForLevelToBeLoaded( );
 				Debug.Log("Showing LoadingScreen");
 				loadingScreenToGame.SetActive( true );
 				Application.LoadLevel( levelNum );

@@ -1,22 +1,27 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
+using DG.Tweening;
 using Example;
 using UnityEngine;
 using Xunit;
 
+// Issue 5: a level played from its start screen to its win or lose screen.
 public class GameplayTests
 {
-	// Map level 1 on a set board: rows top first in the printout's gem codes ("." empty, "_" gap, "#" blocker), laid
-	// out through Main's startingOverride like an editor level; goals per colour (blue red yellow purple green
-	// turquoise), moves; Random seeded; setup sets other flags on the level's Main before it starts.
-	static Session Level (string[] rows, int[] goals, int moves, Action<Main> setup = null, int seed = 1) {
+	static readonly string[] Marks = { "", "a", "c", "r", "b", "br", "ba" };   // README's type marks, in GemScript.gemType order
+	static readonly int[] Red3 = { 0, 3, 0, 0, 0, 0 };
+
+	// Map level 1 with a set board, laid out through Main's startingOverride as an editor level would be: rows top
+	// first in the printout's codes ("." empty, "_" gap, "#" blocker), goals per colour (blue red yellow purple green
+	// turquoise), moves; Random seeded; setup sets Main's other fields before the level starts.
+	static Session Level (string[] rows, int[] goals, int moves, Action<Main> setup = null) {
 		Session game = TestGame.Start();
 		game.Run("cmd SkipTutorial");
 		Action<int> build = EngineLoop.SceneBuilder;
 		EngineLoop.SceneBuilder = n => {
 			build(n);
-			Main main = GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>();
+			Main main = Live();
 			var gems = new List<StartingOverride>();
 			var gaps = new List<GridCoordinate>();
 			var blockers = new List<GridCoordinate>();
@@ -24,18 +29,11 @@ public class GameplayTests
 				string[] codes = rows[r].Split(' ', StringSplitOptions.RemoveEmptyEntries);
 				for (int x = 0; x < codes.Length; x++) {
 					string code = codes[x];
-					int y = rows.Length - 1 - r;
+					int y = rows.Length - 1 - r, colour = "BRYPGT".IndexOf(code[code.Length - 1]);
 					if (code == "_") gaps.Add(new GridCoordinate(x, y));
 					else if (code == "#") blockers.Add(new GridCoordinate(x, y));
-					else if (code != ".") {
-						char last = code[code.Length - 1];
-						bool coloured = char.IsUpper(last);
-						string colour = coloured ? Array.Find(Scenes.Colours, c => char.ToUpper(c == "turquoise" ? 't' : c[0]) == last) : "";
-						string mark = coloured ? code.Substring(0, code.Length - 1) : code;
-						var type = mark == "" ? GemScript.gemType.Simple : mark == "c" ? GemScript.gemType.ColorBomb : mark == "a" ? GemScript.gemType.AreaBomb
-							: mark == "b" ? GemScript.gemType.Bolted : mark == "r" ? GemScript.gemType.Rock : mark == "br" ? GemScript.gemType.BoltedRock : GemScript.gemType.BoltedAreaBomb;
-						gems.Add(new StartingOverride { gemType = type, gemColor = colour, x = x, y = y });
-					}
+					else if (code != ".") gems.Add(new StartingOverride { x = x, y = y, gemColor = colour < 0 ? "" : Scenes.Colours[colour],
+						gemType = (GemScript.gemType)Array.IndexOf(Marks, colour < 0 ? code : code.Substring(0, code.Length - 1)) });
 				}
 			}
 			main.startingOverride = gems.ToArray();
@@ -45,292 +43,213 @@ public class GameplayTests
 			main.goalNumGems = goals;
 			main.goalNumMoves = moves;
 			setup?.Invoke(main);
-			UnityEngine.Random.InitState(seed);
+			UnityEngine.Random.InitState(1);
 		};
 		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
+		Assert.Contains("board 6x6, state noInput", game.Run("press UIManager.StartPlayingGame"));
 		return game;
 	}
 
 	static Main Live () { return GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>(); }
 
-	static void Dump (string name, Session game, params string[] cmds) {
-		string log = game.Screen();
-		foreach (string cmd in cmds) log += "> " + cmd + "\n" + game.Run(cmd);
-		File.WriteAllText("/tmp/gameplay/" + name + ".txt", log);
+	// the printed board, one string a row, top first, cells one space apart
+	static string[] Board (string screen) {
+		return screen.Split('\n').SkipWhile(l => !l.StartsWith("board ")).Skip(1).TakeWhile(l => l.StartsWith("  "))
+			.Select(l => string.Join(" ", l.Split(' ', StringSplitOptions.RemoveEmptyEntries))).ToArray();
 	}
 
-	static readonly int[] Red3 = { 0, 3, 0, 0, 0, 0 };
+	static void Frames (float seconds) { for (float t = 0; t < seconds; t += Session.Step) EngineLoop.Frame(Session.Step); }
+
+	static EncouragementScript Encouragement () { return UIManager.instance.encouragementPanel.GetComponent<EncouragementScript>(); }
 
 	[Fact]
-	public void ExMove () {
-		Dump("move", Level(new[] {
+	public void AMoveSlidesEveryGemAllTheWayOrOneCellAndKeepsAnInputMadeDuringTheSlide () {
+		string[] board = {
 			". . . . . .",
 			"_ . Y . . R",
 			". . . . . .",
 			"# . R bG . P",
 			". . . . . .",
-			". . . . . B" }, Red3, 10), "left", "right");
+			". . . . . B" };
+		Session game = Level(board, Red3, 10);
+		// gaps are skipped, the blocker and the bolted gem stop gems; the preview drops in the right-hand column
+		Assert.Equal(new[] {
+			". . . . . .",
+			"_ Y R . . .",
+			". . . . . .",
+			"# R . bG P .",
+			". . . . . R",
+			"B . . . . ." }, Board(game.Run("left")));
+		// a swipe made while the right-arrow slide plays is played after it
+		EngineLoop.PressKey(KeyCode.RightArrow);
+		Frames(0.07f);
+		string screen = game.Run("swipe up");
+		Assert.Contains("movesText=\"7\"", screen);
+		Assert.Equal(new[] {
+			"Y . . . . .",
+			"_ . . . Y R",
+			". . . . . .",
+			"# . R bG . .",
+			". . . . . P",
+			". . . . . R" }, Board(screen));
+
+		game = Level(board, Red3, 10, main => UIManager.instance.gemsMoveAllTheWay = false);
+		Assert.Equal(new[] {
+			". . . . . .",
+			"_ Y . . R .",
+			". . . . . .",
+			"# R . bG P .",
+			". . . . . R",
+			". . . . B ." }, Board(game.Run("left")));
 	}
+
 	[Fact]
-	public void ExOneCell () {
-		Dump("onecell", Level(new[] {
-			". . . . . .",
-			"_ . Y . . R",
-			". . . . . .",
-			"# . R bG . P",
-			". . . . . .",
-			". . . . . B" }, Red3, 10, m => UIManager.instance.gemsMoveAllTheWay = false), "left", "right");
-	}
-	[Fact]
-	public void ExChain () {
-		Dump("chain", Level(new[] {
-			". . . . . .",
-			"R . . . . .",
-			"R . . . . .",
-			"G . . . . .",
-			"G . . . . .",
-			"G G G . . R" }, new[] { 0, 3, 0, 0, 5, 0 }, 10), "down", "left");
-	}
-	[Fact]
-	public void ExLong () {
-		Dump("long", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			"B . . . . .",
-			"B . . . . B",
-			"B . . . . .",
-			"B . B . . R" }, new[] { 9, 3, 0, 0, 5, 0 }, 10), "down");
-	}
-	[Fact]
-	public void ExColourBomb () {
-		Dump("colourbomb", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"cB . . . . .",
-			"B . . . . B",
-			"B . B . . R" }, new[] { 9, 3, 0, 0, 5, 0 }, 10), "down");
-	}
-	[Fact]
-	public void ExBomb () {
-		Dump("bomb", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . r .",
-			". . . . bG .",
-			". . . . a R",
-			". . Y . . B" }, new[] { 9, 3, 0, 0, 5, 0 }, 10), "down", "left");
-	}
-	[Fact]
-	public void ExInvalid () {
-		Dump("invalid", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R Y B . . ." }, Red3, 10), "down", "left");
-	}
-	[Fact]
-	public void ExFull () {
-		Dump("full", Level(new[] {
-			"B R Y P G T",
-			"R Y P G T B",
-			"Y P G T B R",
-			"P G T B R Y",
-			"G T B R Y P",
-			"T B R Y P ." }, Red3, 10), "left", "up");
-	}
-	[Fact]
-	public void ExOut () {
-		Dump("out", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R Y B . . ." }, Red3, 2), "up", "down", "press UIManager.DontBuyMovesButtonPressed", "press UIManager.RestartGameFromLoseScreen");
-	}
-	[Fact]
-	public void ExChainL () {
-		Dump("chainL", Level(new[] {
+	public void SquishedMatchesMergeTAndLShapesAndChainWhileGoalsAndScoreCount () {
+		Session game = Level(new[] {
 			". . . . . .",
 			". . . . . .",
 			"G R . . . .",
 			"G R . . . .",
 			"G G G . . .",
-			"Y R B . . ." }, new[] { 0, 3, 0, 0, 5, 0 }, 10), "down", "up");
+			"Y R B . . ." }, new[] { 0, 4, 0, 0, 5, 0 }, 10);
+		// the green L (five, so long: double) clears, then the reds drop onto the wall and clear as a chain (x2)
+		string screen = game.Run("down");
+		Assert.Equal(new[] {
+			". R . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			"Y . B . . ." }, Board(screen));
+		Assert.Contains("scoreText=\"220\"", screen);
+		Assert.Contains("goalTexts_red=\"1\" goalTexts_green=\"0\"", screen);
+		Assert.Contains("movesText=\"9\"", screen);
 	}
+
 	[Fact]
-	public void ExFull2 () {
-		Dump("full2", Level(new[] {
-			"B R Y P G T",
-			"R Y P G T B",
-			"Y P G T B R",
-			"P G T B R Y",
-			"G T B R Y P",
-			"T B R Y P ." }, Red3, 10), "right");
-	}
-	[Fact]
-	public void ExWin () {
+	public void ALongMatchClearsItsColourScoresDoubleFlashesAndPraises () {
 		Session game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R . . . . .",
-			"R R . . . ." }, Red3, 10);
-		Dump("win", game, "down", "wait 2", "press UIManager.ShowSagaMapFromWinScreen");
-		File.AppendAllText("/tmp/gameplay/win.txt", File.ReadAllText(Path.Combine(TestGame.Dir, "playerprefs.json")));
-	}
-	[Fact]
-	public void ExBolted () {
-		Dump("bolted", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R . . . . .",
-			"R Y . . . ." }, Red3, 10, m => m.includeBoltedGems = true), "down", "left", "right", "up");
-	}
-	[Fact]
-	public void ExRock () {
-		Dump("rock", Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"r . . . . .",
-			"r . . . . .",
-			"r Y . . . ." }, Red3, 10, m => { m.includeRockGems = true; m.goalNumRockGems = 1; }), "down", "left", "right", "up");
-	}
-	static void Frames (float seconds) { for (float t = 0; t < seconds; t += Session.Step) EngineLoop.Frame(Session.Step); }
-	static string Enc () { var p = UIManager.instance.encouragementPanel; return p.activeInHierarchy + ":" + p.GetComponent<EncouragementScript>().encouragementText.text; }
-	[Fact]
-	public void ExFrames () {
-		string log = "";
-		// buffered input
-		Session game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"Y . B . . ." }, Red3, 10);
-		EngineLoop.PressKey(KeyCode.RightArrow);
-		Frames(0.07f);
-		log += "mid: " + Live().gameState + "\n";
-		log += game.Run("swipe up");
-		// shuffle
-		game = Level(new[] {
-			"B R Y P G T",
-			"R Y P G T B",
-			"Y P G T B R",
-			"P G T B R Y",
-			"G T B R Y P",
-			"T B R Y P ." }, Red3, 10);
-		EngineLoop.PressKey(KeyCode.RightArrow);
-		for (int f = 0; f < 120; f++) { EngineLoop.Frame(Session.Step); if (UIManager.instance.encouragementPanel.activeInHierarchy) { log += "frame " + f + " " + Enc() + " " + Live().gameState + "\n"; break; } }
-		float shown = 0; while (UIManager.instance.encouragementPanel.activeInHierarchy && shown < 3) { EngineLoop.Frame(Session.Step); shown += Session.Step; }
-		log += "shown for " + shown + "\n";
-		// long flash
-		game = Level(new[] {
 			". . . . . .",
 			". . . . . .",
 			"B . . . . .",
 			"B . . . . B",
 			"B . . . . .",
-			"B . B . . R" }, new[] { 9, 3, 0, 0, 5, 0 }, 10);
+			"B . B . . R" }, new[] { 9, 3, 0, 0, 0, 0 }, 10);
+		Color32 blue = new Color32(83, 122, 248, 255);
+		bool flashed = false;
 		EngineLoop.PressKey(KeyCode.DownArrow);
-		for (int f = 0; f < 120; f++) { EngineLoop.Frame(Session.Step); if (Camera.main.backgroundColor != Color.white) { log += "flash frame " + f + " " + Camera.main.backgroundColor + " enc " + Enc() + "\n"; break; } }
-		log += game.Run("wait 0") ;
-		log += "after " + Camera.main.backgroundColor + " " + Enc() + "\n";
-		// hint
-		game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R R R . . ." }, Red3, 10);
-		var gem = Live()._arrayOfShapes[0, 0];
-		for (int f = 0; f < 150; f++) { EngineLoop.Frame(Session.Step); if (gem.transform.position != new Vector3(0, 0, 0)) { log += "hint frame " + f + " " + gem.transform.position + " " + Live().gameState + "\n"; break; } }
-		EngineLoop.PressKey(KeyCode.UpArrow);
-		EngineLoop.Frame(Session.Step); EngineLoop.Frame(Session.Step);
-		log += "after key " + gem.transform.position + " " + Live().gameState + " hint " + (DG.Tweening.DOTween.TweensById("Hint_tween", true) != null) + "\n";
-		log += game.Run("wait 0");
-		File.WriteAllText("/tmp/gameplay/frames.txt", log);
+		for (int f = 0; f < 120 && !UIManager.instance.encouragementPanel.activeSelf; f++) {
+			EngineLoop.Frame(Session.Step);
+			flashed |= Camera.main.backgroundColor == (Color)blue;
+		}
+		Assert.True(flashed);
+		// six blue at 10 x 2 = 120, twelve increments: medium praise, gone within 1.25 s
+		Assert.Equal("Great", Encouragement().encouragementText.text);
+		Frames(1.25f);
+		Assert.False(UIManager.instance.encouragementPanel.activeSelf);
+		string screen = game.Run("wait 0");
+		Assert.DoesNotContain("B", string.Join("|", Board(screen)));
+		Assert.Contains("goalTexts_blue=\"3\"", screen);
+		Assert.Contains("scoreText=\"120\"", screen);
+		Assert.Equal(Color.white, Camera.main.backgroundColor);
 	}
+
 	[Fact]
-	public void ExWin2 () {
-		Session game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			"R . . . . .",
-			". . . . . .",
-			"R . . . . .",
-			"R . . . . ." }, Red3, 10);
-		Dump("win2", game, "down", "press UIManager.ShowSagaMapFromWinScreen", "press UIManager.LoadLevelFromMap 1");
-		File.AppendAllText("/tmp/gameplay/win2.txt", File.ReadAllText(Path.Combine(TestGame.Dir, "playerprefs.json")));
-	}
-	[Fact]
-	public void ExLose () {
-		Session game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R Y B . . ." }, Red3, 1);
-		Dump("lose", game, "up", "left", "press UIManager.DontBuyMovesButtonPressed", "left", "press UIManager.ShowSagaMapFromLoseScreen");
-	}
-	[Fact]
-	public void ExBomb2 () {
+	public void TwoMatchesInATurnMakeTheNextGemABombAndAMovedBombBlastsFiveByFive () {
 		Session game = Level(new[] {
 			". . . . . .",
 			". . . . . .",
 			". . . . a r",
 			"R Y . . . .",
 			"R Y . . . .",
-			"R Y B . bG ." }, new[] { 1, 3, 3, 0, 0, 0 }, 10, m => { m.goalNumBoltedGems = 1; m.goalNumRockGems = 1; });
-		Dump("bomb2", game, "down");
-		File.AppendAllText("/tmp/gameplay/bomb2.txt", Live().numClearedBoltedGems + " " + Live().numClearedRockGems + "\n");
+			"R Y B . bG ." }, new[] { 2, 3, 3, 0, 0, 0 }, 10, main => { main.goalNumBoltedGems = 1; main.goalNumRockGems = 1; });
+		// two matches (6 x 10 x chain 2), then the bomb that fell blasts B, bG and the rock (20 each) and itself (50)
+		string screen = game.Run("down");
+		Assert.Equal(new[] {
+			". R . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . ." }, Board(screen));
+		Assert.Contains("scoreText=\"230\"", screen);
+		Assert.Contains("next: a\n", screen);
+		Assert.Equal(new[] { 1, 1 }, new[] { Live().numClearedBoltedGems, Live().numClearedRockGems });
 	}
+
 	[Fact]
-	public void ExBolted2 () {
+	public void AColourBombInAMatchClearsItsColour () {
 		Session game = Level(new[] {
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			"cB . . . . .",
+			"B . . . . B",
+			"B . B . . R" }, new[] { 9, 3, 0, 0, 0, 0 }, 10);
+		string screen = game.Run("down");
+		Assert.Equal(new[] {
+			". R . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . R" }, Board(screen));
+		Assert.Contains("goalTexts_blue=\"4\"", screen);
+		Assert.Contains("scoreText=\"40\"", screen);
+	}
+
+	[Fact]
+	public void BoltedGemsSpawnAndNeverMoveRocksStartNoMatchAndTheBoltedGoalHoldsTheWin () {
+		Session game = Level(new[] {
+			"r . . . . .",
+			"r . . . . .",
+			"r . . . . R",
+			". . . . . .",
+			". . Y . . R",
+			". . . . . R" }, Red3, 10, main => { main.includeBoltedGems = true; main.goalNumBoltedGems = 1; });
+		// the reds clear, the rocks squished on the floor stay; red is met but the bolted goal is not
+		string screen = game.Run("down");
+		Assert.Contains("goalTexts_red=\"0\"", screen);
+		Assert.Contains("state noInput", screen);
+		Assert.Contains("next: bB\n", screen);
+		Assert.Equal(new[] { "r . . . . .", "r . . . . .", "r . Y . . ." }, Board(screen).Skip(3));
+		// the bolted gem drops at the bottom, then stays while the rest fall onto it
+		game.Run("up");
+		Assert.Equal(new[] {
 			". . . . . .",
 			". . . . . .",
 			". . . . . .",
 			"r . . . . .",
 			"r . . . . .",
-			"r Y . . P ." }, Red3, 10, m => m.includeBoltedGems = true);
-		Dump("bolted2", game, "down", "right", "up", "left", "down");
+			"r . Y bB . ." }, Board(game.Run("down")));
 	}
+
 	[Fact]
-	public void ExRock2 () {
-		Session game = Level(new[] {
+	public void AnInvalidMoveNudgesTheGemsAndCostsNoMoveAndAddsNoGem () {
+		string[] board = {
 			". . . . . .",
 			". . . . . .",
 			". . . . . .",
 			". . . . . .",
 			". . . . . .",
-			"B Y . . P ." }, Red3, 10, m => m.includeRockGems = true);
-		Dump("rock2", game, "up", "right", "left");
+			"R Y B . . ." };
+		Session game = Level(board, Red3, 10);
+		GameObject gem = Live()._arrayOfShapes[0, 0];
+		float lowest = 0;
+		EngineLoop.PressKey(KeyCode.DownArrow);
+		for (int f = 0; f < 30; f++) {
+			EngineLoop.Frame(Session.Step);
+			lowest = Mathf.Min(lowest, gem.transform.position.y);
+		}
+		Assert.True(lowest < -0.1f);
+		string screen = game.Run("wait 0");
+		Assert.Equal(board, Board(screen));
+		Assert.Contains("movesText=\"10\"", screen);
+		Assert.Contains("next: R\n", screen);
 	}
+
 	[Fact]
-	public void ExStuck () {
-		Session game = Level(new[] {
-			"bB bR bY bP bG bT",
-			"bR bY bP bG bT bB",
-			"bY bP bG bT bB bR",
-			"bP bG bT bB bR bY",
-			"bG bT bB bR bY bP",
-			"bT bB bR bY bP ." }, Red3, 10);
-		Dump("stuck", game, "left", "right");
-	}
-	[Fact]
-	public void ExOrange () {
+	public void AValidTurnDropsThePreviewOppositeTheMoveShowsANewOneAndCountsDown () {
 		Session game = Level(new[] {
 			". . . . . .",
 			". . . . . .",
@@ -338,21 +257,111 @@ public class GameplayTests
 			". . . . . .",
 			". . . . . .",
 			"R Y B . . ." }, Red3, 5);
-		var nm = UIManager.instance.topUI.GetComponent<NumMovesScript>();
-		string log = nm.movesText.text + " " + nm.movesText.color + "\n";
-		game.Run("up");
-		log += nm.movesText.text + " " + nm.movesText.color + "\n";
+		NumMovesScript moves = UIManager.instance.topUI.GetComponent<NumMovesScript>();
+		Assert.NotEqual((Color)new Color32(241, 90, 34, 255), moves.movesText.color);
+		string screen = game.Run("up");
+		Assert.Equal(new[] { "R Y B . . .", ". R . . . ." }, new[] { Board(screen)[0], Board(screen)[5] });
+		Assert.Contains("next: Y\n", screen);
+		Assert.Contains("movesText=\"4\"", screen);
+		Assert.Equal((Color)new Color32(241, 90, 34, 255), moves.movesText.color);
+	}
+
+	[Fact]
+	public void LeftIdleARunOnTheBoardShakesAndAMoveStopsIt () {
+		Level(new[] {
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			"R R R . . ." }, Red3, 10);
+		GameObject gem = Live()._arrayOfShapes[1, 0];
+		bool shook = false;
+		for (int f = 0; f < 150 && !shook; f++) {
+			EngineLoop.Frame(Session.Step);
+			shook = gem.transform.position != new Vector3(1, 0, 0);
+		}
+		Assert.True(shook);
+		EngineLoop.PressKey(KeyCode.UpArrow);
+		Frames(2 * Session.Step);
+		Assert.Null(DOTween.TweensById("Hint_tween", true));
+		Assert.Equal(Main.GameState.calculateMove, Live().gameState);
+	}
+
+	[Fact]
+	public void AFullGridWithoutARunShufflesAndOneStillStuckIsLost () {
+		Session game = Level(new[] {
+			"B R Y P G T",
+			"R Y P G T B",
+			"Y P G T B R",
+			"P G T B R Y",
+			"G T B R Y P",
+			"T B R Y P ." }, Red3, 10);
+		EngineLoop.PressKey(KeyCode.RightArrow);
+		for (int f = 0; f < 60 && !UIManager.instance.encouragementPanel.activeSelf; f++) EngineLoop.Frame(Session.Step);
+		Assert.Equal("Shuffle", Encouragement().encouragementText.text);
+		string screen = game.Run("wait 0");
+		Assert.Equal(new[] { "B", "B", "B" }, Board(screen).Skip(3).Select(row => row.Split(' ')[0]));
+		Assert.Contains("state noInput", screen);
+
+		// rocks and two colours: no run can be made
 		game = Level(new[] {
+			"r r r r r r",
+			"r r r r r r",
+			"r r r r r r",
+			"r r r r r r",
+			"r r r r r r",
+			"R Y r r r ." }, Red3, 10);
+		screen = game.Run("right");
+		Assert.Contains("[loseScreen]", screen);
+		Assert.Contains("livesText=\"4\"", screen);
+	}
+
+	[Fact]
+	public void WinningShowsWinScriptsNumbersAndSavesStarsAndScore () {
+		Session game = Level(new[] {
 			". . . . . .",
 			". . . . . .",
-			"B . . . . .",
-			"B . . . . B",
-			"B . . . . .",
-			"B . B . . R" }, new[] { 9, 3, 0, 0, 5, 0 }, 10);
-		var cam = Camera.main.backgroundColor;
-		log += "cam " + cam + "\n";
-		EngineLoop.PressKey(KeyCode.DownArrow);
-		for (int f = 0; f < 120; f++) { EngineLoop.Frame(Session.Step); if (Camera.main.backgroundColor != cam) { log += "flash frame " + f + " " + Camera.main.backgroundColor + " " + (Color)new Color32(83, 122, 248, 255) + "\n"; break; } }
-		File.WriteAllText("/tmp/gameplay/orange.txt", log);
+			"R . . . . .",
+			". . . . . .",
+			"R . . . . .",
+			"R . . . . ." }, Red3, 2);
+		// score 30, one move left (the win takes one): total 50 of full score 75 (60 + 15) is two stars
+		string screen = game.Run("down");
+		Assert.Contains("[winScreen]", screen);
+		Assert.Contains("scoreText=\"30\" bonusText=\"20\" totalText=\"50\" stars=2", screen);
+		Assert.Equal(8, MyPlayerPrefs.GetInt("HighestLevelWon"));
+		Assert.Equal(new[] { 2, 50 }, new[] { MyPlayerPrefs.GetInt("levelStars_1"), MyPlayerPrefs.GetInt("levelScore_1") });
+		Assert.Contains("[sagaMap] 60 levels, 2 unlocked, next available 2, stars 1:**", game.Run("press UIManager.ShowSagaMapFromWinScreen"));
+	}
+
+	[Fact]
+	public void OutOfMovesOffersMovesDecliningLosesAndTheLoseScreenRestartsOrShowsTheMap () {
+		Session game = Level(new[] {
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			"R Y B . . ." }, Red3, 1);
+		string screen = game.Run("up");
+		Assert.Contains("[buyMovesScreen]", screen);
+		Assert.Contains("movesText=\"0\"", screen);
+		screen = game.Run("press UIManager.DontBuyMovesButtonPressed");
+		Assert.Contains("[loseScreen]", screen);
+		Assert.Contains("livesText=\"4\"", screen);
+		// the lost board takes no more moves
+		screen = game.Run("left");
+		Assert.DoesNotContain("[buyMovesScreen]", screen);
+		Assert.Equal("R Y B . . .", Board(screen)[0]);
+
+		Assert.Contains("[startScreen] emptyText=\"Connect to Facebook to compare scores with friends\" levelNumText=\"Level 1\" goalTexts_red=\"3\"",
+			game.Run("press UIManager.RestartGameFromLoseScreen"));
+		game.Run("press UIManager.StartPlayingGame");
+		game.Run("up");
+		game.Run("press UIManager.DontBuyMovesButtonPressed");
+		screen = game.Run("press UIManager.ShowSagaMapFromLoseScreen");
+		Assert.Contains("[sagaMap] 60 levels, 1 unlocked", screen);
+		Assert.DoesNotContain("[loseScreen]", screen);
 	}
 }

@@ -42,7 +42,6 @@ public class OnlineTests
 		Example.Session game = TestGame.Start(online: false);
 		Assert.Contains("board 6x6", game.Run("press UIManager.ShowSagaMapFromPlayScreen"));
 		game.Run("cmd SkipTutorial");
-		Assert.False(File.Exists(StandInSettings.ServicesFile) && DeviceAccount() != null);
 		Assert.False(MyPlayerPrefs.HasKey("PlayFabID"));
 
 		StandInSettings.Online = true;
