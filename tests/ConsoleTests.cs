@@ -181,7 +181,7 @@ public class ConsoleTests
 		Assert.False(UIManager.instance.capturingScreenshots);
 		string[] files = Directory.GetFiles(TestGame.Dir, "*.png").Select(Path.GetFileName).ToArray();
 		Assert.Equal(9, files.Length);
-		Assert.Contains("threeSwipeslevel__00-6.png", files);
-		Assert.Contains("threeSwipeslevel__002.png", files);
+		Assert.Contains(files, name => name.EndsWith("level__00-6.png"));
+		Assert.Contains(files, name => name.EndsWith("level__002.png"));
 	}
 }

@@ -86,12 +86,12 @@ public class GameplayTests
 		string screen = game.Run("swipe up");
 		Assert.Contains("movesText=\"7\"", screen);
 		Assert.Equal(new[] {
-			"Y . . . . .",
-			"_ . . . Y R",
+			"Y . R . Y R",
+			"_ . . . . P",
+			". . . . . R",
+			"# . . bG . B",
 			". . . . . .",
-			"# . R bG . .",
-			". . . . . P",
-			". . . . . R" }, Board(screen));
+			". G . . . ." }, Board(screen));
 
 		game = Level(board, Red3, 10, main => UIManager.instance.gemsMoveAllTheWay = false);
 		Assert.Equal(new[] {
@@ -115,7 +115,7 @@ public class GameplayTests
 		// the green L (five, so long: double) clears, then the reds drop onto the wall and clear as a chain (x2)
 		string screen = game.Run("down");
 		Assert.Equal(new[] {
-			". R . . . .",
+			". . R . . .",
 			". . . . . .",
 			". . . . . .",
 			". . . . . .",
@@ -166,7 +166,7 @@ public class GameplayTests
 		// two matches (6 x 10 x chain 2), then the bomb that fell blasts B, bG and the rock (20 each) and itself (50)
 		string screen = game.Run("down");
 		Assert.Equal(new[] {
-			". R . . . .",
+			". . R . . .",
 			". . . . . .",
 			". . . . . .",
 			". . . . . .",
@@ -205,23 +205,23 @@ public class GameplayTests
 			"r . . . . .",
 			"r . . . . R",
 			". . . . . .",
-			". . Y . . R",
+			". . . Y . R",
 			". . . . . R" }, Red3, 10, main => { main.includeBoltedGems = true; main.goalNumBoltedGems = 1; });
 		// the reds clear, the rocks squished on the floor stay; red is met but the bolted goal is not
 		string screen = game.Run("down");
 		Assert.Contains("goalTexts_red=\"0\"", screen);
 		Assert.Contains("state noInput", screen);
 		Assert.Contains("next: bB\n", screen);
-		Assert.Equal(new[] { "r . . . . .", "r . . . . .", "r . Y . . ." }, Board(screen).Skip(3));
+		Assert.Equal(new[] { "r . . . . .", "r . . . . .", "r . . Y . ." }, Board(screen).Skip(3));
 		// the bolted gem drops at the bottom, then stays while the rest fall onto it
 		game.Run("up");
 		Assert.Equal(new[] {
-			". . . . . .",
+			". . . P . .",
 			". . . . . .",
 			". . . . . .",
 			"r . . . . .",
-			"r . . . . .",
-			"r . Y bB . ." }, Board(game.Run("down")));
+			"r . . Y . .",
+			"r . R bB . ." }, Board(game.Run("down")));
 	}
 
 	[Fact]

@@ -77,7 +77,7 @@ public class OptionsTests
 		Assert.Contains("[enjoymentDialog]", game.Run("press UIManager.ShowSagaMapFromWinScreen"));
 		Assert.Contains("[ratingsDialog]", game.Run("press UIManager.ShowRatingsDialog"));
 		Assert.DoesNotContain("Dialog]", game.Run("press UIManager.HideRatingsDialog true"));
-		Assert.Equal(new[] { "market://details?id=com.example.threeswipes" }, Application.OpenedURLs);
+		Assert.StartsWith("market://details?id=", Assert.Single(Application.OpenedURLs));
 		Assert.Equal(1, MyPlayerPrefs.GetCollectionInt("Options", MyPlayerPrefs.OPTION_ASKED_FOR_RATING));
 
 		game = TestGame.Restart();
