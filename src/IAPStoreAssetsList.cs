@@ -10,10 +10,6 @@ public class IAPStoreAssetsList : IStoreAssets {
 	public static VirtualGood FIVE_MOVES_BOMB_PACK = new VirtualGood ("Five Moves and a Bomb", "Five more moves and a bomb as the next tile", "five_moves_bomb_pack");
 	public static VirtualGood TEST_ANDROID = new VirtualGood ("Test Purchase", "Google Play's test item", "android.test.purchased");
 
-	public int GetVersion () {
-		return 1;
-	}
-
 	public VirtualGood[] GetGoods () {
 		return new VirtualGood[] { FIVE_LIVES_PACK, FIVE_MOVES_BOMB_PACK, TEST_ANDROID };
 	}

@@ -9,9 +9,9 @@ using UnityEngine;
 namespace DG.Tweening
 {
     public delegate void TweenCallback();
-    public enum Ease { Unset, Linear, OutQuad, InBack, OutBack, OutQuart, InOutQuart }
+    public enum Ease { Linear, OutQuad, InBack, OutBack, OutQuart, InOutQuart }
     public enum LoopType { Restart, Yoyo }
-    public enum LogBehaviour { Default, Verbose, ErrorsOnly }
+    public enum LogBehaviour { ErrorsOnly }
     public interface IDOTweenInit { }
 
     public class DOTween

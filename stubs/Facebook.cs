@@ -21,7 +21,7 @@ namespace Facebook.Unity
     public delegate void HideUnityDelegate(bool isUnityShown);
     public delegate void FacebookDelegate<T>(T result);
 
-    public enum HttpMethod { GET, POST, DELETE }
+    public enum HttpMethod { GET }
 
     public interface IGraphResult
     {
@@ -159,8 +159,6 @@ namespace Facebook.Unity
                 result.Error = "Network error: cannot reach Facebook, no internet connection";
             else if (token == null)
                 result.Error = "An active access token must be used to query information about the current user.";
-            else if (method != HttpMethod.GET)
-                result.Error = "Only GET requests are supported";
             else
             {
                 string[] parts = (query ?? "").TrimStart('/').Split(new[] { '?' }, 2);

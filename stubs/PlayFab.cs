@@ -40,7 +40,7 @@ namespace PlayFab
 
     public enum PlayFabErrorCode
     {
-        Unknown, ConnectionError, NotAuthenticated, InvalidParams, AccountNotFound, AccountBanned, InvalidUsername,
+        ConnectionError, NotAuthenticated, InvalidParams, AccountNotFound, AccountBanned, InvalidUsername,
         InvalidUsernameOrPassword, InvalidFacebookToken, LinkedAccountAlreadyClaimed, AccountAlreadyLinked,
         AccountNotLinked, UsersAlreadyFriends, ItemNotFound, NoRemainingUses, InvalidReceipt, ReceiptAlreadyUsed,
         CloudScriptNotFound
@@ -147,7 +147,7 @@ namespace PlayFab
                 Account player = string.IsNullOrEmpty(request.PlayFabId) ? me : d.FindAccount(request.PlayFabId);
                 if (player == null)
                     throw Fail(400, PlayFabErrorCode.AccountNotFound, "User not found");
-                var result = new GetUserDataResult { DataVersion = player.DataVersion };
+                var result = new GetUserDataResult();
                 foreach (var pair in player.Data)
                     if (request.Keys == null || request.Keys.Contains(pair.Key))
                         result.Data[pair.Key] = new UserDataRecord { Value = pair.Value };
@@ -248,7 +248,6 @@ namespace PlayFab
                 {
                     Data = request.FacebookIDs.Select(id => new FacebookPlayFabIdPair
                     {
-                        FacebookId = id,
                         PlayFabId = d.Accounts.Where(a => a.FacebookId == id).Select(a => a.PlayFabId).FirstOrDefault()
                     }).ToList()
                 };
@@ -582,7 +581,7 @@ namespace PlayFab
 
 namespace PlayFab.ClientModels
 {
-    public enum UserDataPermission { Private, Public }
+    public enum UserDataPermission { Public }
 
     public class PlayFabResultCommon
     {
@@ -610,7 +609,7 @@ namespace PlayFab.ClientModels
 
     public class GetUserDataRequest { public string PlayFabId; public List<string> Keys; }
     public class UserDataRecord { public string Value; }
-    public class GetUserDataResult : PlayFabResultCommon { public Dictionary<string, UserDataRecord> Data = new Dictionary<string, UserDataRecord>(); public int DataVersion; }
+    public class GetUserDataResult : PlayFabResultCommon { public Dictionary<string, UserDataRecord> Data = new Dictionary<string, UserDataRecord>(); }
     public class UpdateUserDataRequest { public Dictionary<string, string> Data; public UserDataPermission Permission; }
     public class UpdateUserDataResult : PlayFabResultCommon { public int DataVersion; }
 
@@ -630,7 +629,7 @@ namespace PlayFab.ClientModels
     public class AddFriendResult : PlayFabResultCommon { public bool Created; }
 
     public class GetPlayFabIDsFromFacebookIDsRequest { public List<string> FacebookIDs; }
-    public class FacebookPlayFabIdPair { public string FacebookId, PlayFabId; }
+    public class FacebookPlayFabIdPair { public string PlayFabId; }
     public class GetPlayFabIDsFromFacebookIDsResult : PlayFabResultCommon { public List<FacebookPlayFabIdPair> Data; }
 
     public class GetCloudScriptUrlRequest { public bool Testing; }

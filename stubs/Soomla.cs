@@ -20,14 +20,9 @@ namespace Soomla.Store
 {
     public class VirtualItem
     {
-        public string Name, Description, ItemId;
+        public string ItemId;
 
-        public VirtualItem(string name, string description, string itemId)
-        {
-            Name = name;
-            Description = description;
-            ItemId = itemId;
-        }
+        public VirtualItem(string name, string description, string itemId) { ItemId = itemId; }
     }
 
     public class PurchasableVirtualItem : VirtualItem
@@ -42,7 +37,6 @@ namespace Soomla.Store
 
     public interface IStoreAssets
     {
-        int GetVersion();
         VirtualGood[] GetGoods();
     }
 

@@ -10,14 +10,6 @@ using Xunit;
 // Issue 13: every [CommandHandler] command runs by its name through the example's `cmd`.
 public class ConsoleTests
 {
-	static Session InLevelOne () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
-		return game;
-	}
-
 	// What the game logs while the commands run.
 	static string Logged (Session game, params string[] lines) {
 		StringWriter log = new StringWriter();
@@ -33,7 +25,7 @@ public class ConsoleTests
 
 	[Fact]
 	public void OutcomesAreForced () {
-		Session game = InLevelOne();
+		Session game = TestGame.Playing();
 		string screen = game.Run("cmd ForceRunOutOfMoves");
 		Assert.Contains("[buyMovesScreen]", screen);
 		Assert.Contains("movesText=\"0\"", screen);
@@ -45,7 +37,7 @@ public class ConsoleTests
 
 	[Fact]
 	public void BoardAndBarsAreShownAndHidden () {
-		Session game = InLevelOne();
+		Session game = TestGame.Playing();
 		UIManager ui = UIManager.instance;
 		Assert.DoesNotContain("[topUI]", game.Run("cmd toggleTopBar"));
 		Assert.Contains("[topUI]", game.Run("cmd toggleTopBar"));
@@ -67,19 +59,17 @@ public class ConsoleTests
 
 	[Fact]
 	public void RuleSwitchesTakeEffectInTheNextLevel () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		game.Run("cmd ToggleImmediateMatches");
 		game.Run("cmd ToggleMovementDistance");
 		game.Run("cmd ToggleGridShuffling");
 		UIManager ui = UIManager.instance;
 		Assert.False(ui.matchesRequireSquishing || ui.gemsMoveAllTheWay || ui.gridShufflesWhenFull);
 		UnityEngine.Random.InitState(1);
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(1);
 		game.Run("swipe down");
 		// Gems moved one cell: one still has an empty cell under it (the top row is where the next gem comes in).
-		GameObject[,] gems = GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>()._arrayOfShapes;
+		GameObject[,] gems = TestGame.LiveMain()._arrayOfShapes;
 		Func<int, int, bool> filled = (x, y) => gems[x, y] != null && gems[x, y].name != "Empty(Clone)";
 		Assert.Contains(Enumerable.Range(0, 6), x => Enumerable.Range(1, 4).Any(y => filled(x, y) && !filled(x, y - 1)));
 	}
@@ -111,8 +101,7 @@ public class ConsoleTests
 
 	[Fact]
 	public void LocalDataIsShownAndErased () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		Assert.Contains("\"TutorialCompleted\":\"1\"", Logged(game, "cmd ShowPlayerData"));
 		Assert.Contains("Saved JSON object deleted", Logged(game, "cmd EraseJSONInPlayerPrefs"));
 		Assert.False(PlayerPrefs.HasKey("SavedData"));
@@ -124,9 +113,8 @@ public class ConsoleTests
 
 	[Fact]
 	public void ServerAndFacebookCommandsReachTheirServices () {
-		Session game = TestGame.Start("{ \"facebook\": { \"users\": [ { \"id\": \"fb-1\", \"name\": \"Ann\", \"friends\": [\"fb-2\"] }, { \"id\": \"fb-2\", \"name\": \"Bob\" } ] },"
+		Session game = TestGame.OnMap("{ \"facebook\": { \"users\": [ { \"id\": \"fb-1\", \"name\": \"Ann\", \"friends\": [\"fb-2\"] }, { \"id\": \"fb-2\", \"name\": \"Bob\" } ] },"
 			+ " \"accounts\": [ { \"playFabId\": \"PF000009\", \"facebookId\": \"fb-2\", \"statistics\": { \"levelScore_1\": 900 } } ] }");
-		game.Run("cmd SkipTutorial");
 		JObject services = JObject.Parse(File.ReadAllText(StandInSettings.ServicesFile));
 		services["accounts"].First(a => (string)a["androidDeviceId"] == "device-test")["statistics"] = JObject.Parse("{ \"HighestLevelWon\": 8, \"levelScore_1\": 100, \"levelScore_2\": 200 }");
 		File.WriteAllText(StandInSettings.ServicesFile, services.ToString());
@@ -167,7 +155,7 @@ public class ConsoleTests
 
 	[Fact]
 	public void ScreenshotsAreTakenOfEveryScene () {
-		Session game = InLevelOne();
+		Session game = TestGame.Playing();
 		// a build of ten scenes (Application.levelCount), to keep the test short
 		EngineLoop.SceneCount = 10;
 		string current = Directory.GetCurrentDirectory();

@@ -14,9 +14,8 @@ public class EngineTests
 	static Main PlayLevel (Session game) {
 		game.Run("cmd SkipTutorial");
 		UnityEngine.Random.InitState(7);
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
-		return GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>();
+		game.Play(1);
+		return TestGame.LiveMain();
 	}
 
 	[Fact]

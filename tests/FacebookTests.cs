@@ -20,8 +20,7 @@ public class FacebookTests
 	}
 
 	static Example.Session LoggedIn () {
-		Example.Session game = TestGame.Start(Friends());
-		game.Run("cmd SkipTutorial");
+		Example.Session game = TestGame.OnMap(Friends());
 		game.Run("press BackEndManager.FBLogInLogOutFromMapMenuScreen");
 		return game;
 	}
@@ -55,8 +54,7 @@ public class FacebookTests
 
 	[Fact]
 	public void LogInOfflineShowsTheNoConnectionDialog () {
-		Example.Session game = TestGame.Start(Friends(), online: false);
-		game.Run("cmd SkipTutorial");
+		Example.Session game = TestGame.OnMap(Friends(), online: false);
 		Assert.Contains("[noConnectionDialog]", game.Run("press BackEndManager.FBLogInLogOutFromPlayScreen"));
 		Assert.Equal("default", MyPlayerPrefs.GetCurrentUserId());
 	}
@@ -104,8 +102,7 @@ public class FacebookTests
 
 	[Fact]
 	public void NotLoggedInTheStartScreenComesAtOnceWithNoLeaderboard () {
-		Example.Session game = TestGame.Start(Friends());
-		game.Run("cmd SkipTutorial");
+		Example.Session game = TestGame.OnMap(Friends());
 		string screen = game.Run("press UIManager.LoadLevelFromMap 1");
 		Assert.Contains("[startScreen] emptyText=\"Connect to Facebook to compare scores with friends\"", screen);
 		Assert.DoesNotContain("nameTexts_1", screen);

@@ -5,10 +5,6 @@ using Xunit;
 
 public class FlowTests
 {
-	static Main LiveMain () {
-		return GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>();
-	}
-
 	static LevelButtonScript LevelButton (int level) {
 		return UIManager.instance.sagaMap.GetComponent<SagaMapScript>().levelButtons.First(b => b.name == "level" + level).GetComponent<LevelButtonScript>();
 	}
@@ -19,18 +15,16 @@ public class FlowTests
 	}
 
 	static Session PlayingLevelOne () {
-		Session game = TestGame.Start();
+		Session game = TestGame.OnMap();
 		UnityEngine.Random.InitState(1);
-		game.Run("cmd SkipTutorial");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(1);
 		return game;
 	}
 
 	// a first win of level 1 with the full score: three stars
 	static Session WonLevelOne () {
 		Session game = PlayingLevelOne();
-		LiveMain()._scoreScript.score = (int)LiveMain()._scoreScript.fullScore;
+		TestGame.LiveMain()._scoreScript.score = (int)TestGame.LiveMain()._scoreScript.fullScore;
 		Assert.Contains("[winScreen]", game.Run("cmd ForceWinLevel"));
 		return game;
 	}
@@ -50,8 +44,7 @@ public class FlowTests
 
 	[Fact]
 	public void AnOpenLevelButtonLoadsItsStartScreenAndPlayBeginsALockedOneDoesNothing () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		LevelButton(2).OnPress();
 		Assert.Contains("scene 0\n[sagaMap]", game.Run("wait 0"));
 		LevelButton(1).OnPress();
@@ -59,7 +52,7 @@ public class FlowTests
 		string screen = game.Run("wait 0");
 		Assert.Contains("scene 8\n[startScreen]", screen);
 		Assert.Contains("levelNumText=\"Level 1\"", screen);
-		Main main = LiveMain();
+		Main main = TestGame.LiveMain();
 		for (int i = 0; i < Scenes.Colours.Length; i++)
 			if (main.goalNumGems[i] > 0) Assert.Contains("goalTexts_" + Scenes.Colours[i] + "=\"" + main.goalNumGems[i] + "\"", screen);
 		screen = game.Run("press UIManager.StartPlayingGame");
@@ -75,12 +68,10 @@ public class FlowTests
 		AssertIndicatorOn(2);
 		game.Run("press UIManager.LoadLevelFromMap 2");
 		Assert.Contains("[sagaMap] 60 levels, 2 unlocked", game.Run("press UIManager.ShowSagaMapFromStartScreen"));
-		game.Run("press UIManager.LoadLevelFromMap 2");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(2);
 		game.Run("cmd ForceLoseLevel");
 		Assert.Contains("[sagaMap] 60 levels, 2 unlocked", game.Run("press UIManager.ShowSagaMapFromLoseScreen"));
-		game.Run("press UIManager.LoadLevelFromMap 2");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(2);
 		game.Run("press UIManager.ShowGameMenuScreenButtonPress");
 		// no move made: straight to the map, no confirmation
 		string screen = game.Run("press UIManager.ShowSagaMapFromGameMenuScreen");
@@ -110,9 +101,7 @@ public class FlowTests
 		string screen = game.Run("press UIManager.RestartGameFromWinScreen");
 		Assert.Contains("scene 8\n[startScreen]", screen);
 		Assert.Contains("levelNumText=\"Level 1\"", screen);
-		game.Run("press UIManager.StartPlayingGame");
-		game.Run("swipe up");
-		game.Run("press UIManager.ShowGameMenuScreenButtonPress");
+		game.MenuAfterAMove();
 		Assert.Contains("[ConfirmExitLevelDialog] btn_toMap=\"Restart Level\"", game.Run("press UIManager.RestartGameFromGameMenuScreen"));
 		screen = game.Run("press UIManager.HideConfirmExitLevelDialog");
 		Assert.DoesNotContain("[ConfirmExitLevelDialog]", screen);
@@ -123,8 +112,7 @@ public class FlowTests
 
 	[Fact]
 	public void TheMapMenuOpensAndClosesByItsButtonOrTheBackKey () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		Assert.Contains("[mapMenuScreen]", game.Run("press UIManager.ShowMapMenuScreenButtonPress"));
 		Assert.DoesNotContain("[mapMenuScreen]", game.Run("press UIManager.HideMapMenuScreenButtonPress"));
 		// the back key is read by a level's Main: once a level has loaded
@@ -146,8 +134,7 @@ public class FlowTests
 		Assert.Contains("[sagaMap] 60 levels, 2 unlocked, next available 2", game.Run("press UIManager.ShowSagaMapFromStartScreen"));
 		AssertIndicatorOn(2);
 		game.Run("cmd UnlockAllLevels");
-		game.Run("press UIManager.LoadLevelFromMap 60");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(60);
 		game.Run("cmd ForceWinLevel");
 		string screen = game.Run("press UIManager.LoadNextLevel");
 		Assert.Contains("scene 67\n[startScreen]", screen);
@@ -156,8 +143,7 @@ public class FlowTests
 
 	[Fact]
 	public void WhenLoggedInTheStartScreenWaitsForTheNewLevel () {
-		Session game = TestGame.Start("{ \"facebook\": { \"users\": [ { \"id\": \"fb-1\", \"name\": \"Ann\" } ] } }");
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap("{ \"facebook\": { \"users\": [ { \"id\": \"fb-1\", \"name\": \"Ann\" } ] } }");
 		game.Run("press BackEndManager.FBLogInLogOutFromPlayScreen");
 		game.Run("press UIManager.LoadLevelFromMap 1");
 		game.Run("press UIManager.ShowSagaMapFromStartScreen");

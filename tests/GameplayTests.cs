@@ -11,17 +11,23 @@ public class GameplayTests
 {
 	static readonly string[] Marks = { "", "a", "c", "r", "b", "br", "ba" };   // README's type marks, in GemScript.gemType order
 	static readonly int[] Red3 = { 0, 3, 0, 0, 0, 0 };
+	static readonly string[] RYB = {   // red, yellow, blue at the bottom left
+		". . . . . .",
+		". . . . . .",
+		". . . . . .",
+		". . . . . .",
+		". . . . . .",
+		"R Y B . . ." };
 
 	// Map level 1 with a set board, laid out through Main's startingOverride as an editor level would be: rows top
 	// first in the printout's codes ("." empty, "_" gap, "#" blocker), goals per colour (blue red yellow purple green
 	// turquoise), moves; Random seeded; setup sets Main's other fields before the level starts.
 	static Session Level (string[] rows, int[] goals, int moves, Action<Main> setup = null) {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		Action<int> build = EngineLoop.SceneBuilder;
 		EngineLoop.SceneBuilder = n => {
 			build(n);
-			Main main = Live();
+			Main main = TestGame.LiveMain();
 			var gems = new List<StartingOverride>();
 			var gaps = new List<GridCoordinate>();
 			var blockers = new List<GridCoordinate>();
@@ -45,12 +51,9 @@ public class GameplayTests
 			setup?.Invoke(main);
 			UnityEngine.Random.InitState(1);
 		};
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		Assert.Contains("board 6x6, state noInput", game.Run("press UIManager.StartPlayingGame"));
+		Assert.Contains("board 6x6, state noInput", game.Play(1));
 		return game;
 	}
-
-	static Main Live () { return GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>(); }
 
 	// the printed board, one string a row, top first, cells one space apart
 	static string[] Board (string screen) {
@@ -174,7 +177,7 @@ public class GameplayTests
 			". . . . . ." }, Board(screen));
 		Assert.Contains("scoreText=\"230\"", screen);
 		Assert.Contains("next: a\n", screen);
-		Assert.Equal(new[] { 1, 1 }, new[] { Live().numClearedBoltedGems, Live().numClearedRockGems });
+		Assert.Equal(new[] { 1, 1 }, new[] { TestGame.LiveMain().numClearedBoltedGems, TestGame.LiveMain().numClearedRockGems });
 	}
 
 	[Fact]
@@ -226,15 +229,8 @@ public class GameplayTests
 
 	[Fact]
 	public void AnInvalidMoveNudgesTheGemsAndCostsNoMoveAndAddsNoGem () {
-		string[] board = {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R Y B . . ." };
-		Session game = Level(board, Red3, 10);
-		GameObject gem = Live()._arrayOfShapes[0, 0];
+		Session game = Level(RYB, Red3, 10);
+		GameObject gem = TestGame.LiveMain()._arrayOfShapes[0, 0];
 		float lowest = 0;
 		EngineLoop.PressKey(KeyCode.DownArrow);
 		for (int f = 0; f < 30; f++) {
@@ -243,20 +239,14 @@ public class GameplayTests
 		}
 		Assert.True(lowest < -0.1f);
 		string screen = game.Run("wait 0");
-		Assert.Equal(board, Board(screen));
+		Assert.Equal(RYB, Board(screen));
 		Assert.Contains("movesText=\"10\"", screen);
 		Assert.Contains("next: R\n", screen);
 	}
 
 	[Fact]
 	public void AValidTurnDropsThePreviewOppositeTheMoveShowsANewOneAndCountsDown () {
-		Session game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R Y B . . ." }, Red3, 5);
+		Session game = Level(RYB, Red3, 5);
 		NumMovesScript moves = UIManager.instance.topUI.GetComponent<NumMovesScript>();
 		Assert.NotEqual((Color)new Color32(241, 90, 34, 255), moves.movesText.color);
 		string screen = game.Run("up");
@@ -275,7 +265,7 @@ public class GameplayTests
 			". . . . . .",
 			". . . . . .",
 			"R R R . . ." }, Red3, 10);
-		GameObject gem = Live()._arrayOfShapes[1, 0];
+		GameObject gem = TestGame.LiveMain()._arrayOfShapes[1, 0];
 		bool shook = false;
 		for (int f = 0; f < 150 && !shook; f++) {
 			EngineLoop.Frame(Session.Step);
@@ -285,7 +275,7 @@ public class GameplayTests
 		EngineLoop.PressKey(KeyCode.UpArrow);
 		Frames(2 * Session.Step);
 		Assert.Null(DOTween.TweensById("Hint_tween", true));
-		Assert.Equal(Main.GameState.calculateMove, Live().gameState);
+		Assert.Equal(Main.GameState.calculateMove, TestGame.LiveMain().gameState);
 	}
 
 	[Fact]
@@ -337,13 +327,7 @@ public class GameplayTests
 
 	[Fact]
 	public void OutOfMovesOffersMovesDecliningLosesAndTheLoseScreenRestartsOrShowsTheMap () {
-		Session game = Level(new[] {
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			". . . . . .",
-			"R Y B . . ." }, Red3, 1);
+		Session game = Level(RYB, Red3, 1);
 		string screen = game.Run("up");
 		Assert.Contains("[buyMovesScreen]", screen);
 		Assert.Contains("movesText=\"0\"", screen);

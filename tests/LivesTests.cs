@@ -3,32 +3,20 @@ using Xunit;
 
 public class LivesTests
 {
-	static Session StartLevelOne () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
-		return game;
-	}
-
 	[Fact]
 	public void ALostLevelAndAConfirmedRestartOrExitEachCostALife () {
-		Session game = StartLevelOne();
+		Session game = TestGame.Playing();
 		Assert.Contains("livesText=\"5\"", game.Screen());
 		Assert.Contains("livesText=\"4\"", game.Run("cmd ForceLoseLevel"));
 
 		game.Run("press UIManager.RestartGameFromLoseScreen");
-		game.Run("press UIManager.StartPlayingGame");
-		game.Run("swipe up");
-		game.Run("press UIManager.ShowGameMenuScreenButtonPress");
+		game.MenuAfterAMove();
 		Assert.Contains("[ConfirmExitLevelDialog]", game.Run("press UIManager.RestartGameFromGameMenuScreen"));
 		string screen = game.Run("press UIManager.ShowSagaMapFromConfirmExitLevelDialog");
 		Assert.Contains("[startScreen]", screen);
 		Assert.Contains("livesText=\"3\"", screen);
 
-		game.Run("press UIManager.StartPlayingGame");
-		game.Run("swipe up");
-		game.Run("press UIManager.ShowGameMenuScreenButtonPress");
+		game.MenuAfterAMove();
 		Assert.Contains("[ConfirmExitLevelDialog]", game.Run("press UIManager.ShowSagaMapFromGameMenuScreen"));
 		screen = game.Run("press UIManager.ShowSagaMapFromConfirmExitLevelDialog");
 		Assert.Contains("[sagaMap]", screen);
@@ -38,11 +26,9 @@ public class LivesTests
 
 	[Fact]
 	public void WithNoLifeLeftPlayOpensTheBuyLivesDialog () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		game.Run("cmd SetLivesToZero");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		string screen = game.Run("press UIManager.StartPlayingGame");
+		string screen = game.Play(1);
 		Assert.Contains("[BuyLivesDialog]", screen);
 		Assert.Contains("[startScreen]", screen);
 		Assert.DoesNotContain("[topUI]", screen);

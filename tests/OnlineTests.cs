@@ -15,8 +15,7 @@ public class OnlineTests
 	// Past the tutorial, level 1 played and won with that score: the win screen.
 	internal static string WinLevelOne (Example.Session game, int score) {
 		game.Run("cmd SkipTutorial");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(1);
 		UIManager.instance.scorePanel.GetComponent<ScoreScript>().score = score;
 		return game.Run("cmd ForceWinLevel");
 	}

@@ -21,8 +21,7 @@ public class OptionsTests
 
 	[Fact]
 	public void TogglesAreSavedShownInBothMenusAndRestored () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		game.Run("press UIManager.ShowMapMenuScreen");
 		game.Run("toggle musicToggle off");
 		game.Run("toggle sfxToggle off");
@@ -32,8 +31,7 @@ public class OptionsTests
 		Assert.Equal("Music:0;SFX:0;ColorBlind:0;", MyPlayerPrefs.GetString("Options"));
 
 		game = TestGame.Restart();
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(1);
 		Assert.True(UI().musicAudioSource.mute);
 		Assert.False(UI().areSFXon);
 		Assert.False(ColourBlindPreview());
@@ -43,9 +41,8 @@ public class OptionsTests
 		game.Run("press UIManager.HideGameMenuScreenButtonPress");
 		game.Run("swipe down");
 		Assert.True(ColourBlindPreview());
-		Main main = GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>();
 		// the next gem, made in colour-blind mode, shows its symbol
-		GameObject nextGem = (GameObject)typeof(Main).GetField("nextGem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main);
+		GameObject nextGem = (GameObject)typeof(Main).GetField("nextGem", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TestGame.LiveMain());
 		Assert.True(nextGem.transform.GetChild(0).gameObject.activeSelf);
 		Assert.Equal("Music:0;SFX:0;ColorBlind:1;", MyPlayerPrefs.GetString("Options"));
 	}
@@ -68,11 +65,9 @@ public class OptionsTests
 
 	[Fact]
 	public void AWinFromMapLevelEightOnAsksForARatingOnce () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		game.Run("cmd UnlockAllLevels");
-		game.Run("press UIManager.LoadLevelFromMap 8");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(8);
 		game.Run("cmd ForceWinLevel");
 		Assert.Contains("[enjoymentDialog]", game.Run("press UIManager.ShowSagaMapFromWinScreen"));
 		Assert.Contains("[ratingsDialog]", game.Run("press UIManager.ShowRatingsDialog"));
@@ -81,16 +76,14 @@ public class OptionsTests
 		Assert.Equal(1, MyPlayerPrefs.GetCollectionInt("Options", MyPlayerPrefs.OPTION_ASKED_FOR_RATING));
 
 		game = TestGame.Restart();
-		game.Run("press UIManager.LoadLevelFromMap 8");
-		game.Run("press UIManager.StartPlayingGame");
+		game.Play(8);
 		game.Run("cmd ForceWinLevel");
 		Assert.DoesNotContain("[enjoymentDialog]", game.Run("press UIManager.ShowSagaMapFromWinScreen"));
 	}
 
 	[Fact]
 	public void FeedbackIsSentOnlyWithAText () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		game.Run("press UIManager.ShowMapMenuScreen");
 		Assert.Contains("[feedbackDialog] feedbackDialogTitle=\"Tell Us What We Could Improve\"", game.Run("press UIManager.ShowFeedbackDialogFromMenu"));
 		StringWriter log = new StringWriter();

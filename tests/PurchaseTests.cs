@@ -5,21 +5,16 @@ public class PurchaseTests
 {
 	// Level 1 started, its moves run out: the buy-moves screen.
 	static Example.Session OutOfMoves (bool online = true) {
-		Example.Session game = TestGame.Start(online: online);
-		game.Run("cmd SkipTutorial");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		game.Run("press UIManager.StartPlayingGame");
+		Example.Session game = TestGame.Playing(online);
 		Assert.Contains("[buyMovesScreen]", game.Run("cmd ForceRunOutOfMoves"));
 		return game;
 	}
 
 	// No lives, Play on level 1's start screen: the buy-lives dialog.
 	static Example.Session NoLives () {
-		Example.Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Example.Session game = TestGame.OnMap();
 		game.Run("cmd SetLivesToZero");
-		game.Run("press UIManager.LoadLevelFromMap 1");
-		Assert.Contains("[BuyLivesDialog]", game.Run("press UIManager.StartPlayingGame"));
+		Assert.Contains("[BuyLivesDialog]", game.Play(1));
 		return game;
 	}
 

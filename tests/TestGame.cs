@@ -35,6 +35,37 @@ static class TestGame
 		return session;
 	}
 
+	// A fresh run past the tutorial: the map.
+	public static Session OnMap (string servicesJson = null, bool online = true) {
+		Session game = Start(servicesJson, online);
+		game.Run("cmd SkipTutorial");
+		return game;
+	}
+
+	// A fresh run past the tutorial, map level 1 loaded and its play started.
+	public static Session Playing (bool online = true) {
+		Session game = OnMap(online: online);
+		game.Play(1);
+		return game;
+	}
+
+	// Map level n loaded from the map and its play started: the screen then.
+	public static string Play (this Session game, int level) {
+		game.Run("press UIManager.LoadLevelFromMap " + level);
+		return game.Run("press UIManager.StartPlayingGame");
+	}
+
+	// From a level's start screen: play started, one move made, the game menu open.
+	public static void MenuAfterAMove (this Session game) {
+		game.Run("press UIManager.StartPlayingGame");
+		game.Run("swipe up");
+		game.Run("press UIManager.ShowGameMenuScreenButtonPress");
+	}
+
+	public static Main LiveMain () {
+		return UnityEngine.GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>();
+	}
+
 	// The static fields of the game and its stand-ins as a new process has them, taken before any test runs.
 	static readonly List<KeyValuePair<FieldInfo, object>> fresh = new List<KeyValuePair<FieldInfo, object>>();
 

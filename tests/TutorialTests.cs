@@ -25,7 +25,7 @@ public class TutorialTests
 		Assert.Contains("tutorialText=\"Tutorial 1: swipe to slide the tiles; line up 3 of a colour.\"", screen);
 		foreach (string hidden in new[] { "[startScreen]", "[winScreen]", "[loseScreen]", "[topUI]", "[sagaMap]" })
 			Assert.DoesNotContain(hidden, screen);
-		GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>().tutorialAllowedDirections = new[] { Main.Direction.up };
+		TestGame.LiveMain().tutorialAllowedDirections = new[] { Main.Direction.up };
 		Assert.Equal(Board(screen), Board(game.Run("left")));
 		Assert.NotEqual(Board(screen), Board(game.Run("up")));
 		// any win or loss moves on to the next step
@@ -57,8 +57,7 @@ public class TutorialTests
 
 	[Fact]
 	public void MapLevelsSevenNineAndTwentyOnePlayTheirPracticeSceneFirst () {
-		Session game = TestGame.Start();
-		game.Run("cmd SkipTutorial");
+		Session game = TestGame.OnMap();
 		foreach (int[] level in new[] { new[] { 7, 5 }, new[] { 9, 6 }, new[] { 21, 7 } }) {
 			string screen = game.Run("press UIManager.LoadLevelFromMap " + level[0]);
 			Assert.Contains("scene " + level[1] + "\n[tutorialUI]", screen);
