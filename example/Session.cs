@@ -88,12 +88,15 @@ namespace Example
         static string Key(KeyCode key, string[] words) { return Plain(words, () => EngineLoop.PressKey(key)); }
 
         // press <Component>.<method> [arg]: a button's OnClick, called on the live component
+        // the components the scenes' buttons call; a purchase's reward (Main, CounterLives) is no button
+        static readonly Type[] ButtonHolders = { typeof(UIManager), typeof(BackEndManager), typeof(LevelButtonScript) };
+
         static string Press(string[] words)
         {
             if (words.Length < 2 || words.Length > 3 || !words[1].Contains('.')) return "usage: press <Component>.<method> [arg]";
             string typeName = words[1].Substring(0, words[1].LastIndexOf('.')), methodName = words[1].Substring(typeName.Length + 1);
-            Type type = typeof(UIManager).Assembly.GetType(typeName);
-            if (type == null || !typeof(Component).IsAssignableFrom(type)) return "no such component: " + typeName;
+            Type type = Array.Find(ButtonHolders, t => t.Name == typeName);
+            if (type == null) return "no buttons on " + typeName + " (buttons are on " + string.Join(", ", ButtonHolders.Select(t => t.Name)) + ")";
             Component target = Live(type);
             if (target == null) return "no live " + typeName;
             int argCount = words.Length - 2;

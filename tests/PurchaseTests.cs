@@ -28,6 +28,9 @@ public class PurchaseTests
 		screen = game.Run("press UIManager.HideFailedPruchasedScreen");
 		Assert.DoesNotContain("[FailedPurchaseDialog]", screen);
 		Assert.Contains("[buyMovesScreen]", screen);
+		// the reward is no button a player can press
+		Assert.StartsWith("error: no buttons on Main", game.Run("press Main.AddFiveMovesAndABomb"));
+		Assert.Contains("movesText=\"0\"", game.Screen());
 	}
 
 	[Fact]
