@@ -1,5 +1,5 @@
 // Builds the scenes Unity's editor would have made: scene 0 (the boot scene with the UI, kept across loads) and
-// scenes 1..67 (one plain level each). Inspector fields are wired here, most of them by reflection.
+// scenes 1..67 (one level each, with the specials the practice and map levels hold). Inspector fields are wired here, most of them by reflection.
 using System;
 using System.Reflection;
 using UnityEngine;
@@ -51,7 +51,6 @@ namespace Example
             Move(ui.nextImageA, ui.nextArea);
             Move(ui.nextImageB, ui.nextArea);
             Move(ui.scorePanel, ui.nextArea);
-            Move(ui.fpsObject, ui.nextArea);
             Move(ui.TxtcounterObject, ui.counterObject);
             Move(ui.tutorialSwipingHandImage, ui.tutorialUI);
             foreach (GameObject image in new[] { ui.nextImageA, ui.nextImageB, ui.tutorialSwipingHandImage })
@@ -59,6 +58,7 @@ namespace Example
             ui.backgroundQuadImage.AddComponent<SpriteRenderer>();
             ui.backgroundQuadObject.AddComponent<SpriteRenderer>();
             ui.fpsObject.AddComponent<Text>();
+            ui.fpsObject.AddComponent<FPSScript>();
             ui.TxtcounterObject.AddComponent<Text>();
 
             // the scripts each screen carries
@@ -174,7 +174,14 @@ namespace Example
             main.gapsInTheGrid = new GridCoordinate[0];
             main.blockersInTheGrid = new GridCoordinate[0];
             main.noSpawnsInTheGrid = new GridCoordinate[0];
-            main.startingOverride = new StartingOverride[0];
+            // the specials as the editor sets them: rocks in the rock practice (scene 7) and map levels 21-40, bolted
+            // gems in map levels 41-60, and one red colour bomb among the bomb practice's (scene 6) starting gems
+            int mapLevel = n - LastTutorialLevel;
+            main.includeRockGems = n == 7 || (mapLevel >= 21 && mapLevel <= 40);
+            main.includeBoltedGems = mapLevel >= 41;
+            main.startingOverride = n == 6
+                ? new[] { new StartingOverride { gemType = GemScript.gemType.ColorBomb, gemColor = "red", x = 0, y = 0 } }
+                : new StartingOverride[0];
             main.tutorialAllowedDirections = new[] { Main.Direction.up, Main.Direction.down, Main.Direction.left, Main.Direction.right };
             main.tutorialString = n <= LastTutorialLevel ? "Tutorial " + n + ": swipe to slide the tiles; line up 3 of a colour." : string.Empty;
         }

@@ -19,6 +19,9 @@ namespace Example
         public const float SettleCap = 10f;     // seconds of game time a command may take to settle
         public const float QuietTime = 1.5f;    // the screen must stay the same this long to count as settled
         public bool Quit { get; private set; }
+        // what a command showed and hid again before it settled: each panel or text with the lines it showed
+        HashSet<GameObject> shownBefore = new HashSet<GameObject>();
+        readonly List<KeyValuePair<GameObject, string>> meanwhile = new List<KeyValuePair<GameObject, string>>();
 
         public void Start()
         {
@@ -32,11 +35,22 @@ namespace Example
         // Runs one command line; returns the screen afterwards, or what was wrong with the command.
         public string Run(string line)
         {
+            shownBefore = new HashSet<GameObject>(Shown(UIManager.instance).Select(s => s.Key));
+            meanwhile.Clear();
             string error = Do((line ?? "").Trim());
             if (error != null) return "error: " + error + "\n";
             if (Quit) return "quit\n";
             Settle();
-            return Screen();
+            HashSet<GameObject> shownAfter = new HashSet<GameObject>(Shown(UIManager.instance).Select(s => s.Key));
+            return string.Concat(meanwhile.Where(s => !shownAfter.Contains(s.Key)).Select(s => "shown meanwhile: " + s.Value + "\n")) + Screen();
+        }
+
+        // one frame, noting the panels and texts that come up during the command
+        void Frame()
+        {
+            EngineLoop.Frame(Step);
+            foreach (KeyValuePair<GameObject, string> shown in Shown(UIManager.instance))
+                if (!shownBefore.Contains(shown.Key) && !meanwhile.Contains(shown)) meanwhile.Add(shown);
         }
 
         string Do(string line)
@@ -69,7 +83,7 @@ namespace Example
                 case "wait":
                     if (words.Length != 2 || !float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds) || seconds < 0 || seconds > 3600)
                         return "usage: wait <seconds>";
-                    for (float t = 0; t < seconds; t += Step) EngineLoop.Frame(Step);
+                    for (float t = 0; t < seconds; t += Step) Frame();
                     return null;
                 case "pause": return Plain(words, () => EngineLoop.ApplicationPause(true));
                 case "resume": return Plain(words, () => EngineLoop.ApplicationPause(false));
@@ -100,6 +114,14 @@ namespace Example
             Component target = Live(type);
             if (target == null) return "no live " + typeName;
             int argCount = words.Length - 2;
+            // a level button's argument is its map level: the shown button of that number is the one pressed
+            if (type == typeof(LevelButtonScript) && argCount == 1)
+            {
+                target = Objects().Where(o => o.activeInHierarchy).Select(o => o.GetComponent<LevelButtonScript>())
+                    .FirstOrDefault(b => b != null && b.gameObject.GetComponentInChildren<Text>().text == words[2]);
+                if (target == null) return "no level button " + words[2] + " shown";
+                argCount = 0;
+            }
             MethodInfo method = type.GetMethods(BindingFlags.Instance | BindingFlags.Public)
                 .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == argCount);
             if (method == null) return typeName + " has no public " + methodName + " taking " + argCount + " argument(s)";
@@ -151,7 +173,7 @@ namespace Example
             while (time < SettleCap)
             {
                 // the screen is looked at every sixth frame (0.1 s)
-                for (int i = 0; i < 6; i++) EngineLoop.Frame(Step);
+                for (int i = 0; i < 6; i++) Frame();
                 time += 6 * Step;
                 // the lives countdown ticks every second and the idle hint comes and goes: neither counts as a change
                 string now = Regex.Replace(Screen(), "TxtcounterObject=\"[^\"]*\"|state showHint", "");
@@ -180,6 +202,15 @@ namespace Example
             Main main = Live<Main>();
             sb.Append("scene ").Append(Application.loadedLevel).AppendLine();
             if (ui == null) return sb.ToString();
+            foreach (KeyValuePair<GameObject, string> shown in Shown(ui)) sb.AppendLine(shown.Value);
+            if (main != null) Board(main, sb);
+            return sb.ToString();
+        }
+
+        // each shown screen or loose text on the canvas, with its printout line
+        static IEnumerable<KeyValuePair<GameObject, string>> Shown(UIManager ui)
+        {
+            if (ui == null) yield break;
             BackEndManager backEnd = ui.GetComponent<BackEndManager>();
             HashSet<GameObject> screens = new HashSet<GameObject>(typeof(UIManager).GetFields().Where(f => f.FieldType == typeof(GameObject))
                 .Select(f => (GameObject)f.GetValue(ui)).Where(go => go != null && go.GetComponent<Renderer>() == null));
@@ -189,20 +220,16 @@ namespace Example
                 GameObject screen = child.gameObject;
                 if (!screen.activeInHierarchy) continue;
                 Text label = screen.GetComponent<Text>();
-                if (label != null && label.text != "") sb.AppendLine(Quote(label));
+                if (label != null && label.text != "" && !screens.Contains(screen)) yield return new KeyValuePair<GameObject, string>(screen, Quote(label));
                 if (!screens.Contains(screen)) continue;
-                if (screen == ui.sagaMap) { sb.AppendLine(MapLine(ui)); continue; }
+                if (screen == ui.sagaMap) { yield return new KeyValuePair<GameObject, string>(screen, MapLine(ui)); continue; }
                 List<string> texts = screen.GetComponentsInChildren<Text>()
                     .Where(t => !string.IsNullOrEmpty(t.text)).Select(Quote).ToList();
                 texts.AddRange(screen.GetComponentsInChildren<Toggle>().Select(t => t.name + "=" + (t.isOn ? "on" : "off")));
                 int stars = screen.GetComponentsInChildren<Image>().Count(i => i.sprite != null && i.sprite.name == "filledStar");
                 if (stars > 0) texts.Add("stars=" + stars);
-                sb.Append('[').Append(screen.name).Append(']');
-                if (texts.Count > 0) sb.Append(' ').Append(string.Join(" ", texts));
-                sb.AppendLine();
+                yield return new KeyValuePair<GameObject, string>(screen, "[" + screen.name + "]" + (texts.Count > 0 ? " " + string.Join(" ", texts) : ""));
             }
-            if (main != null) Board(main, sb);
-            return sb.ToString();
         }
 
         static string Quote(Text t) { return t.name + "=\"" + t.text.Replace("\n", "\\n") + "\""; }

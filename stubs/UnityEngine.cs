@@ -778,7 +778,7 @@ namespace UnityEngine
         public static NetworkReachability internetReachability =>
             StandInSettings.Online ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable;
         public static int targetFrameRate { get; set; } = -1;
-        public static void OpenURL(string url) => OpenedURLs.Add(url);
+        public static void OpenURL(string url) { OpenedURLs.Add(url); Debug.Log("OpenURL: " + url); }
 
         // A valid 1x1 PNG: the screen holds nothing to capture.
         public static void CaptureScreenshot(string filename) => File.WriteAllBytes(filename, Convert.FromBase64String(

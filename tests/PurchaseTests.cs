@@ -23,7 +23,7 @@ public class PurchaseTests
 		Example.Session game = OutOfMoves();
 		string screen = game.Run("press BackEndManager.BuyMoves");
 		Assert.Contains("[FailedPurchaseDialog]", screen);
-		Assert.DoesNotContain("[LoadingDialogDuringPurchase]", screen);
+		Assert.DoesNotContain("[LoadingDialogDuringPurchase]", game.Screen());
 		Assert.Contains("movesText=\"0\"", screen);
 		screen = game.Run("press UIManager.HideFailedPruchasedScreen");
 		Assert.DoesNotContain("[FailedPurchaseDialog]", screen);
