@@ -49,8 +49,8 @@ namespace Example
         void Frame()
         {
             EngineLoop.Frame(Step);
-            foreach (KeyValuePair<GameObject, string> shown in Shown(UIManager.instance))
-                if (!shownBefore.Contains(shown.Key) && !meanwhile.Contains(shown)) meanwhile.Add(shown);
+            foreach (KeyValuePair<GameObject, string> shown in Shown(UIManager.instance, shownBefore))
+                if (!meanwhile.Contains(shown)) meanwhile.Add(shown);
         }
 
         string Do(string line)
@@ -207,8 +207,8 @@ namespace Example
             return sb.ToString();
         }
 
-        // each shown screen or loose text on the canvas, with its printout line
-        static IEnumerable<KeyValuePair<GameObject, string>> Shown(UIManager ui)
+        // each shown screen or loose text on the canvas, with its printout line; those in skip are passed over
+        static IEnumerable<KeyValuePair<GameObject, string>> Shown(UIManager ui, HashSet<GameObject> skip = null)
         {
             if (ui == null) yield break;
             BackEndManager backEnd = ui.GetComponent<BackEndManager>();
@@ -218,7 +218,7 @@ namespace Example
             foreach (Transform child in ui.transform)
             {
                 GameObject screen = child.gameObject;
-                if (!screen.activeInHierarchy) continue;
+                if (!screen.activeInHierarchy || (skip != null && skip.Contains(screen))) continue;
                 Text label = screen.GetComponent<Text>();
                 if (label != null && label.text != "" && !screens.Contains(screen)) yield return new KeyValuePair<GameObject, string>(screen, Quote(label));
                 if (!screens.Contains(screen)) continue;
