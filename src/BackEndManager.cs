@@ -1050,7 +1050,7 @@ public class BackEndManager : MonoBehaviour
         LeaderBoard tempLeaderBoardPos = ScriptableObject.CreateInstance<LeaderBoard> ();
         UIManager uimanager =  GameObject.Find("UIManager").GetComponent<UIManager>();
         BackEndManager backendmanager = uimanager.GetComponent<BackEndManager>();
-        Image newEntryImage = Instantiate(backendmanager.fbFriendImagePrefab, new Vector3(1000,1000,0), Quaternion.identity) as Image;
+        Image newEntryImage = null;
 
         string tempFriendName = string.Empty;
         
@@ -1103,6 +1103,7 @@ public class BackEndManager : MonoBehaviour
         }
         else
         {
+            newEntryImage = Instantiate(backendmanager.fbFriendImagePrefab, new Vector3(1000,1000,0), Quaternion.identity) as Image;
             tempLeaderBoardPos.playerImage = newEntryImage;
         }
         
@@ -1400,6 +1401,10 @@ public class BackEndManager : MonoBehaviour
                 FBFriendsProfilePicturesbyId.Add(userFBId, fbIndicatorPlayer);
             }
             WaitForAllCallbacks(-1,"load FB pic");
+        }
+        if(!FBFriendsProfilePicturesbyId.ContainsValue(fbIndicatorPlayer))
+        {
+            Destroy(fbIndicatorPlayer.gameObject);
         }
     }
 
@@ -1820,12 +1825,14 @@ public class BackEndManager : MonoBehaviour
     static void GetPlayFabUserDataErrorCallBack(PlayFabError error)
     {
         if(ShowDebug){Debug.Log("PlayFab get friend highest level error, code: " + error.HttpCode + " , error: " + error.ErrorMessage);}
+        WaitForAllCallbacks(-1, "PlayFab Get Friend failed");
         HandlePlayFabError(error.ErrorMessage);
     }
 
     static void FetchFriendDataFromPlayFabErrorCallBack(PlayFabError error)
     {
         if(ShowDebug){Debug.Log("PlayFab get id from a FB id error, code: " + error.HttpCode + " , error: " + error.ErrorMessage);}
+        WaitForAllCallbacks(-1, "PlayFab Get Friend Id failed");
         HandlePlayFabError(error.ErrorMessage);
     }
 
@@ -2983,6 +2990,11 @@ public class BackEndManager : MonoBehaviour
     {
         if (CheckForSupportedMobilePlatform())
         {
+            if (Application.platform == RuntimePlatform.IPhonePlayer)
+            {
+                ios_id = SystemInfo.deviceUniqueIdentifier;
+                return true;
+            }
             AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
             AndroidJavaObject currentActivity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
             AndroidJavaObject contentResolver = currentActivity.Call<AndroidJavaObject>("getContentResolver");

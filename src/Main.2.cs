@@ -841,9 +841,9 @@ public partial class Main : MonoBehaviour {
 				}
 			} // end for reverse columns
 
-			// The integer form of Random.Range excludes its upper bound. With 3 free cells,
-			// randomFloor is 2, so the index is 0 or 1. With 1 free cell the index is 0.
-			randomFloor = Mathf.Max(0, perpLineArray.Count - 1);
+			// The integer form of Random.Range excludes its upper bound, so every free cell can be
+			// picked: with 3 free cells the index is 0, 1 or 2.
+			randomFloor = perpLineArray.Count;
 			randomIndex = UnityEngine.Random.Range(0, randomFloor);
 			
 			if ( perpLineArray.Count > 0 ) {
@@ -891,7 +891,7 @@ public partial class Main : MonoBehaviour {
 				}
 			} // end for columns
 			
-			randomFloor = Mathf.Max(0, perpLineArray.Count - 1);
+			randomFloor = perpLineArray.Count;
 			randomIndex = UnityEngine.Random.Range(0, randomFloor);
 			
 			if ( perpLineArray.Count > 0 ) {
@@ -937,7 +937,7 @@ public partial class Main : MonoBehaviour {
 				}
 			} // end for reverse columns
 			
-			randomFloor = Mathf.Max(0, perpLineArray.Count - 1);
+			randomFloor = perpLineArray.Count;
 			randomIndex = UnityEngine.Random.Range(0, randomFloor);
 			
 			if ( perpLineArray.Count > 0 ) {
@@ -980,7 +980,7 @@ public partial class Main : MonoBehaviour {
 				}
 			} // end for columns
 			
-			randomFloor = Mathf.Max(0, perpLineArray.Count - 1);
+			randomFloor = perpLineArray.Count;
 			randomIndex = UnityEngine.Random.Range(0, randomFloor);
 
 
@@ -991,9 +991,16 @@ public partial class Main : MonoBehaviour {
             }
             else
             {
-                CheckWinLoseConditionMet(ref _arrayOfShapes, false);
+                _UIManager.animateInScreen(loseScreen);
+                gameState = GameState.winLoseScreen;
             }
 
+		}
+		
+		// With no empty cell the lose screen is up, and no gem may be placed over another.
+		if ( perpLineArray.Count == 0 ) {
+			gemSequence.Kill();
+			return;
 		}
 		
 		// Analytics fire once per level, when exactly three moves have been used.

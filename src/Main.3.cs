@@ -349,10 +349,13 @@ public partial class Main : MonoBehaviour {
 
 		// fill the goalGems
 		if (goalsInGrid.Length > 0) {
-			if (goalNumGems == null || goalNumGems.Length != goalsInGrid.Length) {
+			if (goalNumGems == null || goalNumGems.Length != System.Math.Max(goalsInGrid.Length, _listOfGems.Length)) {
 				// Length is at least the gem palette size because the goals are indexed by palette
 				// position below, not by goal order.
 				goalNumGems = new int[System.Math.Max(goalsInGrid.Length, _listOfGems.Length)];
+			} else {
+				// only the goals found below count
+				System.Array.Clear(goalNumGems, 0, goalNumGems.Length);
 			}
 			foreach (GameObject goal in goalsInGrid) {
 				bool foundMatch = false;
@@ -682,9 +685,18 @@ public partial class Main : MonoBehaviour {
 
 		// fill the grid with randomly placed gems given a percentage of the grid size
 		if (randomGridConfig) {
-			// Truncates, e.g. 8 x 9 grid at 0.3 gives 21 gems. If this exceeds the free normal
-			// tiles, the while loop below never ends.
+			// Truncates, e.g. 8 x 9 grid at 0.3 gives 21 gems, but never more than the free normal
+			// tiles, or the while loop below would never end.
 			numGemsToParse = ((int)((float)_gridWidth * (float)_gridHeight * randomGridFillPercentage));
+			int numFreeNormalTiles = 0;
+			for (int x = 0; x < _gridWidth; ++x) {
+				for (int y = 0; y < _gridHeight; ++y) {
+					if (grid[x, y] == null && gridBackground[x, y].GetComponent<BackgroundTileScript>().type == BackgroundTileScript.TileType.Normal) {
+						++numFreeNormalTiles;
+					}
+				}
+			}
+			numGemsToParse = Mathf.Min(numGemsToParse, numFreeNormalTiles);
 			int tempX = Random.Range(0, _gridWidth);
 			int tempY = Random.Range(0, _gridHeight);
 			bts = gridBackground[tempX, tempY].GetComponent<BackgroundTileScript>();

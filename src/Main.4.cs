@@ -726,7 +726,7 @@ public partial class Main : MonoBehaviour {
                                   new Vector3(i,j, 0),
                                   Quaternion.identity) as GameObject;
                         SpriteRenderer renderer = tileCopy.GetComponent<SpriteRenderer>();
-                        renderer.sprite = Instantiate(Resources.Load<Sprite>("GridTiles/backgroundTileSquareWhitesm"));
+                        renderer.sprite = Resources.Load<Sprite>("GridTiles/backgroundTileSquareWhitesm");
                         renderer.color = new Color(1f, 1f, 1f, 0.5f);
                         renderer.DOColor(new Color(1, 1, 1, 0.0f), 0.5f)
                             .SetEase(Ease.InOutQuart);
@@ -917,12 +917,11 @@ public partial class Main : MonoBehaviour {
             }
         }
 
-        // A bomb that activated itself and was also armed by another can appear in the result
-        // twice.
+        // A bomb that activated itself and was also armed by another is in the result once.
         foreach (GameObject immediateEffectGem in immediateEffectGems) {
             if (immediateEffectGem != null && immediateEffectGem.name != "Empty(Clone)") {
                 gemScript = immediateEffectGem.GetComponent<GemScript>();
-                if (gemScript.isActivatedByOtherGem) {
+                if (gemScript.isActivatedByOtherGem && !activeEffectGems.Contains(immediateEffectGem)) {
                     activeEffectGems.Add(immediateEffectGem);
                 }
             }

@@ -376,13 +376,12 @@ public partial class Main : MonoBehaviour
 					
 					spriteRender = gridBackground[i, j].GetComponent<SpriteRenderer>();
 					
-					// White selects one tile sprite and any other colour selects the other, and
-					// each time a new sprite copy is instantiated. The tint then tweens to the
-					// given colour over 0.25 s.
+					// White selects one tile sprite and any other colour selects the other. The
+					// tint then tweens to the given colour over 0.25 s.
 					if(newColor == Color.white) {
-						spriteRender.sprite = (Sprite)Instantiate(Resources.Load<Sprite>("GridTiles/backgroundTileSquareLargeGreen"));
+						spriteRender.sprite = Resources.Load<Sprite>("GridTiles/backgroundTileSquareLargeGreen");
 					} else {
-						spriteRender.sprite = (Sprite)Instantiate(Resources.Load<Sprite>("GridTiles/backgroundTileSquareWhitesm"));
+						spriteRender.sprite = Resources.Load<Sprite>("GridTiles/backgroundTileSquareWhitesm");
 					}
 					
 					spriteRender.DOColor(newColor, 0.25f).SetEase(Ease.OutQuart);

@@ -398,14 +398,14 @@ public partial class Main : MonoBehaviour {
             // of a run going up or right.
             if (includeThisBoltedGem && y - minMatchCountAdjustedLow >= 0 && y + minMatchCountAdjustedHigh <= bn)
             {
-                for(int j = y -1; j > y - minMatchCountAdjustedLow; j--)
+                for(int j = y -1; j >= y - minMatchCountAdjustedLow; j--)
                 {
                     foundSpot = TileIsValidForAShuffle(ref grid, x, j, false);
                     if(!foundSpot) { break; }
                 }
                 if(foundSpot)
                 {
-                    for (int j = y + 1; j < y + minMatchCountAdjustedHigh; j++)
+                    for (int j = y + 1; j <= y + minMatchCountAdjustedHigh; j++)
                     {
                         foundSpot = TileIsValidForAShuffle(ref grid, x, j, false);
                         if (!foundSpot) { break; }
@@ -438,14 +438,14 @@ public partial class Main : MonoBehaviour {
             }
             if (includeThisBoltedGem && x - minMatchCountAdjustedLow >= 0 && x + minMatchCountAdjustedHigh <= bm)
             {
-                for (int i = x - 1; i > x - minMatchCountAdjustedLow; i--)
+                for (int i = x - 1; i >= x - minMatchCountAdjustedLow; i--)
                 {
                     foundSpot = TileIsValidForAShuffle(ref grid, i, y, false);
                     if (!foundSpot) { break; }
                 }
                 if (foundSpot)
                 {
-                    for (int i = x + 1; i < x + minMatchCountAdjustedHigh; i++)
+                    for (int i = x + 1; i <= x + minMatchCountAdjustedHigh; i++)
                     {
                         foundSpot = TileIsValidForAShuffle(ref grid, i, y, false);
                         if (!foundSpot) { break; }
@@ -669,6 +669,19 @@ public partial class Main : MonoBehaviour {
                         if (numAvailableGems >= minMatchCount)
                         {
                             return shuffleThese;
+                        }
+                        // A failed attempt gives its gems back, so no later attempt or shuffle
+                        // counts or skips them.
+                        for (int i = 0; i <= shuffleThese.GetUpperBound(0); i++)
+                        {
+                            if (shuffleThese[i] != null)
+                            {
+                                gemScript = shuffleThese[i].GetComponent<GemScript>();
+                                gemScript.hasBeenShuffled = false;
+                                gemScript.nextCoord.x = gemScript.currentCoord.x;
+                                gemScript.nextCoord.y = gemScript.currentCoord.y;
+                                shuffleThese[i] = null;
+                            }
                         }
                     }
                 }

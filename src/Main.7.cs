@@ -230,8 +230,8 @@ public partial class Main : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Builds a text dump with rows from top (highest j) to bottom, one section per enabled flag;
-	/// null grid returns nothing.
+	/// Logs a text dump with rows from top (highest j) to bottom, one section per enabled flag;
+	/// null grid logs nothing.
 	/// </summary>
 	private void PrintGrid(ref GameObject[,] grid, bool current, bool previous, bool next, bool colors)
 	{
@@ -341,6 +341,7 @@ public partial class Main : MonoBehaviour {
 			}
 			result += "\n";
 		}
+		Debug.Log(result);
 	}
 
 	/// <summary>

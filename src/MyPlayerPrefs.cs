@@ -512,7 +512,7 @@ public static class MyPlayerPrefs
 
 						}
 					}
-					else if ( myKey.Equals( "BundleVersion" ) || myKey.Equals( "UserID" ) )
+					else if ( myKey.Equals( "BundleVersion" ) || myKey.Equals( "UserID" ) || myKey.Equals( "Options" ) || myKey.Equals( "PlayFabID" ) )
 					{
 						if ( PlayerPrefs.HasKey( myKey ))
 						{

@@ -79,13 +79,13 @@ public class SagaMapScript : MonoBehaviour {
 			if ( levelButtonNumber == (gap + 1))
 			{
 				this.uiManager.nextAvailableLevel = gap + 1;
+				rebasedNormalizedMapIndicatorY = 340f - (this.uiManager.nextAvailableLevel * 10);
 				// Play Mellow animation until Mellow is on Max unlocked Level
 				Vector3 mapIndicatorNewPosition = new Vector3 ( button.transform.localPosition.x, button.transform.localPosition.y + 20f, button.transform.localPosition.z );
 
 				LevelButtonScript levelButtonToUpdateScript = button.GetComponent<LevelButtonScript >();
-				// Uses the indicator's position before the tween, since the move has only just
-				// started.
-				float normalizedPos = (this.mapIndicator.transform.localPosition.y - rebasedNormalizedMapIndicatorY)/mapScrollRect.content.sizeDelta.y;
+				// Uses the indicator's position after the tween, so recentring shows the new level.
+				float normalizedPos = (mapIndicatorNewPosition.y - rebasedNormalizedMapIndicatorY)/mapScrollRect.content.sizeDelta.y;
 				this.normalizedMapPosition = normalizedPos;
 				mapIndicator.transform.DOLocalMove( mapIndicatorNewPosition, 0.6f ). OnComplete( () =>
 					{

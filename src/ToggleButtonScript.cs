@@ -44,6 +44,8 @@ public class ToggleButtonScript : MonoBehaviour {
     {
         Vector3 currentPosition = switch_img.rectTransform.anchoredPosition;
         Vector3 newPosition = new Vector3(-32f, currentPosition.y, currentPosition.z);
+        // a slide still playing would carry the knob back to the other side
+        this.switch_img.rectTransform.DOKill();
         if (animateTransition)
         {
             this.switch_img.rectTransform.DOAnchorPos(newPosition, 0.25f).SetEase(Ease.InOutQuart);
@@ -60,6 +62,7 @@ public class ToggleButtonScript : MonoBehaviour {
     {
         Vector3 currentPosition = switch_img.rectTransform.anchoredPosition;
         Vector3 newPosition = new Vector3(32f, currentPosition.y, currentPosition.z);
+        this.switch_img.rectTransform.DOKill();
         if (animateTransition)
         {
             this.switch_img.rectTransform.DOAnchorPos(newPosition, 0.25f).SetEase(Ease.InOutQuart);

@@ -246,10 +246,9 @@ public class UIManager : MonoBehaviour
 			}
 			else
 			{
-				// With no stored colour-blind option the mode defaults to on. Music and sound
-				// effects also default to on when their options are missing, but only an explicit
-				// 1 turns colour-blind mode on.
-				isColorBlindModeOn = true;
+				// Music and sound effects default to on when their options are missing, but only
+				// an explicit 1 turns colour-blind mode on.
+				isColorBlindModeOn = false;
 			}
 			
 			

@@ -269,6 +269,14 @@ namespace DG.Tweening
         public static Tweener DOShakePosition(this Camera target, float duration, float strength = 3, int vibrato = 10, float randomness = 90, bool fadeOut = true) =>
             new ShakeTweener(target, target.transform, duration, strength, vibrato, fadeOut);
 
+        // kills the top-level tweens playing on this target and gives their number
+        public static int DOKill(this Component target, bool complete = false)
+        {
+            var tweens = DOTween.active.OfType<Tweener>().Where(t => !t.killed && t.target == target).ToList();
+            foreach (var t in tweens) t.Kill(complete);
+            return tweens.Count;
+        }
+
         static float Lerp(float a, float b, float p) => a + (b - a) * p;
         static Vector3 Lerp(Vector3 a, Vector3 b, float p) => new Vector3(Lerp(a.x, b.x, p), Lerp(a.y, b.y, p), Lerp(a.z, b.z, p));
         static Color Lerp(Color a, Color b, float p) => new Color(Lerp(a.r, b.r, p), Lerp(a.g, b.g, p), Lerp(a.b, b.b, p), Lerp(a.a, b.a, p));

@@ -785,6 +785,12 @@ namespace UnityEngine
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
     }
 
+    // The device's id, as iOS gives it: the same setting as the Android id.
+    public static class SystemInfo
+    {
+        public static string deviceUniqueIdentifier => StandInSettings.DeviceId;
+    }
+
     public static class Screen
     {
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;

@@ -87,6 +87,19 @@ public class FacebookTests
 	}
 
 	[Fact]
+	public void AFriendFetchCutOffByALostConnectionHoldsBackNoLaterLogIn () {
+		Example.Session game = TestGame.OnMap(Friends());
+		UnityEngine.GameObject.Find("UIManager").GetComponent<BackEndManager>().FBLogInLogOutFromMapMenuScreen();
+		// the connection drops once the friends' accounts have been asked for, before their data is
+		for (int f = 0; f < 600 && BackEndManager.callbackchecksum == 0; f++) UnityEngine.EngineLoop.Frame(Example.Session.Step);
+		StandInSettings.Online = false;
+		game.Run("wait 1");
+		StandInSettings.Online = true;
+		game.Run("press BackEndManager.FBLogInLogOutFromMapMenuScreen");
+		Assert.Contains("friends beside 3 6", game.Run("press BackEndManager.FBLogInLogOutFromMapMenuScreen"));
+	}
+
+	[Fact]
 	public void TheStartAndWinScreensShowTheFriendsScores () {
 		Example.Session game = LoggedIn();
 		float start = UnityEngine.Time.time;

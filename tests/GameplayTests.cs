@@ -55,6 +55,42 @@ public class GameplayTests
 		return game;
 	}
 
+	// A level laid out in the editor: tiles tagged "Grid" ("." empty, "#" blocker, "~" before a cell: no-spawn tile),
+	// gems tagged "Gem" as in Level, goal objects tagged "Goal" (colour, count); map level 1 loaded on it.
+	static Session EditorLevel (string[] rows, Action<Main> setup, params (string colour, int count)[] goals) {
+		Session game = TestGame.OnMap();
+		Action<int> build = EngineLoop.SceneBuilder;
+		EngineLoop.SceneBuilder = n => {
+			build(n);
+			Main main = TestGame.LiveMain();
+			for (int r = 0; r < rows.Length; r++) {
+				string[] codes = rows[r].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+				for (int x = 0; x < codes.Length; x++) {
+					Vector3 at = new Vector3(x, rows.Length - 1 - r, 0);
+					GameObject tile = (GameObject)UnityEngine.Object.Instantiate(codes[x] == "#" ? main.blockingBackgroundTile : main.backgroundTile, at, Quaternion.identity);
+					tile.tag = "Grid";
+					if (codes[x].StartsWith("~")) tile.GetComponent<BackgroundTileScript>().type = BackgroundTileScript.TileType.NoSpawn;
+					int colour = "BRYPGT".IndexOf(codes[x][codes[x].Length - 1]);
+					if (colour >= 0) UnityEngine.Object.Instantiate(main._listOfGems[colour], at, Quaternion.identity);
+				}
+			}
+			foreach (var (colour, count) in goals) {
+				GameObject goal = new GameObject("Goal");
+				goal.tag = "Goal";
+				goal.AddComponent<GemScript>().gemColor = colour;
+				GameObject text = new GameObject("Count");
+				text.transform.SetParent(goal.transform, false);
+				text.AddComponent<UnityEngine.UI.Text>().text = count.ToString();
+			}
+			main.randomGoalNumGems = main.randomNumMoves = false;
+			main.goalNumMoves = 10;
+			setup?.Invoke(main);
+			UnityEngine.Random.InitState(1);
+		};
+		game.Run("press UIManager.LoadLevelFromMap 1");
+		return game;
+	}
+
 	// the printed board, one string a row, top first, cells one space apart
 	static string[] Board (string screen) {
 		return screen.Split('\n').SkipWhile(l => !l.StartsWith("board ")).Skip(1).TakeWhile(l => l.StartsWith("  "))
@@ -254,6 +290,29 @@ public class GameplayTests
 		Assert.Contains("next: Y\n", screen);
 		Assert.Contains("movesText=\"4\"", screen);
 		Assert.Equal((Color)new Color32(241, 90, 34, 255), moves.movesText.color);
+
+		// the last of two free cells in the line can be picked
+		game = Level(new[] {
+			". . . . . .",
+			". . . . . .",
+			". . . . . .",
+			". R . Y . .",
+			". . . . . .",
+			"# . # # # ." }, Red3, 5);
+		UnityEngine.Random.InitState(4);
+		Assert.Equal("# . # # # R", Board(game.Run("up"))[5]);
+	}
+
+	[Fact]
+	public void ARandomFillLargerThanTheFreeCellsFillsThemAll () {
+		string[] board = Board(Level(new[] {
+			". . . . . .",
+			". . . . . .",
+			". . _ . . .",
+			". . . . . .",
+			". . . . . .",
+			"R . . . . ." }, Red3, 10, main => { main.randomGridConfig = true; main.randomGridFillPercentage = 1f; }).Screen());
+		Assert.Equal(35, board.Sum(row => row.Split(' ').Count(cell => cell != "_" && cell != ".")));
 	}
 
 	[Fact]
@@ -293,6 +352,17 @@ public class GameplayTests
 		string screen = game.Run("wait 0");
 		Assert.Equal(new[] { "B", "B", "B" }, Board(screen).Skip(3).Select(row => row.Split(' ')[0]));
 		Assert.Contains("state noInput", screen);
+
+		// a bolted gem that can't move: the shuffle lines its colour up across it
+		game = Level(new[] {
+			"B R Y P G T",
+			"R Y P G T bR",
+			"Y P G T B R",
+			"P G T B R Y",
+			"G T B R Y P",
+			"T B R Y P ." }, Red3, 10);
+		game.Run("right");
+		Assert.Equal(new[] { "R", "bR", "R" }, Board(game.Run("wait 0")).Take(3).Select(row => row.Split(' ')[5]));
 
 		// rocks and two colours: no run can be made
 		game = Level(new[] {
@@ -347,5 +417,29 @@ public class GameplayTests
 		screen = game.Run("press UIManager.ShowSagaMapFromLoseScreen");
 		Assert.Contains("[sagaMap] 60 levels, 1 unlocked", screen);
 		Assert.DoesNotContain("[loseScreen]", screen);
+	}
+
+	[Fact]
+	public void AnEditorLevelReadsItsGoalsByColourWhateverGoalArrayItHad () {
+		Session game = EditorLevel(new[] { "R Y B", ". . .", ". . ." }, main => main.goalNumGems = new int[1], ("turquoise", 3));
+		Assert.Contains("goalTexts_turquoise=\"3\"", game.Screen());
+		Assert.Contains("board 3x3", game.Run("press UIManager.StartPlayingGame"));
+	}
+
+	[Fact]
+	public void ATurnWithNoFreeSpawnCellIsLostAndKeepsEveryGem () {
+		// only the gem on the no-spawn tiles moves; no normal cell is left for the new gem
+		Session game = EditorLevel(new[] { "G Y # ~B ~." }, null, ("red", 3));
+		game.Run("press UIManager.StartPlayingGame");
+		string screen = game.Run("right");
+		Assert.Contains("[loseScreen]", screen);
+		Assert.DoesNotContain("Shuffle", screen);
+		Assert.Equal(new[] { "G Y # . B" }, Board(screen));
+
+		game = EditorLevel(new[] { "~B", "~.", "#", "Y", "G" }, null, ("red", 3));
+		game.Run("press UIManager.StartPlayingGame");
+		screen = game.Run("down");
+		Assert.Contains("[loseScreen]", screen);
+		Assert.Equal(new[] { ".", "B", "#", "Y", "G" }, Board(screen));
 	}
 }

@@ -65,4 +65,17 @@ public class MyPlayerPrefsTests
 		MyPlayerPrefs.RestoreLastPlayer();
 		Assert.Equal("default", MyPlayerPrefs.GetCurrentUserId());
 	}
+
+	[Fact]
+	public void OldFlatPrefsAreConvertedWithTheirTextAndNumbers () {
+		File.WriteAllText(StandInSettings.PlayerPrefsFile, "{ \"HighestLevelWon\": 9, \"levelScore_2\": 700, \"Lives\": 3,"
+			+ " \"Options\": \"Music:0;ColorBlind:1;\", \"PlayFabID\": \"PF000042\", \"UserID\": \"user-7\" }");
+		UnityEngine.EngineLoop.Reset();
+		MyPlayerPrefs.ConvertDataFormats();
+		Assert.Equal("default", MyPlayerPrefs.GetCurrentUserId());
+		Assert.Equal(new[] { 9, 700, 3 }, new[] { MyPlayerPrefs.GetInt("HighestLevelWon"), MyPlayerPrefs.GetInt("levelScore_2"), MyPlayerPrefs.GetInt("Lives") });
+		Assert.Equal(1, MyPlayerPrefs.GetCollectionInt("Options", MyPlayerPrefs.OPTION_COLORBLIND));
+		Assert.Equal("PF000042", MyPlayerPrefs.GetString("PlayFabID"));
+		Assert.Equal("user-7", MyPlayerPrefs.GetString("UserID"));
+	}
 }

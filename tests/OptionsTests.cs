@@ -22,13 +22,13 @@ public class OptionsTests
 	[Fact]
 	public void TogglesAreSavedShownInBothMenusAndRestored () {
 		Session game = TestGame.OnMap();
-		game.Run("press UIManager.ShowMapMenuScreen");
+		// a new player starts with music and sound on and colour-blind mode off
+		Assert.Contains("musicToggle=on sfxToggle=on colorBlindToggle=off", game.Run("press UIManager.ShowMapMenuScreen"));
 		game.Run("toggle musicToggle off");
-		game.Run("toggle sfxToggle off");
-		Assert.Contains("musicToggle=off sfxToggle=off colorBlindToggle=off", game.Run("toggle colorBlindToggle off"));
+		Assert.Contains("musicToggle=off sfxToggle=off colorBlindToggle=off", game.Run("toggle sfxToggle off"));
 		Assert.True(UI().musicAudioSource.mute);
 		Assert.False(UI().areSFXon);
-		Assert.Equal("Music:0;SFX:0;ColorBlind:0;", MyPlayerPrefs.GetString("Options"));
+		Assert.Equal("Music:0;SFX:0;", MyPlayerPrefs.GetString("Options"));
 
 		game = TestGame.Restart();
 		game.Play(1);
