@@ -89,7 +89,7 @@ public class FacebookTests
 	[Fact]
 	public void AFriendFetchCutOffByALostConnectionHoldsBackNoLaterLogIn () {
 		Example.Session game = TestGame.OnMap(Friends());
-		UnityEngine.GameObject.Find("UIManager").GetComponent<BackEndManager>().FBLogInLogOutFromMapMenuScreen();
+		BackEndManager.instance.FBLogInLogOutFromMapMenuScreen();
 		// the connection drops once the friends' accounts have been asked for, before their data is
 		for (int f = 0; f < 600 && BackEndManager.callbackchecksum == 0; f++) UnityEngine.EngineLoop.Frame(Example.Session.Step);
 		StandInSettings.Online = false;

@@ -23,11 +23,7 @@ public class GameplayTests
 	// first in the printout's codes ("." empty, "_" gap, "#" blocker), goals per colour (blue red yellow purple green
 	// turquoise), moves; Random seeded; setup sets Main's other fields before the level starts.
 	static Session Level (string[] rows, int[] goals, int moves, Action<Main> setup = null) {
-		Session game = TestGame.OnMap();
-		Action<int> build = EngineLoop.SceneBuilder;
-		EngineLoop.SceneBuilder = n => {
-			build(n);
-			Main main = TestGame.LiveMain();
+		Session game = OnMapLayingOut(main => {
 			var gems = new List<StartingOverride>();
 			var gaps = new List<GridCoordinate>();
 			var blockers = new List<GridCoordinate>();
@@ -49,8 +45,7 @@ public class GameplayTests
 			main.goalNumGems = goals;
 			main.goalNumMoves = moves;
 			setup?.Invoke(main);
-			UnityEngine.Random.InitState(1);
-		};
+		});
 		Assert.Contains("board 6x6, state noInput", game.Play(1));
 		return game;
 	}
@@ -58,11 +53,7 @@ public class GameplayTests
 	// A level laid out in the editor: tiles tagged "Grid" ("." empty, "#" blocker, "~" before a cell: no-spawn tile),
 	// gems tagged "Gem" as in Level, goal objects tagged "Goal" (colour, count); map level 1 loaded on it.
 	static Session EditorLevel (string[] rows, Action<Main> setup, params (string colour, int count)[] goals) {
-		Session game = TestGame.OnMap();
-		Action<int> build = EngineLoop.SceneBuilder;
-		EngineLoop.SceneBuilder = n => {
-			build(n);
-			Main main = TestGame.LiveMain();
+		Session game = OnMapLayingOut(main => {
 			for (int r = 0; r < rows.Length; r++) {
 				string[] codes = rows[r].Split(' ', StringSplitOptions.RemoveEmptyEntries);
 				for (int x = 0; x < codes.Length; x++) {
@@ -85,9 +76,20 @@ public class GameplayTests
 			main.randomGoalNumGems = main.randomNumMoves = false;
 			main.goalNumMoves = 10;
 			setup?.Invoke(main);
+		});
+		game.Run("press UIManager.LoadLevelFromMap 1");
+		return game;
+	}
+
+	// A fresh run on the map; the level scene it loads next is laid out by layOut once built, with Random seeded.
+	static Session OnMapLayingOut (Action<Main> layOut) {
+		Session game = TestGame.OnMap();
+		Action<int> build = EngineLoop.SceneBuilder;
+		EngineLoop.SceneBuilder = n => {
+			build(n);
+			layOut(TestGame.LiveMain());
 			UnityEngine.Random.InitState(1);
 		};
-		game.Run("press UIManager.LoadLevelFromMap 1");
 		return game;
 	}
 
