@@ -88,7 +88,7 @@ public partial class Main : MonoBehaviour {
     /// together over 0.4 s. An out-of-range position still plays an empty sequence and does nothing
     /// else.
     /// </summary>
-    void AnimateHightlightColumnOrRow(ref GameObject[,] gridBackground, int position, bool isColumn)
+    void AnimateHighlightColumnOrRow(ref GameObject[,] tiles, int position, bool isColumn)
     {
         SpriteRenderer spriteBackground;
         Sequence bottomMostSequence = DOTween.Sequence().Pause();
@@ -96,12 +96,12 @@ public partial class Main : MonoBehaviour {
 
         if (isColumn)
         { 
-            if (position >= 0 && position <= gridBackground.GetUpperBound(0))
+            if (position >= 0 && position <= tiles.GetUpperBound(0))
             {
-                for (int i = 0; i <= gridBackground.GetUpperBound(1); i++)
+                for (int i = 0; i <= tiles.GetUpperBound(1); i++)
                 {
                     sequence = DOTween.Sequence();
-                    spriteBackground = gridBackground[position, i].GetComponent<SpriteRenderer>();
+                    spriteBackground = tiles[position, i].GetComponent<SpriteRenderer>();
                     sequence.Append(spriteBackground.DOColor(Color.gray, 0.2f).SetEase(Ease.InOutQuart));
                     sequence.Append(spriteBackground.DOColor(Color.white, 0.2f).SetEase(Ease.InOutQuart));
 
@@ -114,12 +114,12 @@ public partial class Main : MonoBehaviour {
         }
         else
         {
-            if (position >= 0 && position <= gridBackground.GetUpperBound(1))
+            if (position >= 0 && position <= tiles.GetUpperBound(1))
             {
-                for (int i = 0; i <= gridBackground.GetUpperBound(0); i++)
+                for (int i = 0; i <= tiles.GetUpperBound(0); i++)
                 {
                     sequence = DOTween.Sequence();
-                    spriteBackground = gridBackground[i, position].GetComponent<SpriteRenderer>();
+                    spriteBackground = tiles[i, position].GetComponent<SpriteRenderer>();
                     sequence.Append(spriteBackground.DOColor(Color.gray, 0.2f).SetEase(Ease.InOutQuart));
                     sequence.Append(spriteBackground.DOColor(Color.white, 0.2f).SetEase(Ease.InOutQuart));
 
@@ -199,7 +199,7 @@ public partial class Main : MonoBehaviour {
         GameObject gem;
         GemScript gemScript;
         Vector3 nextCoord;
-        Vector3 pointPunchDelta = new Vector3(0.2f, 0, 0);
+        Vector3 shrinkScale = new Vector3(0.2f, 0, 0);
         float dropTime = 0.175f;
         int x, y;
         bool playSlidingSound = false;
@@ -226,11 +226,11 @@ public partial class Main : MonoBehaviour {
 
                 if (gemScript.explodeMe)
                 {
-                    AnimatedSequenceExplosion(gem, pointPunchDelta);
+                    AnimatedSequenceExplosion(gem, shrinkScale);
                 }
                 else if (gemScript.replaceMe)
                 {
-                    AnimatedSequencedMotionScale(gem, nextCoord, pointPunchDelta, dropTime);
+                    AnimatedSequencedMotionScale(gem, nextCoord, shrinkScale, dropTime);
                 }
                 else
                 {
@@ -263,24 +263,24 @@ public partial class Main : MonoBehaviour {
         GemScript gemScript;
         Vector3 center, nextCoord;
         float dropTime = 0.5f;
-        float shuffleX, shuffleY;
+        float centerX, centerY;
 
         Sequence bottomMostSequence = DOTween.Sequence().Pause().SetId("Game_tween");
 
         // The integer division gives the middle column index; for an even count it is moved back
         // half a cell to sit between the two middle columns. With 8 columns: 8/2 = 4, then 3.5,
         // the midpoint of 0..7. With 7 columns: 7/2 = 3.
-        shuffleX = (grid.GetUpperBound(0) + 1) / 2;
+        centerX = (grid.GetUpperBound(0) + 1) / 2;
         if ((grid.GetUpperBound(0) + 1) % 2 == 0)
         {
-            shuffleX = shuffleX - 0.5f;
+            centerX = centerX - 0.5f;
         }
-        shuffleY = (grid.GetUpperBound(1) + 1) / 2;
+        centerY = (grid.GetUpperBound(1) + 1) / 2;
         if ((grid.GetUpperBound(1) + 1) % 2 == 0)
         {
-            shuffleY = shuffleY - 0.5f;
+            centerY = centerY - 0.5f;
         }
-        center = new Vector3(shuffleX, shuffleY, 0);
+        center = new Vector3(centerX, centerY, 0);
 
         Sequence individualGemSequence;
         foreach (GameObject gem in allShuffledGems)
@@ -309,8 +309,7 @@ public partial class Main : MonoBehaviour {
     /// </summary>
     void ShuffleAndAnimateGems(ref GameObject[,] grid)
     {
-        GameObject[] allGemsShuffled = null;
-        allGemsShuffled = ShuffleGemsPosition(ref grid);
+        GameObject[] allGemsShuffled = ShuffleGemsPosition(ref grid);
         UpdateGridPostShuffle(ref grid, ref allGemsShuffled);
         if (allGemsShuffled != null)
         {
@@ -380,23 +379,23 @@ public partial class Main : MonoBehaviour {
     /// </summary>
     GridCoordinate[] FindSurroundingSpaceForAMatch(ref GameObject[,] grid, int x, int y, bool includeThisBoltedGem)
     {
-        int bm = grid.GetUpperBound(0);
-        int bn = grid.GetUpperBound(1);
+        int maxX = grid.GetUpperBound(0);
+        int maxY = grid.GetUpperBound(1);
         GridCoordinate[] matchPosition = new GridCoordinate[minMatchCount];
         bool foundSpot = false;
         // Splits the other minMatchCount - 1 cells around the centre cell. For minMatchCount 3:
-        // odd=2, low=1, high=1. For 4: odd=3, low=1, high=2, so the extra cell goes on the high
+        // otherCellCount=2, low=1, high=1. For 4: otherCellCount=3, low=1, high=2, so the extra cell goes on the high
         // side.
-        int odd = minMatchCount - 1;
-        int minMatchCountAdjustedLow = odd / 2;
-        int minMatchCountAdjustedHigh = (odd / 2) + (odd % 2);
+        int otherCellCount = minMatchCount - 1;
+        int minMatchCountAdjustedLow = otherCellCount / 2;
+        int minMatchCountAdjustedHigh = (otherCellCount / 2) + (otherCellCount % 2);
 
         if(TileIsValidForAShuffle(ref grid, x, y, includeThisBoltedGem))
         {
             // The centred windows are tried only for a bolted gem, because it cannot move and the
             // line has to pass through its own cell. A movable start cell is simply the first cell
             // of a run going up or right.
-            if (includeThisBoltedGem && y - minMatchCountAdjustedLow >= 0 && y + minMatchCountAdjustedHigh <= bn)
+            if (includeThisBoltedGem && y - minMatchCountAdjustedLow >= 0 && y + minMatchCountAdjustedHigh <= maxY)
             {
                 for(int j = y -1; j >= y - minMatchCountAdjustedLow; j--)
                 {
@@ -413,30 +412,30 @@ public partial class Main : MonoBehaviour {
                 }
                 if (foundSpot)
                 {
-                    for (int j = 0; j <= odd; j++)
+                    for (int j = 0; j <= otherCellCount; j++)
                     {
                         matchPosition[j] = new GridCoordinate(x, y - minMatchCountAdjustedLow + j);
                     }
                     return matchPosition;                   
                 }
             }
-            if (y + odd <= bn)
+            if (y + otherCellCount <= maxY)
             {
-                for (int j = y + 1; j <= y + odd; j++)
+                for (int j = y + 1; j <= y + otherCellCount; j++)
                 {
                     foundSpot = TileIsValidForAShuffle(ref grid, x, j, false);
                     if (!foundSpot) { break; }
                 }
                 if (foundSpot)
                 {
-                    for (int j = 0; j <= odd; j++)
+                    for (int j = 0; j <= otherCellCount; j++)
                     {
                         matchPosition[j] = new GridCoordinate(x, y + j);
                     }
                     return matchPosition;
                 }
             }
-            if (includeThisBoltedGem && x - minMatchCountAdjustedLow >= 0 && x + minMatchCountAdjustedHigh <= bm)
+            if (includeThisBoltedGem && x - minMatchCountAdjustedLow >= 0 && x + minMatchCountAdjustedHigh <= maxX)
             {
                 for (int i = x - 1; i >= x - minMatchCountAdjustedLow; i--)
                 {
@@ -453,23 +452,23 @@ public partial class Main : MonoBehaviour {
                 }
                 if (foundSpot)
                 {
-                    for (int i = 0; i <= odd; i++)
+                    for (int i = 0; i <= otherCellCount; i++)
                     {
                         matchPosition[i] = new GridCoordinate(x - minMatchCountAdjustedLow + i, y);
                     }
                     return matchPosition;
                 }
             }
-            if (x + odd <= bm)
+            if (x + otherCellCount <= maxX)
             {
-                for (int i = x + 1; i <= x + odd; i++)
+                for (int i = x + 1; i <= x + otherCellCount; i++)
                 {
                     foundSpot = TileIsValidForAShuffle(ref grid, i, y, false);
                     if (!foundSpot) { break; }
                 }
                 if (foundSpot)
                 {
-                    for (int i = 0; i <= odd; i++)
+                    for (int i = 0; i <= otherCellCount; i++)
                     {
                         matchPosition[i] = new GridCoordinate(x + i, y);
                     }
@@ -488,16 +487,15 @@ public partial class Main : MonoBehaviour {
     /// </summary>
     GameObject[] MoveGemsToMakeAMatch(ref GameObject[,] grid)
     {
-        GameObject gem, tempGem;
         GemScript gemScript, tempGemScript;
-        int bm = grid.GetUpperBound(0);
-        int bn = grid.GetUpperBound(1);
-        int totNumGems = (bm + 1) * (bn + 1);
+        int maxX = grid.GetUpperBound(0);
+        int maxY = grid.GetUpperBound(1);
+        int numCells = (maxX + 1) * (maxY + 1);
         GridCoordinate[] positionToMakeAMatch = null;
-        bool[] foundColorAlready = new bool[_listOfGems.GetUpperBound(0) + 1];
+        bool[] colorCanMatch = new bool[_listOfGems.GetUpperBound(0) + 1];
         int[] numBoltedGemsByColor = new int[_listOfGems.GetUpperBound(0) + 1];
         GameObject[] allGemObjects;
-        GameObject[] allBoltedGemsFound = new GameObject[totNumGems];
+        GameObject[] allBoltedGemsFound = new GameObject[numCells];
         GameObject[] shuffleThese = new GameObject[minMatchCount];
         int numBoltedGemsFound = 0;
         int indxForSelectedColor = -1;
@@ -543,11 +541,11 @@ public partial class Main : MonoBehaviour {
             if (numGemsByColor[i] >= minMatchCount)
             {
                 indxForSelectedColor = i;
-                foundColorAlready[i] = true;
+                colorCanMatch[i] = true;
             }
             else
             {
-                foundColorAlready[i] = false;
+                colorCanMatch[i] = false;
             }
         }
 
@@ -558,9 +556,9 @@ public partial class Main : MonoBehaviour {
 
         // find if there is a bolted gem that can be part of a match
         // does a color both not have bolted gems and is able to make a move?
-        for (int j = 0; j <= foundColorAlready.GetUpperBound(0); j++)
+        for (int j = 0; j <= colorCanMatch.GetUpperBound(0); j++)
         {
-            if (foundColorAlready[j] && numBoltedGemsByColor[j] > 0)
+            if (colorCanMatch[j] && numBoltedGemsByColor[j] > 0)
             {
                 // check if this color have enough gems that are not bolted to make a match
                 // assumes gems are not be created/destroyed whilst executing this step
@@ -590,8 +588,7 @@ public partial class Main : MonoBehaviour {
                                         {
                                             foreach (GameObject obj in allGemObjects)
                                             {
-                                                tempGem = obj;
-                                                tempGemScript = tempGem.GetComponent<GemScript>();
+                                                tempGemScript = obj.GetComponent<GemScript>();
                                                 if(tempGemScript.type == GemScript.gemType.Bolted)
                                                 { continue; }  
                                                     
@@ -622,14 +619,14 @@ public partial class Main : MonoBehaviour {
         }
 
         // check if one of the color gems can somehow make a match; disregard bolted gem rule
-        for (int j = 0; j <= foundColorAlready.GetUpperBound(0); j++)
+        for (int j = 0; j <= colorCanMatch.GetUpperBound(0); j++)
         {
-            if (foundColorAlready[j] == false)
+            if (colorCanMatch[j] == false)
             { continue; }
       
-            for (int x = 0; x <= bm; x++)
+            for (int x = 0; x <= maxX; x++)
             {
-                for (int y = 0; y <= bn; y++)
+                for (int y = 0; y <= maxY; y++)
                 {
                     positionToMakeAMatch = FindSurroundingSpaceForAMatch(ref grid, x, y,false);
                     if (positionToMakeAMatch != null)
@@ -638,8 +635,7 @@ public partial class Main : MonoBehaviour {
                         {
                             foreach (GameObject obj in allGemObjects)
                             {
-                                gem = obj;
-                                gemScript = gem.GetComponent<GemScript>();
+                                gemScript = obj.GetComponent<GemScript>();
                                 if (gemScript.type == GemScript.gemType.Bolted)
                                 { continue; }
 
@@ -701,11 +697,11 @@ public partial class Main : MonoBehaviour {
         GemScript gemToShuffleScript;
         int i, j;
         bool foundSpot = false;
-        int bm = grid.GetUpperBound(0);
-        int bn = grid.GetUpperBound(1);
-        int totNumGems = (bm + 1) * (bn + 1);
-        bool[,] availableGridSpot = new bool[bm + 1, bn + 1];
-        GameObject[] preAllocatedListOfGemsShuffled = new GameObject[totNumGems];
+        int maxX = grid.GetUpperBound(0);
+        int maxY = grid.GetUpperBound(1);
+        int numCells = (maxX + 1) * (maxY + 1);
+        bool[,] availableGridSpot = new bool[maxX + 1, maxY + 1];
+        GameObject[] preAllocatedListOfGemsShuffled = new GameObject[numCells];
         int lastPlaceInAllGemArray = 0;
 
         /* steps: 
@@ -719,9 +715,9 @@ public partial class Main : MonoBehaviour {
             * return all the gems for animation
         */
 
-        for (i = 0; i <= bm; i++)
+        for (i = 0; i <= maxX; i++)
         {
-            for (j = 0; j <= bn; j++)
+            for (j = 0; j <= maxY; j++)
             {
                 availableGridSpot[i, j] = true;
             }
@@ -751,9 +747,9 @@ public partial class Main : MonoBehaviour {
                 grid[gemToShuffleScript.currentCoord.x, gemToShuffleScript.currentCoord.y] = null;
             }
         }
-        for (i = 0; i <= bm; i++)
+        for (i = 0; i <= maxX; i++)
         {
-            for (j = 0; j <= bn; j++)
+            for (j = 0; j <= maxY; j++)
             {
                 if (grid[i, j] == null)
                 { continue; }
@@ -774,8 +770,8 @@ public partial class Main : MonoBehaviour {
                 // assumes we do find spots
                 while (!foundSpot)
                 {
-                    int x = UnityEngine.Random.Range(0, bm + 1);
-                    int y = UnityEngine.Random.Range(0, bn + 1);
+                    int x = UnityEngine.Random.Range(0, maxX + 1);
+                    int y = UnityEngine.Random.Range(0, maxY + 1);
 
                     // TileIsValidForAShuffle lets empty cells through, and availableGridSpot rules
                     // out cells that have already been given away.

@@ -440,9 +440,9 @@ public partial class Main : MonoBehaviour {
 	/// </summary>
 	public void AddFiveMovesAndABomb() {
 		GemScript tempGemScript;
-		SpriteRenderer tempSprite;
+		SpriteRenderer spriteRenderer;
 
-		bool nextImageExists = false;
+		bool isImageAHidden = false;
 
 		// Level number counted from after the tutorial levels, for analytics only.
 		int level = Application.loadedLevel - _UIManager.lastTutorialLevel;
@@ -453,10 +453,8 @@ public partial class Main : MonoBehaviour {
 		// A zero-scale A image means the preview currently sits in slot B, so the bomb sprite goes
 		// into B.
 		if(_UIManager.nextImageA.transform.localScale == new Vector3(0.0f, 0.0f, 0.0f)) {
-			nextImageExists = true;	//in position B - so if A is asked for - that means B exists
+			isImageAHidden = true;	//in position B - so if A is asked for - that means B exists
 		}
-
-		Vector3 instantiatePos = new Vector3(1000.0f, 1000.0f, 0.0f);
 
 		//find area bomb using listofspecialgems 
 		
@@ -466,14 +464,14 @@ public partial class Main : MonoBehaviour {
 			// Only a colourless area bomb qualifies; if several match, the last one found becomes
 			// nextGem.
 			if(tempGemScript.gemColor == string.Empty && tempGemScript.type == GemScript.gemType.AreaBomb) {
-				nextGem = Instantiate (_listOfSpecialGems [i], instantiatePos , transform.rotation) as GameObject;
-				tempSprite = _listOfSpecialGems[i].GetComponent<SpriteRenderer>();
+				nextGem = Instantiate (_listOfSpecialGems [i], offScreen , transform.rotation) as GameObject;
+				spriteRenderer = _listOfSpecialGems[i].GetComponent<SpriteRenderer>();
 
-				if(nextImageExists) {
-					nextImageB.sprite = tempSprite.sprite;
+				if(isImageAHidden) {
+					nextImageB.sprite = spriteRenderer.sprite;
 				} 
 				else {
-					nextImageA.sprite = tempSprite.sprite;
+					nextImageA.sprite = spriteRenderer.sprite;
 				}
 			}
 		}
@@ -494,8 +492,7 @@ public partial class Main : MonoBehaviour {
 
 		int numGemsInGrid = CountNumGemsIgnoreNoSpawns(ref _arrayOfShapes);
 
-		EasyTouch easyTouch = GetComponent<EasyTouch>();
-		easyTouch.enabled = true;
+		GetComponent<EasyTouch>().enabled = true;
 
 		if(numGemsInGrid >= maxNumGemsInGrid) {
 			if(verticalHorizontalMatching) {
@@ -541,10 +538,10 @@ public partial class Main : MonoBehaviour {
 		
 		int numGemsInGrid;
 		int numGemsLeftToClearForFullLevelClear = 0;
-		int numBoltedGemsleft = 0;
+		int numBoltedGemsLeft = 0;
 		int numRockGemsLeft = 0;
-		bool boltedGemReqmts = false;
-		bool rockGemReqmts = false;
+		bool boltedGoalMet = false;
+		bool rockGoalMet = false;
 		bool hasGameBeenWon = false;
 
 		numGemsInGrid = CountNumGemsIgnoreNoSpawns (ref _arrayOfShapes);
@@ -563,27 +560,27 @@ public partial class Main : MonoBehaviour {
 		//number of BOLTED pops - regular and area bombs
 		if (goalNumBoltedGems > 0) {
 			if(numClearedBoltedGems >= goalNumBoltedGems) {
-				boltedGemReqmts = true;
+				boltedGoalMet = true;
 			}
-			numBoltedGemsleft = goalNumBoltedGems - numClearedBoltedGems;
+			numBoltedGemsLeft = goalNumBoltedGems - numClearedBoltedGems;
 		}
 		else {
-			boltedGemReqmts = true;
+			boltedGoalMet = true;
 		}
 
 		//number of ROCK pops - regular and area bombs
 		if (goalNumRockGems > 0) {
 			if(numClearedRockGems >= goalNumRockGems) {
-				rockGemReqmts = true;
+				rockGoalMet = true;
 			}
 			numRockGemsLeft = goalNumRockGems - numClearedRockGems;
 		}
 		else {
-			rockGemReqmts = true;
+			rockGoalMet = true;
 		}
 
 		// Moves at zero still allow a win, so a goal finished on the last move wins.
-		if (numGemsLeftToClearForFullLevelClear <= 0 && _numMovesScript.numMoves >= 0 && boltedGemReqmts && rockGemReqmts) {
+		if (numGemsLeftToClearForFullLevelClear <= 0 && _numMovesScript.numMoves >= 0 && boltedGoalMet && rockGoalMet) {
 			hasGameBeenWon = true;
 		}
 		

@@ -10,22 +10,21 @@ public partial class Main : MonoBehaviour {
 	/// Counts how many gems are in the grid, doesn't binarily count size = 1 or size = 0.
 	/// Returns the 'WinLoseCondition' that has been met, 'none' otherwise.
 	/// </summary>
-	private WinLoseCondition CheckWinLoseConditionMet(ref GameObject[,] grid, bool alreadySuffled = false) {
+	private WinLoseCondition CheckWinLoseConditionMet(ref GameObject[,] grid, bool alreadyShuffled = false) {
 
 		// Summary counters below count remaining goals, not gems on the board; only
 		// totalGemsInGrid reflects the board contents.
-		int numGems   = 0;
-		int numBolted = 0;
-		int numRock   = 0;
-		int totalGemsInGrid = 0;
+		int numGemsLeft   = 0;
+		int numBoltedGemsLeft = 0;
+		int numRockGemsLeft   = 0;
 		bool boltedWin = false;
 		bool rockWin   = false;
 		WinLoseCondition result = WinLoseCondition.none;
-		bool shuffled = false;
+		bool isGridFull = false;
 		ArrayList legalMoves = new ArrayList();
 
 		// make sure the number of gems is actually capable of reaching max capacity
-		totalGemsInGrid = CountNumGemsIgnoreNoSpawns(ref _arrayOfShapes);
+		int totalGemsInGrid = CountNumGemsIgnoreNoSpawns(ref _arrayOfShapes);
 
 		// see if grid reach required number of gems
 		if (goalNumGems != null) {
@@ -33,7 +32,7 @@ public partial class Main : MonoBehaviour {
 				if (goalNumGems[i] > 0) {
 					// Adds only the shortfall per colour, clamped at zero, so clearing extra of
 					// one colour never offsets another colour still owed.
-					numGems = numGems + Mathf.Max(goalNumGems[i] - numClearedGems[i], 0);
+					numGemsLeft = numGemsLeft + Mathf.Max(goalNumGems[i] - numClearedGems[i], 0);
 				}
 			}
 		}
@@ -45,7 +44,7 @@ public partial class Main : MonoBehaviour {
 			}
 			// Remaining bolted count is unclamped here, so over-clearing yields a negative value
 			// that is passed on to the screens.
-			numBolted = goalNumBoltedGems - numClearedBoltedGems;
+			numBoltedGemsLeft = goalNumBoltedGems - numClearedBoltedGems;
 		}
 		// otherwise there are no bolted gems to worry about
 		else {
@@ -58,7 +57,7 @@ public partial class Main : MonoBehaviour {
 			if (numClearedRockGems >= goalNumRockGems) {
 				rockWin = true;
 			}
-			numRock = goalNumRockGems - numClearedRockGems;
+			numRockGemsLeft = goalNumRockGems - numClearedRockGems;
 		}
 		// otherwise there are no rock gems to worry about
 		else {
@@ -68,28 +67,28 @@ public partial class Main : MonoBehaviour {
 
 		// grid full check
 		if (totalGemsInGrid >= maxNumGemsInGrid) {
-			// Here "shuffled" means the grid is at or above capacity; it is what gates the
+			// Here "isGridFull" means the grid is at or above capacity; it is what gates the
 			// legal-move search and is reported to the screens.
-			shuffled = true;
+			isGridFull = true;
 		}
 
 		// Win is tested before running out of moves, so clearing the last goal on the final move
 		// still counts as a win even when numMoves is 0.
-		if (numGems <= 0 && _numMovesScript.numMoves >= 0 && boltedWin && rockWin) {
+		if (numGemsLeft <= 0 && _numMovesScript.numMoves >= 0 && boltedWin && rockWin) {
 			result = WinLoseCondition.win;
 			// On a win the move counter is decremented once more before it is shown on the win
 			// screen.
 			_numMovesScript.setNumMoves(_numMovesScript.numMoves - 1);
-			ShowWinLoseScreen(true, _numMovesScript.numMoves, shuffled, numGems, numBolted, numRock);
+			ShowWinLoseScreen(true, _numMovesScript.numMoves, isGridFull, numGemsLeft, numBoltedGemsLeft, numRockGemsLeft);
 		}
 		else {
 			// Reached only when the goals are unmet; zero or fewer moves ends in the buy-moves
 			// screen rather than a loss screen.
 			if (_numMovesScript.numMoves <= 0) {
 				result = WinLoseCondition.ranOutOfMoves;
-				_UIManager.ShowBuyMovesScreen(shuffled, numGems, numBolted, numRock, false);
+				_UIManager.ShowBuyMovesScreen(isGridFull, numGemsLeft, numBoltedGemsLeft, numRockGemsLeft, false);
 			}
-			else if (shuffled) {
+			else if (isGridFull) {
 				// The legal-move search must use the same matching rule as play, so the level's
 				// matching mode picks which finder runs.
 				if (verticalHorizontalMatching) {
@@ -108,13 +107,13 @@ public partial class Main : MonoBehaviour {
 				if (shuffleWhenFull) {
 					// With shuffling enabled the loss screen appears only on the check made after
 					// a shuffle, so the caller gets one chance to reshuffle a full, stuck grid.
-					if (alreadySuffled) {
-						ShowWinLoseScreen(false, _numMovesScript.numMoves, shuffled, numGems, numBolted, numRock);
+					if (alreadyShuffled) {
+						ShowWinLoseScreen(false, _numMovesScript.numMoves, isGridFull, numGemsLeft, numBoltedGemsLeft, numRockGemsLeft);
 					}
 				}
 				// if we don't shuffle if there are no possible moves left – then end the game
 				else {
-					ShowWinLoseScreen(false, _numMovesScript.numMoves, shuffled, numGems, numBolted, numRock);
+					ShowWinLoseScreen(false, _numMovesScript.numMoves, isGridFull, numGemsLeft, numBoltedGemsLeft, numRockGemsLeft);
 				}
 			}
 		}
@@ -189,8 +188,8 @@ public partial class Main : MonoBehaviour {
 		GameObject[] editorOnlyInGrid = GameObject.FindGameObjectsWithTag("EditorOnly");
 		GameObject[] setupOnlyInGrid = GameObject.FindGameObjectsWithTag("SetupOnly");
 
-		int tempGridWidth = 0;
-		int tempGridHeight = 0;
+		int x = 0;
+		int y = 0;
 		int numBlockers = 0;
 		int numGaps = 0;
 		int numNoSpawns = 0;
@@ -207,19 +206,19 @@ public partial class Main : MonoBehaviour {
 
 		// find the largest coordinates to size the grid
 		foreach (GameObject tile in tilesInGrid) {
-			tempGridWidth = Mathf.RoundToInt(tile.transform.localPosition.x);
-			tempGridHeight = Mathf.RoundToInt(tile.transform.localPosition.y);
+			x = Mathf.RoundToInt(tile.transform.localPosition.x);
+			y = Mathf.RoundToInt(tile.transform.localPosition.y);
 
 			// reset the maximum width of the grid assuming the game objects in the grid are not in order
-			if (tempGridWidth > (_gridWidth-1)) {
+			if (x > (_gridWidth-1)) {
 				// Size is the largest rounded local coordinate plus one, e.g. tiles at x = 0..6
 				// give a width of 7. Tiles may come in any order.
-				_gridWidth = tempGridWidth + 1;
+				_gridWidth = x + 1;
 			}
 
 			// reset the maximum height of the grid assuming the game objects in the grid are not in order
-			if (tempGridHeight > (_gridHeight-1)) {
-				_gridHeight = tempGridHeight + 1;
+			if (y > (_gridHeight-1)) {
+				_gridHeight = y + 1;
 			}
 
 			// count the blocker, gap and noSpawn tiles so their coordinate arrays can be sized
@@ -270,38 +269,35 @@ public partial class Main : MonoBehaviour {
 
 		// fill the background grid with the tiles
 		foreach (GameObject tile in tilesInGrid) {
-			tempGridWidth = Mathf.RoundToInt(tile.transform.localPosition.x);
-			tempGridHeight = Mathf.RoundToInt(tile.transform.localPosition.y);
+			x = Mathf.RoundToInt(tile.transform.localPosition.x);
+			y = Mathf.RoundToInt(tile.transform.localPosition.y);
 
 			// warn if something is already there
-			if (gridBackground[tempGridWidth, tempGridHeight] != null) {
-				Debug.LogWarning ("CheckForGridCreatedInEditor(): gridBackground[" + tempGridWidth + "," + tempGridHeight + "] already contains an object: " + gridBackground[tempGridWidth, tempGridHeight]);
+			if (gridBackground[x, y] != null) {
+				Debug.LogWarning ("CheckForGridCreatedInEditor(): gridBackground[" + x + "," + y + "] already contains an object: " + gridBackground[x, y]);
 			}
 
-			gridBackground[tempGridWidth, tempGridHeight] = tile;
+			gridBackground[x, y] = tile;
 
 			// deactivate the grid game object prior to making them visible later
-			gridBackground[tempGridWidth, tempGridHeight].SetActive(false);
+			gridBackground[x, y].SetActive(false);
 
 			BackgroundTileScript bts = tile.GetComponent<BackgroundTileScript>();
 
 			// store the coordinates of the blocker, gap and noSpawn tiles set in the editor
 			if (bts.type == BackgroundTileScript.TileType.Blocker) {
-				GridCoordinate temp = new GridCoordinate(tempGridWidth, tempGridHeight);
 				// Slots are filled from the end backwards, using the count from the first pass as
 				// the next free index; both passes must classify tiles identically or this
 				// overruns.
-				blockersInTheGrid[numBlockers - 1] = temp;
+				blockersInTheGrid[numBlockers - 1] = new GridCoordinate(x, y);
 				--numBlockers;
 			}
 			else if (bts.type == BackgroundTileScript.TileType.Gap) {
-				GridCoordinate temp = new GridCoordinate(tempGridWidth, tempGridHeight);
-				gapsInTheGrid[numGaps - 1] = temp;
+				gapsInTheGrid[numGaps - 1] = new GridCoordinate(x, y);
 				--numGaps;
 			}
 			else if (bts.type == BackgroundTileScript.TileType.NoSpawn) {
-				GridCoordinate temp = new GridCoordinate(tempGridWidth, tempGridHeight);
-				noSpawnsInTheGrid[numNoSpawns - 1] = temp;
+				noSpawnsInTheGrid[numNoSpawns - 1] = new GridCoordinate(x, y);
 				--numNoSpawns;
 			}
 
@@ -309,8 +305,8 @@ public partial class Main : MonoBehaviour {
 		
 		// fill the grid with gems
 		foreach (GameObject gem in gemsInGrid) {
-			tempGridWidth = Mathf.RoundToInt(gem.transform.localPosition.x);
-			tempGridHeight = Mathf.RoundToInt(gem.transform.localPosition.y);
+			x = Mathf.RoundToInt(gem.transform.localPosition.x);
+			y = Mathf.RoundToInt(gem.transform.localPosition.y);
 
 			// allows the gem to match if it is replaced in Play time
 			GemScript tempGS = gem.GetComponent<GemScript>();
@@ -319,8 +315,8 @@ public partial class Main : MonoBehaviour {
 			}
 			// The stored coordinate must equal the grid position for the gem to be matched after
 			// being placed in the editor.
-			tempGS.currentCoord.x = tempGridWidth;
-			tempGS.currentCoord.y = tempGridHeight;
+			tempGS.currentCoord.x = x;
+			tempGS.currentCoord.y = y;
 
 			foreach (Transform child in gem.transform) {
 				GameObject texture = child.gameObject;
@@ -337,14 +333,14 @@ public partial class Main : MonoBehaviour {
 			}
 
 			// warn if something is already there
-			if (_arrayOfShapes[tempGridWidth, tempGridHeight] != null) {
-				Debug.LogWarning ("CheckForGridCreatedInEditor(): _arrayOfShapes[" + tempGridWidth + "," + tempGridHeight + "] already contains an object: " + _arrayOfShapes[tempGridWidth, tempGridHeight]);
+			if (_arrayOfShapes[x, y] != null) {
+				Debug.LogWarning ("CheckForGridCreatedInEditor(): _arrayOfShapes[" + x + "," + y + "] already contains an object: " + _arrayOfShapes[x, y]);
 			}
 
-			_arrayOfShapes[tempGridWidth, tempGridHeight] = gem;
+			_arrayOfShapes[x, y] = gem;
 
 			// deactivate the grid game object prior to making them visible later
-			_arrayOfShapes[tempGridWidth, tempGridHeight].SetActive(false);
+			_arrayOfShapes[x, y].SetActive(false);
 		}
 
 		// fill the goalGems
@@ -558,7 +554,7 @@ public partial class Main : MonoBehaviour {
 		GameObject myGem;
 		GemScript myGemScript;
 		GemScript compareMyGemScript;
-		int countGemsAbove = 0;
+		int countGemsBelow = 0;
 		int countGemsLeft  = 0;
 
 		int maxFill = _maxFillHeight;
@@ -577,9 +573,9 @@ public partial class Main : MonoBehaviour {
 				myGem = _listOfGems[index];
 				myGemScript = myGem.GetComponent<GemScript>();
 
-				// check to see if there are gems above the current one that match so we can prevent
+				// check to see if there are gems below the current one that match so we can prevent
 				// 3 in a row gems next to a newly spawned one.
-				countGemsAbove = 0;
+				countGemsBelow = 0;
 				countGemsLeft  = 0;
 				// Count same-coloured gems directly below and to the left; two in a row plus the
 				// new gem would already be a match at spawn.
@@ -593,7 +589,7 @@ public partial class Main : MonoBehaviour {
 							break;
 						}
 						else {
-							++countGemsAbove;
+							++countGemsBelow;
 						}
 					}
 				}
@@ -617,7 +613,7 @@ public partial class Main : MonoBehaviour {
 				// Shifting to the next palette colour breaks the run in the direction tested, but
 				// the new colour is not checked again, so a run can still form in the other
 				// direction.
-				if (countGemsAbove >= 2 || countGemsLeft >= 2) {
+				if (countGemsBelow >= 2 || countGemsLeft >= 2) {
 					index = (index+1) % _listOfGems.Length;
 				}
 				myGem = Instantiate (_listOfGems [index], new Vector3 (i, j, 0), transform.rotation) as GameObject;
@@ -639,7 +635,7 @@ public partial class Main : MonoBehaviour {
 		GemScript myGemScript;
 		BackgroundTileScript bts;
 		int gemIndex = 0;
-		int numGemsToParse;
+		int numGemsToPlace;
 
 		// create the grid instance if it does not already exist
 		if (grid == null) {
@@ -687,7 +683,7 @@ public partial class Main : MonoBehaviour {
 		if (randomGridConfig) {
 			// Truncates, e.g. 8 x 9 grid at 0.3 gives 21 gems, but never more than the free normal
 			// tiles, or the while loop below would never end.
-			numGemsToParse = ((int)((float)_gridWidth * (float)_gridHeight * randomGridFillPercentage));
+			numGemsToPlace = ((int)((float)_gridWidth * (float)_gridHeight * randomGridFillPercentage));
 			int numFreeNormalTiles = 0;
 			for (int x = 0; x < _gridWidth; ++x) {
 				for (int y = 0; y < _gridHeight; ++y) {
@@ -696,11 +692,11 @@ public partial class Main : MonoBehaviour {
 					}
 				}
 			}
-			numGemsToParse = Mathf.Min(numGemsToParse, numFreeNormalTiles);
+			numGemsToPlace = Mathf.Min(numGemsToPlace, numFreeNormalTiles);
 			int tempX = Random.Range(0, _gridWidth);
 			int tempY = Random.Range(0, _gridHeight);
 			bts = gridBackground[tempX, tempY].GetComponent<BackgroundTileScript>();
-			for (int i = 0; i < numGemsToParse; ++i) {
+			for (int i = 0; i < numGemsToPlace; ++i) {
 				while (grid[tempX, tempY] != null || bts.type != BackgroundTileScript.TileType.Normal) {
 					tempX = Random.Range(0, _gridWidth);
 					tempY = Random.Range(0, _gridHeight);
@@ -744,16 +740,13 @@ public partial class Main : MonoBehaviour {
 	/// </summary>
 	private int CountNumGemsIgnoreNoSpawns(ref GameObject[,] grid) {
 		int count = 0;
-		GameObject backgroundGO;
 		for (int i = 0; i <= grid.GetUpperBound(0); ++i) {
 			for (int j = 0; j <= grid.GetUpperBound(1); ++j) {
 				GameObject currentItem = grid[i, j];
 				// Cells holding the "Empty(Clone)" placeholder count as empty.
 				if (currentItem != null && currentItem.name != "Empty(Clone)") {
-					backgroundGO = gridBackground[i, j];
-
 					// if the tile in the background isn't a no spawn - count it!
-					if (backgroundGO.GetComponent< BackgroundTileScript>().type != BackgroundTileScript.TileType.NoSpawn) {
+					if (gridBackground[i, j].GetComponent<BackgroundTileScript>().type != BackgroundTileScript.TileType.NoSpawn) {
 						++count;
 					}
 				}
@@ -803,7 +796,7 @@ public partial class Main : MonoBehaviour {
 		int areaBombCount = 0;
 		int boltedRockCount = 0;
 		int rockCount = 0;
-		int boltedAreaBomb = 0;
+		int boltedAreaBombCount = 0;
 
 		string undoKey;
 		string undoKeyBase = "gemsInGrid_";
@@ -847,7 +840,7 @@ public partial class Main : MonoBehaviour {
 						++areaBombCount;
 					}
 					else if (myGemScript.type == GemScript.gemType.BoltedAreaBomb) {
-						++boltedAreaBomb;
+						++boltedAreaBombCount;
 					}
 					else if (myGemScript.type == GemScript.gemType.BoltedRock) {
 						++boltedRockCount;
@@ -884,9 +877,9 @@ public partial class Main : MonoBehaviour {
 			undoDictionary.Add(undoKey, areaBombCount.ToString());
 		}
 		
-		if (boltedAreaBomb > 0) {
+		if (boltedAreaBombCount > 0) {
 			undoKey = undoKeyBase + GemScript.gemType.BoltedAreaBomb.ToString();
-			undoDictionary.Add(undoKey, boltedAreaBomb.ToString());
+			undoDictionary.Add(undoKey, boltedAreaBombCount.ToString());
 		}
 		
 		if (boltedRockCount > 0) {
@@ -925,10 +918,8 @@ public partial class Main : MonoBehaviour {
 		// Returns the lowest empty row, scanning up from row 0, or -1 if the column is full.
 		// Placeholder objects count as occupied.
 		int row = -1;
-		GameObject currentItem;
 		for (int i = 0; i <= grid.GetUpperBound(1); ++i) {
-			currentItem = grid[column, i];
-			if (currentItem == null) {
+			if (grid[column, i] == null) {
 				row = i;
 				break;
 			}
@@ -953,16 +944,16 @@ public partial class Main : MonoBehaviour {
 			return null;
 		}
 		
-		GemScript currentGemScript = rootGem.GetComponent<GemScript>();
+		GemScript rootGemScript = rootGem.GetComponent<GemScript>();
 		
-		if (currentGemScript.isMatchedThisStep == true) {
+		if (rootGemScript.isMatchedThisStep == true) {
 			return null;
 		}
 		
 		myQueue.Enqueue(rootGem);
 		hashVisited.Add(rootGem);
 		
-		Match matches = (Match)ScriptableObject.CreateInstance("Match");
+		Match group = (Match)ScriptableObject.CreateInstance("Match");
 		
 		// traverse the graph
 		while (myQueue.Count > 0) {
@@ -975,77 +966,76 @@ public partial class Main : MonoBehaviour {
 				continue;
 			}			
 			
-			GemScript cgs = current.GetComponent<GemScript>();
+			GemScript currentGemScript = current.GetComponent<GemScript>();
 			
 			// The root is always added; other cells are added only if their colour matches the
 			// root. Neighbour filtering is left to HandleNeighboringGem.
-			if (matches.listOfGems.Contains(current) == false && cgs.gemColor == currentGemScript.gemColor) {
-				matches.listOfGems.Add(current);
+			if (group.listOfGems.Contains(current) == false && currentGemScript.gemColor == rootGemScript.gemColor) {
+				group.listOfGems.Add(current);
 			}			
 			
-			GameObject Neighbor;
+			GameObject neighbor;
 			// The grid index is taken from world position truncated to int, so gems must sit at
 			// their cell coordinates; a gem still moving can be read in the wrong cell.
-			int Row = (int)current.transform.position.y;
-			int Column = (int)current.transform.position.x;
+			int row = (int)current.transform.position.y;
+			int column = (int)current.transform.position.x;
 
 			if (diagonalMatching) {
 				// The 3x3 scan includes the gem's own cell; the visited set keeps it from being
 				// queued again.
-				for (int i=Column-1; i<=Column+1; i++) {
-					for (int j=Row-1; j<=Row+1; j++) {
+				for (int i=column-1; i<=column+1; i++) {
+					for (int j=row-1; j<=row+1; j++) {
 						if (i<grid.GetLowerBound(0) || i>grid.GetUpperBound(0)) {
 							continue;
 						}
 						if (j<grid.GetLowerBound(1) || j>grid.GetUpperBound(1)) {
 							continue;
 						}
-						Neighbor = grid[i, j];
-						HandleNeighboringGem(Neighbor, cgs, ref hashVisited, ref myQueue);
+						neighbor = grid[i, j];
+						HandleNeighboringGem(neighbor, currentGemScript, ref hashVisited, ref myQueue);
 					}
 				}
 			}
 			else {
 				// west
-				if ((Column - 1) >= grid.GetLowerBound(0)) {
-					Neighbor = grid[Column - 1, Row];
-					HandleNeighboringGem(Neighbor, cgs, ref hashVisited, ref myQueue);
+				if ((column - 1) >= grid.GetLowerBound(0)) {
+					neighbor = grid[column - 1, row];
+					HandleNeighboringGem(neighbor, currentGemScript, ref hashVisited, ref myQueue);
 				}
 
 				// north
-				if ((Row + 1) <= grid.GetUpperBound(1)) {
-					Neighbor = grid[Column, Row + 1];
-					HandleNeighboringGem(Neighbor, cgs, ref hashVisited, ref myQueue);
+				if ((row + 1) <= grid.GetUpperBound(1)) {
+					neighbor = grid[column, row + 1];
+					HandleNeighboringGem(neighbor, currentGemScript, ref hashVisited, ref myQueue);
 				}
 
 				// east
-				if ((Column + 1) <= grid.GetUpperBound(0)) {
-					Neighbor = grid[Column + 1, Row];
-					HandleNeighboringGem(Neighbor, cgs, ref hashVisited, ref myQueue);
+				if ((column + 1) <= grid.GetUpperBound(0)) {
+					neighbor = grid[column + 1, row];
+					HandleNeighboringGem(neighbor, currentGemScript, ref hashVisited, ref myQueue);
 				}
 
 				// south
-				if ((Row - 1) >= grid.GetLowerBound(1)) {
-					Neighbor = grid[Column, Row - 1];
-					HandleNeighboringGem(Neighbor, cgs, ref hashVisited, ref myQueue);
+				if ((row - 1) >= grid.GetLowerBound(1)) {
+					neighbor = grid[column, row - 1];
+					HandleNeighboringGem(neighbor, currentGemScript, ref hashVisited, ref myQueue);
 				}
 			}
 		}
 		
 		// Matching algorithm.
-		if (matches.listOfGems.Count >= minMatchCount) {
-			foreach (GameObject item in matches.listOfGems) {
-				GemScript matchedGem = item.GetComponent<GemScript>();
-				matchedGem.isMatchedThisStep = true;
+		if (group.listOfGems.Count >= minMatchCount) {
+			foreach (GameObject item in group.listOfGems) {
+				item.GetComponent<GemScript>().isMatchedThisStep = true;
 			}
 		}
 		else {
-			matches.listOfGems.Clear();
+			group.listOfGems.Clear();
 			// The group is a ScriptableObject, so a rejected group is destroyed rather than left
 			// for garbage collection.
-			GameObject.Destroy(matches);
-			matches = null;
+			GameObject.Destroy(group);
+			group = null;
 		}
-		return matches;
+		return group;
 	}
 }

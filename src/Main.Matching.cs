@@ -60,9 +60,9 @@ public partial class Main : MonoBehaviour {
                 // Two elements in common is the threshold here, whatever minMatchCount is. Every
                 // gem in a flood-filled group produces the same group again, so this check stops
                 // repeated copies.
-                foreach (Match MatchInList in listOfGroupsOfMatchingGems) {
+                foreach (Match matchInList in listOfGroupsOfMatchingGems) {
                     int numCommon = 0;
-                    foreach (GameObject gemInList in MatchInList.listOfGems) {
+                    foreach (GameObject gemInList in matchInList.listOfGems) {
                         if (match.listOfGems.Contains(gemInList))
                             numCommon += 1;
                     }
@@ -84,12 +84,12 @@ public partial class Main : MonoBehaviour {
             bool yDifferent = false;
             for (int i = 0; i < match.listOfGems.Count; i++) {
                 for (int j = i + 1; j < match.listOfGems.Count; j++) {
-                    GameObject x1 = (GameObject)match.listOfGems[i];
-                    GameObject x2 = (GameObject)match.listOfGems[j];
-                    if (x1.transform.position.x != x2.transform.position.x) {
+                    GameObject gemA = (GameObject)match.listOfGems[i];
+                    GameObject gemB = (GameObject)match.listOfGems[j];
+                    if (gemA.transform.position.x != gemB.transform.position.x) {
                         xDifferent = true;
                     }
-                    if (x1.transform.position.y != x2.transform.position.y) {
+                    if (gemA.transform.position.y != gemB.transform.position.y) {
                         yDifferent = true;
                     }
                 }
@@ -108,10 +108,10 @@ public partial class Main : MonoBehaviour {
     }
 
     private ArrayList FindAllVerticalHorizontalMatches(ref GameObject[,] cells) {
-        ArrayList horizontalMatch = new ArrayList();
+        ArrayList foundMatches = new ArrayList();
 
         int pivotCoordColumn = -1;
-        int pivotcoordRow = -1;
+        int pivotCoordRow = -1;
         int count = 0;        
 
         /* vertical column count */
@@ -148,44 +148,44 @@ public partial class Main : MonoBehaviour {
                 // = minMatchCount - 1. With minMatchCount 3, a head plus two matching gems below
                 // it is enough.
                 if (count >= minMatchCount - 1) {
-                    Match megaMatch = (Match)ScriptableObject.CreateInstance("Match");
+                    Match newMatch = (Match)ScriptableObject.CreateInstance("Match");
                     // row stops one past the last matching cell (or at the upper bound + 1 when
                     // the run reaches the edge), so row - 1 is the last gem in the run; the Min
                     // keeps it inside the grid. Example: with 8 rows, j = 5 and gems matching
                     // through row 7, the loop ends at row 8 and lastRow is 7.
                     int lastRow = Mathf.Min(cells.GetUpperBound(1), (row - 1));
                     for (int matchRow = j; matchRow <= lastRow; matchRow++) {
-                        megaMatch.listOfGems.Add(cells[i, matchRow]); //add the gem itself
+                        newMatch.listOfGems.Add(cells[i, matchRow]); //add the gem itself
                         if (cells[i, matchRow].GetComponent<GemScript>().type == GemScript.gemType.Bolted) {
-                            megaMatch.containsBoltedGem = true;
-                            if (pivotcoordRow >= 0) {
+                            newMatch.containsBoltedGem = true;
+                            if (pivotCoordRow >= 0) {
                                 if (directionOfGravity == Direction.down)
-                                    pivotcoordRow = Mathf.Min(pivotcoordRow, matchRow);
+                                    pivotCoordRow = Mathf.Min(pivotCoordRow, matchRow);
                                 else if (directionOfGravity == Direction.up)
-                                    pivotcoordRow = Mathf.Max(pivotcoordRow, matchRow);
+                                    pivotCoordRow = Mathf.Max(pivotCoordRow, matchRow);
                             }
                             else
-                                pivotcoordRow = matchRow;
+                                pivotCoordRow = matchRow;
                         }
                     } // vertical loop
 
-                    megaMatch.direction = Match.matchDirection.Vertical;
+                    newMatch.direction = Match.matchDirection.Vertical;
                     if (directionOfGravity == Direction.down) {
-                        megaMatch.squishDestination.x = i;
-                        megaMatch.squishDestination.y = Mathf.Min(j, lastRow);
+                        newMatch.squishDestination.x = i;
+                        newMatch.squishDestination.y = Mathf.Min(j, lastRow);
                     }
                     else if (directionOfGravity == Direction.up) {
-                        megaMatch.squishDestination.x = i;
-                        megaMatch.squishDestination.y = Mathf.Max(j, lastRow);
+                        newMatch.squishDestination.x = i;
+                        newMatch.squishDestination.y = Mathf.Max(j, lastRow);
                     }
                     else if (directionOfGravity == Direction.none) {
-                        megaMatch.squishDestination.x = i;
+                        newMatch.squishDestination.x = i;
                         if (j == 0 || lastRow == 0)
-                            megaMatch.squishDestination.y = 0;
+                            newMatch.squishDestination.y = 0;
                         else if (j == cells.GetUpperBound(1) || lastRow == cells.GetUpperBound(1))
-                            megaMatch.squishDestination.y = cells.GetUpperBound(1);
+                            newMatch.squishDestination.y = cells.GetUpperBound(1);
                         else
-                            megaMatch.squishDestination.y = Mathf.Min(j, lastRow);
+                            newMatch.squishDestination.y = Mathf.Min(j, lastRow);
                     }
 
                     // A vertical run is found again from every head inside it, so a later head
@@ -193,10 +193,10 @@ public partial class Main : MonoBehaviour {
                     // an earlier match marks it as a duplicate; the first, longest run found from
                     // the topmost head is the one kept.
                     bool isDuplicate = false;
-                    foreach (Match match in horizontalMatch) {
+                    foreach (Match match in foundMatches) {
                         int numCommon = 0;
                         foreach (GameObject gemInList in match.listOfGems) {
-                            if (megaMatch.listOfGems.Contains(gemInList)) {
+                            if (newMatch.listOfGems.Contains(gemInList)) {
                                 numCommon += 1;
                             }
                         }
@@ -209,18 +209,18 @@ public partial class Main : MonoBehaviour {
                     if (!isDuplicate) {
                         // Length minMatchCount + 1 is Long and anything longer is ExtraLong; a run
                         // of exactly minMatchCount keeps the default type of Match.
-                        if (megaMatch.listOfGems.Count == (minMatchCount + 1)) {
-                            megaMatch.type = Match.matchType.Long;
+                        if (newMatch.listOfGems.Count == (minMatchCount + 1)) {
+                            newMatch.type = Match.matchType.Long;
                         }
-                        else if (megaMatch.listOfGems.Count >= (minMatchCount + 2)) {
-                            megaMatch.type = Match.matchType.ExtraLong;
+                        else if (newMatch.listOfGems.Count >= (minMatchCount + 2)) {
+                            newMatch.type = Match.matchType.ExtraLong;
                         }
-                        horizontalMatch.Add(megaMatch); //No duplicate
+                        foundMatches.Add(newMatch); //No duplicate
                     }
                 }
-                // pivotcoordRow and count must be reset for every head cell, otherwise the next
+                // pivotCoordRow and count must be reset for every head cell, otherwise the next
                 // head would inherit this run's length and pivot.
-                pivotcoordRow = -1;
+                pivotCoordRow = -1;
                 count = 0;
             }
         }
@@ -256,12 +256,12 @@ public partial class Main : MonoBehaviour {
                 /**** Same as vertical but with x and y */
 
                 if (count >= minMatchCount - 1) {
-                    Match megaMatch = (Match)ScriptableObject.CreateInstance("Match");
+                    Match newMatch = (Match)ScriptableObject.CreateInstance("Match");
                     int lastColumn = Mathf.Min(cells.GetUpperBound(0), (column - 1));
                     for (int matchColumn = i; matchColumn <= lastColumn; matchColumn++) {
-                        megaMatch.listOfGems.Add(cells[matchColumn, j]);
+                        newMatch.listOfGems.Add(cells[matchColumn, j]);
                         if (cells[matchColumn, j].GetComponent<GemScript>().type == GemScript.gemType.Bolted) {
-                            megaMatch.containsBoltedGem = true;
+                            newMatch.containsBoltedGem = true;
                             if (pivotCoordColumn >= 0) {
                                 if (directionOfGravity == Direction.left)
                                     pivotCoordColumn = Mathf.Min(pivotCoordColumn, matchColumn);
@@ -273,33 +273,33 @@ public partial class Main : MonoBehaviour {
                         }
                     }
 
-                    megaMatch.direction = Match.matchDirection.Horizontal;
+                    newMatch.direction = Match.matchDirection.Horizontal;
                     if (directionOfGravity == Direction.left) {
-                        megaMatch.squishDestination.x = Mathf.Min(i, lastColumn);
-                        megaMatch.squishDestination.y = j;
+                        newMatch.squishDestination.x = Mathf.Min(i, lastColumn);
+                        newMatch.squishDestination.y = j;
                     }
                     else if (directionOfGravity == Direction.right) {
-                        megaMatch.squishDestination.x = Mathf.Max(i, lastColumn);
-                        megaMatch.squishDestination.y = j;
+                        newMatch.squishDestination.x = Mathf.Max(i, lastColumn);
+                        newMatch.squishDestination.y = j;
                     }
                     else if (directionOfGravity == Direction.none) {
-                        megaMatch.squishDestination.y = j;
+                        newMatch.squishDestination.y = j;
                         if (i == 0 || lastColumn == 0)
-                            megaMatch.squishDestination.x = 0;
+                            newMatch.squishDestination.x = 0;
                         else if (i == cells.GetUpperBound(0) || lastColumn == cells.GetUpperBound(0))
-                            megaMatch.squishDestination.x = cells.GetUpperBound(0);
+                            newMatch.squishDestination.x = cells.GetUpperBound(0);
                         else
-                            megaMatch.squishDestination.x = Mathf.Min(i, lastColumn);
+                            newMatch.squishDestination.x = Mathf.Min(i, lastColumn);
                     }
 
                     bool isDuplicate = false;
                     // Horizontal runs are compared with every match found so far, including the
                     // vertical ones, so the overlap merge in this loop depends on the vertical
                     // pass having run first.
-                    foreach (Match match in horizontalMatch) {
+                    foreach (Match match in foundMatches) {
                         int numCommon = 0;
                         foreach (GameObject gemInList in match.listOfGems) {
-                            if (megaMatch.listOfGems.Contains(gemInList)) {
+                            if (newMatch.listOfGems.Contains(gemInList)) {
                                 numCommon += 1;
                             }
                         }
@@ -312,7 +312,7 @@ public partial class Main : MonoBehaviour {
                         // T or L. It is merged into the vertical match, the shared gem becomes the
                         // squish destination, and the horizontal match is not added on its own.
                         if (numCommon == 1 && match.direction == Match.matchDirection.Vertical) { //we have an OL. MERGE!
-                            foreach (GameObject gem in megaMatch.listOfGems) {
+                            foreach (GameObject gem in newMatch.listOfGems) {
                                 if (!match.listOfGems.Contains(gem))
                                     match.listOfGems.Add(gem);
                                 else {
@@ -326,23 +326,23 @@ public partial class Main : MonoBehaviour {
                         }
                     }
                     if (!isDuplicate) {
-                        if (megaMatch.listOfGems.Count == (minMatchCount + 1)) {
-                            megaMatch.type = Match.matchType.Long;
+                        if (newMatch.listOfGems.Count == (minMatchCount + 1)) {
+                            newMatch.type = Match.matchType.Long;
                         }
-                        else if (megaMatch.listOfGems.Count >= (minMatchCount + 2)) {
-                            megaMatch.type = Match.matchType.ExtraLong;
+                        else if (newMatch.listOfGems.Count >= (minMatchCount + 2)) {
+                            newMatch.type = Match.matchType.ExtraLong;
                         }
-                        horizontalMatch.Add(megaMatch); //no duplicate
+                        foundMatches.Add(newMatch); //no duplicate
                     }
                 }
                 // Both pivots and count are reset for every head so that nothing carries over from
                 // one cell to the next.
                 pivotCoordColumn = -1;
-                pivotcoordRow = -1;
+                pivotCoordRow = -1;
                 count = 0;
             }
         }
-        return horizontalMatch;
+        return foundMatches;
     }
 
     // find all matching gems
@@ -534,7 +534,7 @@ public partial class Main : MonoBehaviour {
     //@SingleBoardMode
     private void ResolveMatches(ref ArrayList matches, ref GameObject[,] cells) {
         GemScript gemScript;
-        GameObject aGem;
+        GameObject firstGem;
 
         string resultString = "Matches Count: " + matches.Count + "\n";
         foreach (Match match in matches) {
@@ -555,10 +555,10 @@ public partial class Main : MonoBehaviour {
             }
             // The first gem stands for the match's colour, since every gem in a match shares one
             // colour.
-            aGem = (GameObject)match.listOfGems[0];
+            firstGem = (GameObject)match.listOfGems[0];
             if (longMatchesHaveImmediateEffect && match.listOfGems.Count >= minNumGemsForLongMatch) {
-                ActOnAllGemsOfAColor(aGem, ref cells, new DelegateActionOnGem(MarkGemForRemoval));
-                ChangeBackgroundToGemColor(aGem);
+                ActOnAllGemsOfAColor(firstGem, ref cells, new DelegateActionOnGem(MarkGemForRemoval));
+                ChangeBackgroundToGemColor(firstGem);
             }
 
             // chainCount goes up once per resolved match. maxNumGemsInMatch keeps the largest
@@ -679,10 +679,10 @@ public partial class Main : MonoBehaviour {
         GemScript gemScript;
         int y, x;
         // Counts real neighbours in range, leaving out the centre gem and empty or missing cells.
-        int neighborsWithInfo = 0; //to tell us if the same number of gems were found in grid.
+        int neighborCount = 0; //to tell us if the same number of gems were found in grid.
 
         if (gem == null || gem.name == "Empty(Clone)")
-            return neighborsWithInfo;
+            return neighborCount;
 
         gemScript = gem.GetComponent<GemScript>();
         y = gemScript.currentCoord.y;
@@ -709,7 +709,7 @@ public partial class Main : MonoBehaviour {
                 otherGem = grid[i, j];
 
                 if (otherGem != null && otherGem.name != "Empty(Clone)" && otherGem != gem) {
-                    neighborsWithInfo += 1;
+                    neighborCount += 1;
                 }
                 // The delegate is called on every in-bounds cell, including null, empty and the
                 // centre; each delegate filters these cases itself.
@@ -736,7 +736,7 @@ public partial class Main : MonoBehaviour {
 
             }
         }
-        return neighborsWithInfo;
+        return neighborCount;
     }
 
 

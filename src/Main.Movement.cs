@@ -17,11 +17,11 @@ public partial class Main : MonoBehaviour
 		BackgroundTileScript tempTileScript;
 		int width = 1;
 		
-		bool keepChecking = false; 
+		bool hasSpace = false; 
 		
 		if(gem == null || gem.name == "Empty(Clone)")
 		{
-			return keepChecking;
+			return hasSpace;
 		}
 		
 		GemScript tempScript = gem.GetComponent<GemScript>();
@@ -55,13 +55,13 @@ public partial class Main : MonoBehaviour
 				// so it does not count as space.
 				if(tempGameObject == null)
 				{
-					keepChecking = true;
-					return keepChecking;
+					hasSpace = true;
+					return hasSpace;
 				}
 			}
 		}
 		
-		return keepChecking;
+		return hasSpace;
 	}
 	
 	/// <summary>
@@ -72,7 +72,7 @@ public partial class Main : MonoBehaviour
 	{
 		bool ableToMove = false;
 		
-		GemScript gem;
+		GemScript gemScript;
 		GameObject gemObject;
 		
 		for(int i=0; i <= grid.GetUpperBound(0); i++) 
@@ -83,9 +83,9 @@ public partial class Main : MonoBehaviour
 				
 				if(gemObject == null) { continue; }
 				
-				gem = gemObject.GetComponent<GemScript>();
+				gemScript = gemObject.GetComponent<GemScript>();
 				
-				if(gem.type == GemScript.gemType.Simple || gem.type == GemScript.gemType.AreaBomb || gem.type == GemScript.gemType.ColorBomb || gem.type == GemScript.gemType.Rock)
+				if(gemScript.type == GemScript.gemType.Simple || gemScript.type == GemScript.gemType.AreaBomb || gemScript.type == GemScript.gemType.ColorBomb || gemScript.type == GemScript.gemType.Rock)
 				{
 					ableToMove = CheckForSpaceAroundGem(gemObject, ref grid);
 					if(ableToMove)
@@ -400,13 +400,13 @@ public partial class Main : MonoBehaviour
 			int count = listOfMatches.Count;
 			
 			for(int i = 0; i <= count - 1; i++) {
-				Match aNewMatch = listOfMatches[i] as Match;
-				if(aNewMatch != null) { 
-					aNewMatch.listOfGems.Clear(); 
+				Match match = listOfMatches[i] as Match;
+				if(match != null) { 
+					match.listOfGems.Clear(); 
 				} 
 				
-				// Destroy runs even when the entry is not a Match, because aNewMatch is then null.
-				Destroy(aNewMatch); 
+				// Destroy runs even when the entry is not a Match, because match is then null.
+				Destroy(match); 
 			}
 
 			// Emptied only after all matches are destroyed, since the loop indexes into the list.
@@ -420,8 +420,8 @@ public partial class Main : MonoBehaviour
 				GameObject gemInArray = cells[i, j];
 				
 				if(gemInArray != null && gemInArray.name != "Empty(Clone)") {
-					GemScript GemProperties  = gemInArray.GetComponent<GemScript>();
-					GemProperties.upgradeCount = 0;
+					GemScript gemScript  = gemInArray.GetComponent<GemScript>();
+					gemScript.upgradeCount = 0;
 				}
 			}
 		}
@@ -436,8 +436,8 @@ public partial class Main : MonoBehaviour
 				GameObject gemInArray = cells[i, j];
 				
 				if(gemInArray != null && gemInArray.name != "Empty(Clone)") { 
-					GemScript GemProperties  = gemInArray.GetComponent<GemScript>(); 
-					GemProperties.hasMovedThisTurn = false;
+					GemScript gemScript  = gemInArray.GetComponent<GemScript>(); 
+					gemScript.hasMovedThisTurn = false;
 				} 
 			} 
 		} 
@@ -452,8 +452,8 @@ public partial class Main : MonoBehaviour
 				GameObject gemInArray = cells[i, j];
 				
 				if(gemInArray != null && gemInArray.name != "Empty(Clone)") { 
-					GemScript GemProperties  = gemInArray.GetComponent<GemScript>();
-					GemProperties.isMatchedThisStep = false;
+					GemScript gemScript  = gemInArray.GetComponent<GemScript>();
+					gemScript.isMatchedThisStep = false;
 				} 
 			} 
 		} 
@@ -465,29 +465,29 @@ public partial class Main : MonoBehaviour
 	/// </summary>
 	private void UpdateCoordinates(ref GameObject[,] grid, bool updateCurrent, bool resetNext, bool resetPrevious) 
 	{ 
-		GameObject gameObject; GemScript GemProperties; 
+		GameObject gem; GemScript gemScript; 
 		for(int i = 0; i <= grid.GetUpperBound(0); i++) 
 		{ 
 			for(int j = 0; j <= grid.GetUpperBound(1); j++) 
 			{ 
-				gameObject = grid[i, j];
-				if(gameObject != null && gameObject.name != "Empty(Clone)") 
+				gem = grid[i, j];
+				if(gem != null && gem.name != "Empty(Clone)") 
 				{ 
-					GemProperties  = gameObject.GetComponent<GemScript>(); 
+					gemScript  = gem.GetComponent<GemScript>(); 
 					if(updateCurrent) 
 					{ 
-						GemProperties.currentCoord.x = Mathf.RoundToInt (gameObject.transform.localPosition.x); 
-						GemProperties.currentCoord.y = Mathf.RoundToInt (gameObject.transform.localPosition.y);
+						gemScript.currentCoord.x = Mathf.RoundToInt (gem.transform.localPosition.x); 
+						gemScript.currentCoord.y = Mathf.RoundToInt (gem.transform.localPosition.y);
 					} 
 					if(resetNext) 
 					{ 
-						GemProperties.nextCoord.x = negOneCoord.x; 
-						GemProperties.nextCoord.y = negOneCoord.y;
+						gemScript.nextCoord.x = negOneCoord.x; 
+						gemScript.nextCoord.y = negOneCoord.y;
 					} 
 					if (resetPrevious) 
 					{ 
-						GemProperties.previousCoord.x = negOneCoord.x; 
-						GemProperties.previousCoord.y = negOneCoord.y;
+						gemScript.previousCoord.x = negOneCoord.x; 
+						gemScript.previousCoord.y = negOneCoord.y;
 					} 
 				} 
 			} 
@@ -507,8 +507,8 @@ public partial class Main : MonoBehaviour
 		
 		BackgroundTileScript bgTile;
 		
-		GameObject gameObject;
-		GemScript GemProperties;
+		GameObject cellObject;
+		GemScript gemScript;
 		
 		// Write cursors for the next free cell in the direction of gravity. They are reset per
 		// column (up/down) or per row (left/right) before that line is scanned.
@@ -521,8 +521,8 @@ public partial class Main : MonoBehaviour
 		//that are supposed to fall there don't. For example, this is an issue in level 110 (random generation - no user created levels),
 		//where four gems never fall into what is supposed to be places for a line pattern to be made. Instead the gaps stay empty
 		//and matching stops working altogether because it stops here.
-		ArrayList gapRows = new ArrayList();
-		bool assignGemToBlockLocation = false;
+		ArrayList gapsInLine = new ArrayList();
+		bool cursorOnGap = false;
 		
 		if(direction == Direction.down) 
 		{ 
@@ -536,45 +536,45 @@ public partial class Main : MonoBehaviour
 				//but here there is a tendency to take the furthest unit available, which in the case of allowing gaps is incorrect
 				//and leaves us with one empty square on a grid that should not have one.
 				//we work around this by finding any gap(s) on our column and skipping over any and all. gaps.
-				gapRows.Clear();
+				gapsInLine.Clear();
 				// Gap rows for this column only, rebuilt per column from gapsInTheGrid, so gaps in
 				// other columns never shift this cursor.
-				gapRows = new ArrayList();
+				gapsInLine = new ArrayList();
 
 				GridCoordinate coord;
 				for(int i=0; i < gapsInTheGrid.Length; i++) {
 					coord = gapsInTheGrid[i];
 
 					if(coord.x == col) {
-						gapRows.Add(coord.y);
+						gapsInLine.Add(coord.y);
 					}
 				}
 
 				for(int row = 0; row <= grid.GetUpperBound(1); row++) 
 				{ 
-					gameObject = grid[col, row]; 
+					cellObject = grid[col, row]; 
 					bgTile = gridBackground[col, row].GetComponent<BackgroundTileScript>();
 					
 					//apply the workaround from above to skip where gaps are if they are contiguous (starting with our first gap, we again skip all adjacent gaps)
-					if(gapRows != null && gapRows.Count > 0) {
-						assignGemToBlockLocation = false;
+					if(gapsInLine != null && gapsInLine.Count > 0) {
+						cursorOnGap = false;
 						// Moves the cursor past any run of gap rows starting at its current value.
 						// With gaps at rows 2 and 3 and the cursor at 2, it lands on 4. If every
 						// row from the cursor up is a gap, the cursor stays unchanged.
 						for(int i=previousRowNotGap; i <= grid.GetUpperBound(1); i++) {
-							foreach(int gapLoc in gapRows) {
+							foreach(int gapLoc in gapsInLine) {
 								if(i == gapLoc) {
-									assignGemToBlockLocation = true;
+									cursorOnGap = true;
 									break;
 								}
 							}
 
-							if(!assignGemToBlockLocation) {
+							if(!cursorOnGap) {
 								previousRowNotGap = i;
 								break;
 							}
 							
-							assignGemToBlockLocation = false;
+							cursorOnGap = false;
 						}
 					}
 
@@ -591,16 +591,16 @@ public partial class Main : MonoBehaviour
 					{ 
 						// A null cell is an open space. The cursor stays put so the next gem above
 						// can fill it.
-						if(gameObject == null) { continue; }
-						if(gameObject.name != "Empty(Clone)") 
+						if(cellObject == null) { continue; }
+						if(cellObject.name != "Empty(Clone)") 
 						{ 
-							GemProperties = gameObject.GetComponent<GemScript>(); 
-							if(!GemProperties.replaceMe) 
+							gemScript = cellObject.GetComponent<GemScript>(); 
+							if(!gemScript.replaceMe) 
 							{ 
 								//if we have a bolted rock or bolted areaBomb, we don't want to move it
-								if(GemProperties.type == GemScript.gemType.Bolted || GemProperties.type == GemScript.gemType.BoltedRock || GemProperties.type == GemScript.gemType.BoltedAreaBomb) {
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+								if(gemScript.type == GemScript.gemType.Bolted || gemScript.type == GemScript.gemType.BoltedRock || gemScript.type == GemScript.gemType.BoltedAreaBomb) {
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									
 									// A bolted gem holds its cell like a blocker, so the next free
 									// cell is the one just past it.
@@ -615,15 +615,15 @@ public partial class Main : MonoBehaviour
 											previousRowNotGap = row - 1;
 										}
 
-										GemProperties.nextCoord.x = col; 
-										GemProperties.nextCoord.y = previousRowNotGap; 
+										gemScript.nextCoord.x = col; 
+										gemScript.nextCoord.y = previousRowNotGap; 
 										
 										anyGemsMoved = true;
 									} 
 									else 
 									{ 
-										GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-										GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+										gemScript.nextCoord.x = gemScript.currentCoord.x; 
+										gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									} 
 									
 									// The cell just assigned, whether by moving or staying, is now
@@ -643,7 +643,7 @@ public partial class Main : MonoBehaviour
 								{ 
 									foreach(GameObject gem in potentialMatch.listOfGems) 
 									{ 
-										if(gem == gameObject) { match = potentialMatch; }
+										if(gem == cellObject) { match = potentialMatch; }
 									}
 								} 
 
@@ -651,19 +651,19 @@ public partial class Main : MonoBehaviour
 								{ 
 									// A gem flagged for replacement but in no match keeps its cell
 									// and occupies it.
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+									gemScript.nextCoord.x = gemScript.currentCoord.x; 
+									gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									previousRowNotGap++;
 								} 
 								//Don't move it if it's already in the destination
 								//or if it has no destination and we don't want that
-								else if(match.squishDestination.Equals(GemProperties.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
+								else if(match.squishDestination.Equals(gemScript.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
 								{ 
 									// A gem that already sits on the squish destination, or whose
 									// match has no destination when that is allowed, stays and
 									// occupies its cell.
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									previousRowNotGap++;
 								} 
 								else
@@ -671,8 +671,8 @@ public partial class Main : MonoBehaviour
 									// The gem slides to its match's squish destination instead of
 									// falling. The cursor is not advanced, so its old cell is free
 									// for the next gem.
-									GemProperties.nextCoord.x = match.squishDestination.x;
-									GemProperties.nextCoord.y = match.squishDestination.y;
+									gemScript.nextCoord.x = match.squishDestination.x;
+									gemScript.nextCoord.y = match.squishDestination.y;
 									anyGemsMoved = true;
 								} 
 							}
@@ -692,43 +692,43 @@ public partial class Main : MonoBehaviour
 				//but here there is a tendency to take the furthest unit available, which in the case of allowing gaps is incorrect
 				//and leaves us with one empty square on a grid that should not have one.
 				//we work around this by finding any gap(s) on our column and skipping over any and all. gaps.
-				gapRows.Clear();
-				gapRows = new ArrayList();
+				gapsInLine.Clear();
+				gapsInLine = new ArrayList();
 				
 				GridCoordinate coord;
 				for(int i=0; i < gapsInTheGrid.Length; i++) {
 					coord = gapsInTheGrid[i];
 					
 					if(coord.x == col) {
-						gapRows.Add(coord.y);
+						gapsInLine.Add(coord.y);
 					}
 				}
 
 				//beginning at the top, moving down rows and columns. note that we're starting at the UPPERBOUND
 				for(int row = grid.GetUpperBound(1); row >= 0; row--) 
 				{ 
-					gameObject = grid[col, row]; 
+					cellObject = grid[col, row]; 
 					bgTile = gridBackground[col, row].GetComponent<BackgroundTileScript>();
 					
 					//apply the workaround from above to skip where gaps are if they are contiguous (starting with our first gap, we again skip all adjacent gaps)
-					if(gapRows != null && gapRows.Count > 0) {
-						assignGemToBlockLocation = false;
+					if(gapsInLine != null && gapsInLine.Count > 0) {
+						cursorOnGap = false;
 						// Skips a run of gap rows going downward from the cursor, mirroring the
 						// upward skip in the down case.
 						for(int i=previousRowNotGap; i >= 0; i--) {
-							foreach(int gapLoc in gapRows) {
+							foreach(int gapLoc in gapsInLine) {
 								if(i == gapLoc) {
-									assignGemToBlockLocation = true;
+									cursorOnGap = true;
 									break;
 								}
 							}
 							
-							if(!assignGemToBlockLocation) {
+							if(!cursorOnGap) {
 								previousRowNotGap = i;
 								break;
 							}
 							
-							assignGemToBlockLocation = false;
+							cursorOnGap = false;
 						}
 					}
 
@@ -742,16 +742,16 @@ public partial class Main : MonoBehaviour
 					} 
 					else 
 					{ 
-						if(gameObject == null) { continue; }
-						if(gameObject.name != "Empty(Clone)") 
+						if(cellObject == null) { continue; }
+						if(cellObject.name != "Empty(Clone)") 
 						{ 
-							GemProperties = gameObject.GetComponent<GemScript>(); 
-							if(!GemProperties.replaceMe) 
+							gemScript = cellObject.GetComponent<GemScript>(); 
+							if(!gemScript.replaceMe) 
 							{ 
 								//if we have a bolted rock or bolted areaBomb, we don't want to move it
-								if(GemProperties.type == GemScript.gemType.Bolted || GemProperties.type == GemScript.gemType.BoltedRock || GemProperties.type == GemScript.gemType.BoltedAreaBomb) {
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+								if(gemScript.type == GemScript.gemType.Bolted || gemScript.type == GemScript.gemType.BoltedRock || gemScript.type == GemScript.gemType.BoltedAreaBomb) {
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									
 									previousRowNotGap = row - 1;
 								} else {
@@ -764,15 +764,15 @@ public partial class Main : MonoBehaviour
 											previousRowNotGap = row + 1;
 										}
 
-										GemProperties.nextCoord.x = col; 
-										GemProperties.nextCoord.y = previousRowNotGap; 
+										gemScript.nextCoord.x = col; 
+										gemScript.nextCoord.y = previousRowNotGap; 
 										
 										anyGemsMoved = true;
 									} 
 									else 
 									{ 
-										GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-										GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+										gemScript.nextCoord.x = gemScript.currentCoord.x; 
+										gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									} 
 									
 									previousRowNotGap--;
@@ -787,27 +787,27 @@ public partial class Main : MonoBehaviour
 								{ 
 									foreach(GameObject gem in potentialMatch.listOfGems) 
 									{ 
-										if(gem == gameObject) { match = potentialMatch; }
+										if(gem == cellObject) { match = potentialMatch; }
 									}
 								} 
 								if(match == null) 
 								{ 
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+									gemScript.nextCoord.x = gemScript.currentCoord.x; 
+									gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									previousRowNotGap--;
 								} 
 								//Don't move it if it's already in the destination
 								//or if it has no destination and we don't want that
-								else if(match.squishDestination.Equals(GemProperties.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
+								else if(match.squishDestination.Equals(gemScript.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
 								{ 
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									previousRowNotGap--;
 								} 
 								else
 								{ 
-									GemProperties.nextCoord.x = match.squishDestination.x;
-									GemProperties.nextCoord.y = match.squishDestination.y;
+									gemScript.nextCoord.x = match.squishDestination.x;
+									gemScript.nextCoord.y = match.squishDestination.y;
 									anyGemsMoved = true;
 								} 
 							}
@@ -828,40 +828,40 @@ public partial class Main : MonoBehaviour
 				//but here there is a tendency to take the furthest unit available, which in the case of allowing gaps is incorrect
 				//and leaves us with one empty square on a grid that should not have one.
 				//we work around this by finding any gap(s) on our column and skipping over any and all. gaps.
-				gapRows.Clear();
-				gapRows = new ArrayList();
+				gapsInLine.Clear();
+				gapsInLine = new ArrayList();
 				
 				GridCoordinate coord;
 				for(int i=0; i < gapsInTheGrid.Length; i++) {
 					coord = gapsInTheGrid[i];
 					
 					if(coord.y == row) {
-						gapRows.Add(coord.x);
+						gapsInLine.Add(coord.x);
 					}
 				}
 
 				for (int col = 0; col <= grid.GetUpperBound(0); col++)  
 				{ 
-					gameObject = grid[col, row]; 
+					cellObject = grid[col, row]; 
 					bgTile = gridBackground[col, row].GetComponent<BackgroundTileScript>();
 					
 					//apply the workaround from above to skip where gaps are if they are contiguous (starting with our first gap, we again skip all adjacent gaps)
-					if(gapRows != null && gapRows.Count > 0) {
-						assignGemToBlockLocation = false;
+					if(gapsInLine != null && gapsInLine.Count > 0) {
+						cursorOnGap = false;
 						for(int i=previousColNotGap; i <= grid.GetUpperBound(0); i++) {
-							foreach(int gapLoc in gapRows) {
+							foreach(int gapLoc in gapsInLine) {
 								if(i == gapLoc) {
-									assignGemToBlockLocation = true;
+									cursorOnGap = true;
 									break;
 								}
 							}
 							
-							if(!assignGemToBlockLocation) {
+							if(!cursorOnGap) {
 								previousColNotGap = i;
 								break;
 							}
 							
-							assignGemToBlockLocation = false;
+							cursorOnGap = false;
 						}
 					}
 
@@ -875,16 +875,16 @@ public partial class Main : MonoBehaviour
 					} 
 					else 
 					{ 
-						if(gameObject == null) { continue; }
-						if(gameObject.name != "Empty(Clone)") 
+						if(cellObject == null) { continue; }
+						if(cellObject.name != "Empty(Clone)") 
 						{ 
-							GemProperties = gameObject.GetComponent<GemScript>(); 
-							if(!GemProperties.replaceMe) 
+							gemScript = cellObject.GetComponent<GemScript>(); 
+							if(!gemScript.replaceMe) 
 							{ 
 								//if we have a bolted rock or bolted areaBomb, we don't want to move it
-								if(GemProperties.type == GemScript.gemType.Bolted || GemProperties.type == GemScript.gemType.BoltedRock || GemProperties.type == GemScript.gemType.BoltedAreaBomb) {
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+								if(gemScript.type == GemScript.gemType.Bolted || gemScript.type == GemScript.gemType.BoltedRock || gemScript.type == GemScript.gemType.BoltedAreaBomb) {
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									
 									previousColNotGap = col + 1;
 								} else {
@@ -894,15 +894,15 @@ public partial class Main : MonoBehaviour
 											previousColNotGap = col - 1;
 										}
 
-										GemProperties.nextCoord.x = previousColNotGap; 
-										GemProperties.nextCoord.y = row; 
+										gemScript.nextCoord.x = previousColNotGap; 
+										gemScript.nextCoord.y = row; 
 										
 										anyGemsMoved = true;
 									} 
 									else 
 									{ 
-										GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-										GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+										gemScript.nextCoord.x = gemScript.currentCoord.x; 
+										gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									} 
 									
 									previousColNotGap++;
@@ -916,27 +916,27 @@ public partial class Main : MonoBehaviour
 								{ 
 									foreach(GameObject gem in potentialMatch.listOfGems) 
 									{ 
-										if(gem == gameObject) { match = potentialMatch; }
+										if(gem == cellObject) { match = potentialMatch; }
 									}
 								} 
 								if(match == null) 
 								{ 
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+									gemScript.nextCoord.x = gemScript.currentCoord.x; 
+									gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									previousColNotGap++;
 								} 
 								//Don't move it if it's already in the destination
 								//or if it has no destination and we don't want that
-								else if(match.squishDestination.Equals(GemProperties.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
+								else if(match.squishDestination.Equals(gemScript.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
 								{ 
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									previousColNotGap++;
 								} 
 								else
 								{ 
-									GemProperties.nextCoord.x = match.squishDestination.x;
-									GemProperties.nextCoord.y = match.squishDestination.y;
+									gemScript.nextCoord.x = match.squishDestination.x;
+									gemScript.nextCoord.y = match.squishDestination.y;
 									anyGemsMoved = true;
 								} 
 							}
@@ -956,41 +956,41 @@ public partial class Main : MonoBehaviour
 				//but here there is a tendency to take the furthest unit available, which in the case of allowing gaps is incorrect
 				//and leaves us with one empty square on a grid that should not have one.
 				//we work around this by finding any gap(s) on our column and skipping over any and all. gaps.
-				gapRows.Clear();
-				gapRows = new ArrayList();
+				gapsInLine.Clear();
+				gapsInLine = new ArrayList();
 				
 				GridCoordinate coord;
 				for(int i=0; i < gapsInTheGrid.Length; i++) {
 					coord = gapsInTheGrid[i];
 					
 					if(coord.y == row) {
-						gapRows.Add(coord.x);
+						gapsInLine.Add(coord.x);
 					}
 				}
 				
 				//beginning at the right, moving left
 				for (int col = grid.GetUpperBound(0); col >= 0; col--)  
 				{ 
-					gameObject = grid[col, row]; 
+					cellObject = grid[col, row]; 
 					bgTile = gridBackground[col, row].GetComponent<BackgroundTileScript>();
 					
 					//apply the workaround from above to skip where gaps are if they are contiguous (starting with our first gap, we again skip all adjacent gaps)
-					if(gapRows != null && gapRows.Count > 0) {
-						assignGemToBlockLocation = false;
+					if(gapsInLine != null && gapsInLine.Count > 0) {
+						cursorOnGap = false;
 						for(int i=previousColNotGap; i >= 0; i--) {
-							foreach(int gapLoc in gapRows) {
+							foreach(int gapLoc in gapsInLine) {
 								if(i == gapLoc) {
-									assignGemToBlockLocation = true;
+									cursorOnGap = true;
 									break;
 								}
 							}
 							
-							if(!assignGemToBlockLocation) {
+							if(!cursorOnGap) {
 								previousColNotGap = i;
 								break;
 							}
 							
-							assignGemToBlockLocation = false;
+							cursorOnGap = false;
 						}
 					}
 
@@ -1004,16 +1004,16 @@ public partial class Main : MonoBehaviour
 					} 
 					else 
 					{ 
-						if(gameObject == null) { continue; }
-						if(gameObject.name != "Empty(Clone)") 
+						if(cellObject == null) { continue; }
+						if(cellObject.name != "Empty(Clone)") 
 						{ 
-							GemProperties = gameObject.GetComponent<GemScript>(); 
-							if(!GemProperties.replaceMe) 
+							gemScript = cellObject.GetComponent<GemScript>(); 
+							if(!gemScript.replaceMe) 
 							{ 
 								//if we have a bolted rock or bolted areaBomb, we don't want to move it
-								if(GemProperties.type == GemScript.gemType.Bolted || GemProperties.type == GemScript.gemType.BoltedRock || GemProperties.type == GemScript.gemType.BoltedAreaBomb) {
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+								if(gemScript.type == GemScript.gemType.Bolted || gemScript.type == GemScript.gemType.BoltedRock || gemScript.type == GemScript.gemType.BoltedAreaBomb) {
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									
 									previousColNotGap = col - 1;
 								} else {
@@ -1023,15 +1023,15 @@ public partial class Main : MonoBehaviour
 											previousColNotGap = col + 1;
 										}
 
-										GemProperties.nextCoord.x = previousColNotGap; 
-										GemProperties.nextCoord.y = row; 
+										gemScript.nextCoord.x = previousColNotGap; 
+										gemScript.nextCoord.y = row; 
 										
 										anyGemsMoved = true;
 									} 
 									else 
 									{ 
-										GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-										GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+										gemScript.nextCoord.x = gemScript.currentCoord.x; 
+										gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									} 
 									
 									previousColNotGap--;
@@ -1042,31 +1042,31 @@ public partial class Main : MonoBehaviour
 								if(matches == null || matches.Count == 0) { Debug.LogWarning("CalculateMoveGems: list of matches is empty or null"); } 
 								
 								match = null;
-								foreach(Match innerMatch in matches) 
+								foreach(Match potentialMatch in matches) 
 								{ 
-									foreach(GameObject gem in innerMatch.listOfGems) 
+									foreach(GameObject gem in potentialMatch.listOfGems) 
 									{ 
-										if(gem == gameObject) { match = innerMatch; }
+										if(gem == cellObject) { match = potentialMatch; }
 									}
 								} 
 								if(match == null) 
 								{ 
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x; 
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y; 
+									gemScript.nextCoord.x = gemScript.currentCoord.x; 
+									gemScript.nextCoord.y = gemScript.currentCoord.y; 
 									previousColNotGap--;
 								} 
 								//Don't move it if it's already in the destination
 								//or if it has no destination and we don't want that
-								else if(match.squishDestination.Equals(GemProperties.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
+								else if(match.squishDestination.Equals(gemScript.currentCoord) || (!matchesOnlyValidInDirectionOfGravity && match.squishDestination.Equals(negOneCoord))) 
 								{ 
-									GemProperties.nextCoord.x = GemProperties.currentCoord.x;
-									GemProperties.nextCoord.y = GemProperties.currentCoord.y;
+									gemScript.nextCoord.x = gemScript.currentCoord.x;
+									gemScript.nextCoord.y = gemScript.currentCoord.y;
 									previousColNotGap--;
 								} 
 								else
 								{ 
-									GemProperties.nextCoord.x = match.squishDestination.x;
-									GemProperties.nextCoord.y = match.squishDestination.y;
+									gemScript.nextCoord.x = match.squishDestination.x;
+									gemScript.nextCoord.y = match.squishDestination.y;
 									anyGemsMoved = true;
 								} 
 							}
@@ -1082,7 +1082,7 @@ public partial class Main : MonoBehaviour
 	//make a sequense that makes a transition to the scales we want
 	//for animating gem motion
 	//used for activation, motion, etc
-	private void AnimatedSequencedMotionScale(GameObject gameObject, Vector3 posA, Vector3 scale, float speed) {
+	private void AnimatedSequencedMotionScale(GameObject gem, Vector3 posA, Vector3 scale, float duration) {
 		if(_UIManager.areSFXon)
 		{
 			GetComponent<AudioSource>().PlayOneShot(_UIManager.matchingSound);
@@ -1090,37 +1090,37 @@ public partial class Main : MonoBehaviour
 		
 		// The shared id "Game_tween" lets every game tween be stopped or checked together.
 		Sequence mySequence = DOTween.Sequence().SetId("Game_tween"); //allows the option to stop by proper ID
-		mySequence.Append(gameObject.transform.DOMove(posA, speed).SetEase(Ease.OutQuart));
+		mySequence.Append(gem.transform.DOMove(posA, duration).SetEase(Ease.OutQuart));
 		// The scale starts only after the move finishes. Its length is a fixed 0.25 s, whatever
-		// the speed value.
-		mySequence.Append(gameObject.transform.DOScale(scale, 0.25f).SetEase(Ease.OutQuart));
+		// the duration value.
+		mySequence.Append(gem.transform.DOScale(scale, 0.25f).SetEase(Ease.OutQuart));
 	}
 	
 	//for animating float to float locations of the sequences
 	//copying effect doesn't have any scaling so we use a
 	//different method for animating those
-	private void AnimatedSequencedMotion(GameObject gameObject, Vector3 posA, Vector3 posB, float speed, string tweenID) {
+	private void AnimatedSequencedMotion(GameObject gem, Vector3 posA, Vector3 posB, float duration, string tweenID) {
 		Sequence mySequence = DOTween.Sequence().SetId(tweenID);
-		mySequence.Append(gameObject.transform.DOMove(posA, speed).SetEase(Ease.OutQuart));
-		// Both legs take speed seconds each, so the whole motion lasts 2 × speed.
-		mySequence.Append(gameObject.transform.DOMove(posB, speed).SetEase(Ease.OutQuart));
+		mySequence.Append(gem.transform.DOMove(posA, duration).SetEase(Ease.OutQuart));
+		// Both legs take duration seconds each, so the whole motion lasts 2 × duration.
+		mySequence.Append(gem.transform.DOMove(posB, duration).SetEase(Ease.OutQuart));
 	}
 	
 	/*
 	 * Handle the exploding gems from implosion during gem gameObject animation.
 	 */
-	private void AnimatedSequenceExplosion(GameObject gameObject, Vector3 scale) {
+	private void AnimatedSequenceExplosion(GameObject gem, Vector3 scale) {
 		if(_UIManager.areSFXon)
 		{
 			GetComponent<AudioSource>().PlayOneShot(_UIManager.poppingSound);
 		}
 		
 		//add to the gameobject itself before it's deleted
-		GameObject e = Instantiate(explosionEffect, new Vector3(gameObject.transform.position.x, gameObject.transform.position.y, 0), transform.rotation) as GameObject;
+		GameObject explosion = Instantiate(explosionEffect, new Vector3(gem.transform.position.x, gem.transform.position.y, 0), transform.rotation) as GameObject;
 
-		gameObject.transform.DOScale(scale, 0.25f).SetEase(Ease.OutQuart).SetId("Game_tween");
+		gem.transform.DOScale(scale, 0.25f).SetEase(Ease.OutQuart).SetId("Game_tween");
 
 		//destroy the effects after a little time so we don't have too much of it onscreen
-		Destroy(e, 1f);
+		Destroy(explosion, 1f);
 	}
 }

@@ -59,8 +59,8 @@ public partial class Main : MonoBehaviour {
 	private void Update() {
         #region Input Commands
         bool gemMovedCheck = false;
-        WinLoseCondition setGameStateTo;
-        ArrayList gemsToCheck = new ArrayList();
+        WinLoseCondition winLoseCondition;
+        ArrayList gemTypesToCheck = new ArrayList();
 
         if (!initializationIsComplete || gameState == GameState.loading)
         { // wait till initialization happens
@@ -118,8 +118,7 @@ public partial class Main : MonoBehaviour {
 		// the step above is still kept in storedInputDirection, so one input made during an
 		// animation is buffered and applied when the board settles.
 		if ( DOTween.TotalPlayingTweens() > 0 ) {
-            List<Tween> tweenList = DOTween.TweensById("Game_tween", true);
-            if ( tweenList != null ) {
+            if ( DOTween.TweensById("Game_tween", true) != null ) {
 				return;
 			}
 			
@@ -197,8 +196,8 @@ public partial class Main : MonoBehaviour {
 				if( matches.Count > 0 ) { 
 					
 					
-					ArrayList horizontalLoneGemsMatches = new ArrayList();
-					ArrayList verticalLoneGemsMatches = new ArrayList();
+					ArrayList horizontalMatches = new ArrayList();
+					ArrayList verticalMatches = new ArrayList();
 					ArrayList otherMatches = new ArrayList();
 					
 					for( int i = 0; i < matches.Count; i++) {
@@ -206,9 +205,9 @@ public partial class Main : MonoBehaviour {
 						Match thisMatch = (Match)matches[i];
 						
 						if ( thisMatch.direction == Match.matchDirection.Horizontal ) {
-							horizontalLoneGemsMatches.Add(thisMatch);
+							horizontalMatches.Add(thisMatch);
 						} else if ( thisMatch.direction == Match.matchDirection.Vertical ) {
-							verticalLoneGemsMatches.Add(thisMatch);
+							verticalMatches.Add(thisMatch);
 						} else {
 							otherMatches.Add(thisMatch);
 						}
@@ -222,12 +221,12 @@ public partial class Main : MonoBehaviour {
 					if ( otherMatches.Count > 0 ) {
 						AnimateHint((Match)otherMatches[0]);
 					}
-					else if ( verticalLoneGemsMatches.Count >=  horizontalLoneGemsMatches.Count ) {
-						foreach( Match thisMatch in verticalLoneGemsMatches) { // going with vertical animation if tie
+					else if ( verticalMatches.Count >=  horizontalMatches.Count ) {
+						foreach( Match thisMatch in verticalMatches) { // going with vertical animation if tie
 							AnimateHint(thisMatch);
 						}
-					} else if ( horizontalLoneGemsMatches.Count > verticalLoneGemsMatches.Count ) {
-						foreach( Match thisMatch in horizontalLoneGemsMatches) {
+					} else if ( horizontalMatches.Count > verticalMatches.Count ) {
+						foreach( Match thisMatch in horizontalMatches) {
 							AnimateHint(thisMatch);
 						}
 					} 
@@ -416,16 +415,16 @@ public partial class Main : MonoBehaviour {
 				
 				//confirm there is at least one simple gem in the grid
 				
-				gemsToCheck.Clear();
+				gemTypesToCheck.Clear();
 				// These are the types that can move and match. If none are on the grid, the turn
 				// is treated as moved, so a board without movers is never flagged as an invalid
 				// move.
-				gemsToCheck.Add(GemScript.gemType.Simple); // gems that can match and be moved.. that's what we're looking for
-				gemsToCheck.Add(GemScript.gemType.AreaBomb);
-				gemsToCheck.Add(GemScript.gemType.Rock);
-				gemsToCheck.Add(GemScript.gemType.ColorBomb);
+				gemTypesToCheck.Add(GemScript.gemType.Simple); // gems that can match and be moved.. that's what we're looking for
+				gemTypesToCheck.Add(GemScript.gemType.AreaBomb);
+				gemTypesToCheck.Add(GemScript.gemType.Rock);
+				gemTypesToCheck.Add(GemScript.gemType.ColorBomb);
 				
-				if ( !IsGemTypeInGrid(ref _arrayOfShapes, gemsToCheck) ) {
+				if ( !IsGemTypeInGrid(ref _arrayOfShapes, gemTypesToCheck) ) {
 					gemMovedCheck = true;
 				}
 				
@@ -465,13 +464,13 @@ public partial class Main : MonoBehaviour {
 			if ( !gemMovedCheck ) { // if we haven't moved a gem this turn anyway, so no new gem
 				//confirm there is at least one simple gem in the grid
 				
-				gemsToCheck.Clear();
-				gemsToCheck.Add(GemScript.gemType.Simple); // gems that can match and be moved.. that's what we're looking for
-				gemsToCheck.Add(GemScript.gemType.AreaBomb);
-				gemsToCheck.Add(GemScript.gemType.Rock);
-				gemsToCheck.Add(GemScript.gemType.ColorBomb);
+				gemTypesToCheck.Clear();
+				gemTypesToCheck.Add(GemScript.gemType.Simple); // gems that can match and be moved.. that's what we're looking for
+				gemTypesToCheck.Add(GemScript.gemType.AreaBomb);
+				gemTypesToCheck.Add(GemScript.gemType.Rock);
+				gemTypesToCheck.Add(GemScript.gemType.ColorBomb);
 				
-				if ( !IsGemTypeInGrid(ref _arrayOfShapes, gemsToCheck) ) {
+				if ( !IsGemTypeInGrid(ref _arrayOfShapes, gemTypesToCheck) ) {
 					gemMovedCheck = true;
 				} else { // there's mover types left
 					
@@ -484,20 +483,20 @@ public partial class Main : MonoBehaviour {
 			
 			
 			
-			setGameStateTo = CheckWinLoseConditionMet(ref _arrayOfShapes, false);
+			winLoseCondition = CheckWinLoseConditionMet(ref _arrayOfShapes, false);
 
             // On the last intro tutorial level the win/lose result is ignored, so that level never
             // ends here.
             if (Application.loadedLevel == _UIManager.lastIntroTutorialLevel)
             {
-                setGameStateTo = WinLoseCondition.none;
+                winLoseCondition = WinLoseCondition.none;
             }
 
             if (gemMovedCheck || atLeastOneGemDestroyedThisTurn || allMoveableGemsAreStuckThisTurn) {
 				
 				// A full grid still receives the new tile. The full state is decided after it has
 				// been placed.
-				if ( setGameStateTo == WinLoseCondition.none || setGameStateTo == WinLoseCondition.gridFull) {
+				if ( winLoseCondition == WinLoseCondition.none || winLoseCondition == WinLoseCondition.gridFull) {
 					if ( resolveState == ResolveState.evaluating) {
 						
 						// AddNewGemToGrid may itself set winLoseScreen when no empty cell is
@@ -516,9 +515,9 @@ public partial class Main : MonoBehaviour {
 						
 					} else if ( resolveState == ResolveState.resolved ) {
 						
-						setGameStateTo = CheckWinLoseConditionMet(ref _arrayOfShapes, false);
+						winLoseCondition = CheckWinLoseConditionMet(ref _arrayOfShapes, false);
                         
-						if ( setGameStateTo == WinLoseCondition.gridFull && gameState != GameState.winLoseScreen ) {
+						if ( winLoseCondition == WinLoseCondition.gridFull && gameState != GameState.winLoseScreen ) {
 							gameState = GameState.gridFull;
 							resolveState = ResolveState.evaluating;
 							
@@ -570,11 +569,11 @@ public partial class Main : MonoBehaviour {
 					
 				} else if ( resolveState == ResolveState.resolved ) {
 					
-					setGameStateTo = CheckWinLoseConditionMet(ref _arrayOfShapes, true);
+					winLoseCondition = CheckWinLoseConditionMet(ref _arrayOfShapes, true);
 					
 					// The lose screen is active only when the shuffle left the grid full.
 					// Otherwise play continues from allResolved.
-					if ( setGameStateTo == WinLoseCondition.gridFull && loseScreen.activeSelf ) {
+					if ( winLoseCondition == WinLoseCondition.gridFull && loseScreen.activeSelf ) {
 						gameState = GameState.winLoseScreen;
 						resolveState = ResolveState.evaluating; // will test win conditions again, but fail the next time
 						
@@ -642,13 +641,12 @@ public partial class Main : MonoBehaviour {
 		
 		
 		int nextGemListIndex = 0;
-		int gridIndexAlongLine = 0;
-		int gridIndexPerpLine = 0;
+		int newGemY = 0;
+		int newGemX = 0;
 		
 		int randomIndex = 0;
-		int randomFloor = 0;
 		
-		ArrayList perpLineArray = new ArrayList();
+		ArrayList freeCellIndices = new ArrayList();
 		bool overrideRandom = false;
 		
 		BackgroundTileScript currentBackTile;
@@ -656,10 +654,7 @@ public partial class Main : MonoBehaviour {
 		GemScript templateGemScript;
 		bool alreadyInBag = false;
 		
-		GameObject bagGem;
-		
 		ArrayList listOfTypesToCheck = new ArrayList();
-		Vector3 where;
 		
 		float tweenTime = 0.075f;
 		
@@ -669,8 +664,8 @@ public partial class Main : MonoBehaviour {
 
         SpriteRenderer renderer;
 
-        Image image, image2;
-        bool Aisvisible;
+        Image imageA, imageB;
+        bool isImageAHidden;
 
         newGemScript = _listOfGems[nextGemListIndex].GetComponent<GemScript>();
         // A long match or a long enough chain turns the next gem into a special gem. Its color is
@@ -778,8 +773,7 @@ public partial class Main : MonoBehaviour {
 					
 					templateGemScript = _listOfGems[nextGemListIndex].GetComponent<GemScript>();
 					
-					foreach( GameObject bagGemLocal in bagOfNextGems ) {
-						bagGem = bagGemLocal;
+					foreach( GameObject bagGem in bagOfNextGems ) {
 						if ( templateGemScript.gemColor == bagGem.GetComponent<GemScript>().gemColor ) {
 							alreadyInBag = true;
 						}
@@ -806,7 +800,7 @@ public partial class Main : MonoBehaviour {
 		if ( directionOfGravity == Direction.down ) {
 			
 			// With gravity down, the search starts from the last row and stops at the first row
-			// that has an empty Traversable cell. perpLineArray then holds that row's free column
+			// that has an empty Traversable cell. freeCellIndices then holds that row's free column
 			// indices.
 			for ( int i = grid.GetUpperBound(1); i >= 0; i-- ) {  // last index of row
 				
@@ -821,19 +815,19 @@ public partial class Main : MonoBehaviour {
 					
 					
 					if ( grid[j, i] == null ) {
-						perpLineArray.Add(j);
+						freeCellIndices.Add(j);
                     }
 
 
                 } // end for each
 				
-				if( perpLineArray.Count > 0) {
+				if( freeCellIndices.Count > 0) {
 					
-					gridIndexAlongLine = i;
+					newGemY = i;
 					
 					// highlight column
 					if ( Application.loadedLevel == 4 ) {
-						AnimateHightlightColumnOrRow( ref gridBackground, i, false);
+						AnimateHighlightColumnOrRow( ref gridBackground, i, false);
 					}
 					
 					
@@ -843,11 +837,10 @@ public partial class Main : MonoBehaviour {
 
 			// The integer form of Random.Range excludes its upper bound, so every free cell can be
 			// picked: with 3 free cells the index is 0, 1 or 2.
-			randomFloor = perpLineArray.Count;
-			randomIndex = UnityEngine.Random.Range(0, randomFloor);
+			randomIndex = UnityEngine.Random.Range(0, freeCellIndices.Count);
 			
-			if ( perpLineArray.Count > 0 ) {
-				gridIndexPerpLine = (int)perpLineArray[randomIndex];
+			if ( freeCellIndices.Count > 0 ) {
+				newGemX = (int)freeCellIndices[randomIndex];
 				
 			} else {
                 // No empty cell is left to drop into, so the lose screen is shown and Update sees
@@ -872,30 +865,29 @@ public partial class Main : MonoBehaviour {
 					
 					
 					if ( grid[j, i] == null ) {
-						perpLineArray.Add(j);
+						freeCellIndices.Add(j);
 					}
 					
 					
 				} // end for each
 				
-				if( perpLineArray.Count > 0) {
+				if( freeCellIndices.Count > 0) {
 					
-					gridIndexAlongLine = i;
+					newGemY = i;
 					
 					// highlight column
 					if ( Application.loadedLevel == 4 ) {
-						AnimateHightlightColumnOrRow( ref gridBackground, i, false);
+						AnimateHighlightColumnOrRow( ref gridBackground, i, false);
 					}
 					
 					break;
 				}
 			} // end for columns
 			
-			randomFloor = perpLineArray.Count;
-			randomIndex = UnityEngine.Random.Range(0, randomFloor);
+			randomIndex = UnityEngine.Random.Range(0, freeCellIndices.Count);
 			
-			if ( perpLineArray.Count > 0 ) {
-				gridIndexPerpLine = (int)perpLineArray[randomIndex];
+			if ( freeCellIndices.Count > 0 ) {
+				newGemX = (int)freeCellIndices[randomIndex];
 				
 			} else {
                 _UIManager.animateInScreen(loseScreen);
@@ -904,7 +896,7 @@ public partial class Main : MonoBehaviour {
 			}
 		} else if ( directionOfGravity == Direction.left ) {
 			// For left and right gravity the roles swap. The outer index is the column, and
-			// perpLineArray collects free row indices.
+			// freeCellIndices collects free row indices.
 			for ( int i = grid.GetUpperBound(0); i >= 0; i-- ) {  // last index of column
 				
 				for ( int j = 0; j <= grid.GetUpperBound(1); j++) { // all rows
@@ -918,30 +910,29 @@ public partial class Main : MonoBehaviour {
 					
 					
 					if ( grid[i, j] == null ) {
-						perpLineArray.Add(j);
+						freeCellIndices.Add(j);
 					}
 					
 					
 				} // end for each
 				
-				if( perpLineArray.Count > 0) {
+				if( freeCellIndices.Count > 0) {
 					
-					gridIndexPerpLine = i;
+					newGemX = i;
 					
 					// highlight column
 					if ( Application.loadedLevel == 4 ) {
-						AnimateHightlightColumnOrRow( ref gridBackground, i, true);
+						AnimateHighlightColumnOrRow( ref gridBackground, i, true);
 					}
 					
 					break;
 				}
 			} // end for reverse columns
 			
-			randomFloor = perpLineArray.Count;
-			randomIndex = UnityEngine.Random.Range(0, randomFloor);
+			randomIndex = UnityEngine.Random.Range(0, freeCellIndices.Count);
 			
-			if ( perpLineArray.Count > 0 ) {
-				gridIndexAlongLine = (int)perpLineArray[randomIndex];
+			if ( freeCellIndices.Count > 0 ) {
+				newGemY = (int)freeCellIndices[randomIndex];
 				
 			} else {
                 _UIManager.animateInScreen(loseScreen);
@@ -962,31 +953,30 @@ public partial class Main : MonoBehaviour {
 					
 					
 					if ( grid[i, j] == null ) {
-						perpLineArray.Add(j);
+						freeCellIndices.Add(j);
 					}
 					
 					
 				} // end for each
 				
-				if( perpLineArray.Count > 0) {
-					gridIndexPerpLine = i;
+				if( freeCellIndices.Count > 0) {
+					newGemX = i;
 					
 					// highlight column
 					if ( Application.loadedLevel == 4 ) {
-						AnimateHightlightColumnOrRow( ref gridBackground, i, true);
+						AnimateHighlightColumnOrRow( ref gridBackground, i, true);
 					}
 					
 					break;
 				}
 			} // end for columns
 			
-			randomFloor = perpLineArray.Count;
-			randomIndex = UnityEngine.Random.Range(0, randomFloor);
+			randomIndex = UnityEngine.Random.Range(0, freeCellIndices.Count);
 
 
-            if (perpLineArray.Count > 0)
+            if (freeCellIndices.Count > 0)
             {
-                gridIndexAlongLine = (int)perpLineArray[randomIndex];
+                newGemY = (int)freeCellIndices[randomIndex];
 
             }
             else
@@ -998,7 +988,7 @@ public partial class Main : MonoBehaviour {
 		}
 		
 		// With no empty cell the lose screen is up, and no gem may be placed over another.
-		if ( perpLineArray.Count == 0 ) {
+		if ( freeCellIndices.Count == 0 ) {
 			gemSequence.Kill();
 			return;
 		}
@@ -1035,43 +1025,41 @@ public partial class Main : MonoBehaviour {
 			}
 		}
 		
-		image = _UIManager.nextImageA.GetComponent<Image>();
-		image2 = _UIManager.nextImageB.GetComponent<Image>();
+		imageA = _UIManager.nextImageA.GetComponent<Image>();
+		imageB = _UIManager.nextImageB.GetComponent<Image>();
 		
 		
 		// A and B alternate as the preview slot. A scale of zero on A means A is hidden, so B is
 		// shrunk and A gets the new preview.
 		if ( _UIManager.nextImageA.transform.localScale == new Vector3(0f, 0f, 0f) ) {
-			Aisvisible = true;
+			isImageAHidden = true;
 		} else {
-			Aisvisible = false;
+			isImageAHidden = false;
 		}
 		
 		// Setup grid pos for new gem
 		
-		where = new Vector3((float)gridIndexPerpLine, (float)gridIndexAlongLine, 0f);
-		
-		nextGem.transform.position = where;
+		nextGem.transform.position = new Vector3((float)newGemX, (float)newGemY, 0f);
 		
 		// Starts at zero scale so the sequence below can grow it in after the preview shrinks out.
 		nextGem.transform.localScale = new Vector3(0f, 0f, 0f);
 		
         
-		if ( Aisvisible ) {
-			gemSequence.Append((image2.transform.DOScale(new Vector3(0f, 0f, 0f), tweenTime).SetEase(Ease.InOutQuart)));
+		if ( isImageAHidden ) {
+			gemSequence.Append((imageB.transform.DOScale(new Vector3(0f, 0f, 0f), tweenTime).SetEase(Ease.InOutQuart)));
 		} else {
-			gemSequence.Append((image.transform.DOScale(new Vector3(0f, 0f, 0f), tweenTime).SetEase(Ease.InOutQuart)));
+			gemSequence.Append((imageA.transform.DOScale(new Vector3(0f, 0f, 0f), tweenTime).SetEase(Ease.InOutQuart)));
 		}
 		gemSequence.Append((this.nextGem.transform.DOScale(new Vector3(1f, 1f, 1f), tweenTime).SetEase(Ease.InOutQuart)));
 		gemSequence.AppendInterval(tweenTime / 2);
 
 		newGemScript = nextGem.GetComponent<GemScript>();
-		newGemScript.currentCoord.x = gridIndexPerpLine;
-		newGemScript.currentCoord.y = gridIndexAlongLine;
+		newGemScript.currentCoord.x = newGemX;
+		newGemScript.currentCoord.y = newGemY;
 		
 		// nextGem is placed before it is reassigned, so this line must stay ahead of the
 		// instantiate below.
-		_arrayOfShapes[gridIndexPerpLine, gridIndexAlongLine] = nextGem;
+		_arrayOfShapes[newGemX, newGemY] = nextGem;
 
         // Place new gem into grid
         if (overrideRandom)
@@ -1109,7 +1097,7 @@ public partial class Main : MonoBehaviour {
         }
 
         GemScript gemScript = nextGem.GetComponent<GemScript>();
-        if (Aisvisible)
+        if (isImageAHidden)
         {
 
             if (_UIManager.isColorBlindModeOn && !string.IsNullOrEmpty(gemScript.type.ToString()) && !string.IsNullOrEmpty(gemScript.gemColor))
@@ -1117,25 +1105,25 @@ public partial class Main : MonoBehaviour {
 
                 // In color-blind mode the preview sprite is loaded from a resource path built as
                 // type_color.
-                image.sprite = (Sprite)UnityEngine.Object.Instantiate(Resources.Load<Sprite>("SeaTilesAnimals/" + gemScript.type.ToString() + "_" + gemScript.gemColor));
+                imageA.sprite = UnityEngine.Object.Instantiate(Resources.Load<Sprite>("SeaTilesAnimals/" + gemScript.type.ToString() + "_" + gemScript.gemColor));
             }
             else
             {
-                image.sprite = renderer.sprite;
+                imageA.sprite = renderer.sprite;
             }
 
-            gemSequence.Append((image.transform.DOScale(new Vector3(1f, 1f, 1f), tweenTime / 2).SetEase(Ease.InOutQuart)));
+            gemSequence.Append((imageA.transform.DOScale(new Vector3(1f, 1f, 1f), tweenTime / 2).SetEase(Ease.InOutQuart)));
 		} else {
             if (_UIManager.isColorBlindModeOn && !string.IsNullOrEmpty(gemScript.type.ToString()) && !string.IsNullOrEmpty(gemScript.gemColor))
             {
-                image2.sprite = (Sprite)UnityEngine.Object.Instantiate(Resources.Load<Sprite>("SeaTilesAnimals/" + gemScript.type.ToString() + "_" + gemScript.gemColor));
+                imageB.sprite = UnityEngine.Object.Instantiate(Resources.Load<Sprite>("SeaTilesAnimals/" + gemScript.type.ToString() + "_" + gemScript.gemColor));
             }
             else
             {
-                image2.sprite = renderer.sprite;
+                imageB.sprite = renderer.sprite;
             }
 
-			gemSequence.Append((image2.transform.DOScale(new Vector3(1f, 1f, 1f), tweenTime / 2).SetEase(Ease.InOutQuart)));
+			gemSequence.Append((imageB.transform.DOScale(new Vector3(1f, 1f, 1f), tweenTime / 2).SetEase(Ease.InOutQuart)));
 		}
 		
 	// The sequence is created paused and started only once every step has been appended.

@@ -278,23 +278,23 @@ public partial class Main : MonoBehaviour {
         // an even width the centre is half a tile below the half-width, so 6 gives 2.5. For an odd
         // width it is the floor itself, so 7 gives 3. In both cases the camera is placed over the
         // middle tile index.
-        float floor = (float)Mathf.Floor((float)(_gridWidth/2));
-        float val = (float)_gridWidth/2f;
+        float floor = Mathf.Floor((float)(_gridWidth/2));
+        float halfSize = (float)_gridWidth/2f;
         float newCameraX;
 
-        if(floor == val) {
-            newCameraX = val-0.5f;
+        if(floor == halfSize) {
+            newCameraX = halfSize-0.5f;
         } else {
             newCameraX = floor;
         }
 
         // Same centring as for x. Example: height 8 gives 3.5 and height 5 gives 2.
-        floor = (float)Mathf.Floor((float)(_gridHeight/2));
-        val = (float)_gridHeight/2f;
+        floor = Mathf.Floor((float)(_gridHeight/2));
+        halfSize = (float)_gridHeight/2f;
         float newCameraY;
 
-        if(floor == val) {
-            newCameraY = val-0.5f;
+        if(floor == halfSize) {
+            newCameraY = halfSize-0.5f;
         } else {
             newCameraY = floor;
         }
@@ -306,7 +306,7 @@ public partial class Main : MonoBehaviour {
         if(Mathf.Max(_gridWidth, _gridHeight) < 5) {
             Camera.main.orthographicSize = 5f;
         } else {
-            Camera.main.orthographicSize = (float)Mathf.Max((float)_gridWidth, (float)_gridHeight);
+            Camera.main.orthographicSize = Mathf.Max((float)_gridWidth, (float)_gridHeight);
         }
 
         // The preview gem is parked far off screen, and the UI image shows it. The exclusive upper
@@ -341,7 +341,7 @@ public partial class Main : MonoBehaviour {
         // Otherwise it reuses the prefab's sprite.
         if(_UIManager.isColorBlindModeOn && !String.IsNullOrEmpty(nextGemScript.type.ToString()) && !String.IsNullOrEmpty(nextGemScript.gemColor))
         {
-            uiImage.sprite = Instantiate(Resources.Load("SeaTilesAnimals/"+nextGemScript.type.ToString()+"_"+nextGemScript.gemColor, typeof(Sprite)) as Sprite) as Sprite;
+            uiImage.sprite = Instantiate(Resources.Load("SeaTilesAnimals/"+nextGemScript.type.ToString()+"_"+nextGemScript.gemColor, typeof(Sprite)) as Sprite);
         }
         else
         {
@@ -540,20 +540,20 @@ public partial class Main : MonoBehaviour {
     public void ShowWinLoseScreen(bool showWin, int numMovesLeft, bool isGridFull, int numGemsLeft, int numBoltedGemsLeft, int numRockGemsLeft, bool forced = false) {
         // lev is the player-facing level number, counted from the first scene after the tutorials.
         int lev = Application.loadedLevel-_UIManager.lastTutorialLevel;
-        string analyticsProperty;
+        string highestLevelEventName;
 
-        Dictionary<string, string> analyticsParams, grid;
+        Dictionary<string, string> analyticsParams, gridData;
         Dictionary<string, object> userProperty;
 
         string starsDataKey = string.Empty;
         string scoreDataKey = string.Empty;
-        bool winScreenGotDestroyed = false;
+        bool screenShownAfterDelay = false;
         int bonusMultiplier = 1;
         GemScript gemScript;
         string gemData;
         string matchesData = string.Empty;
 
-        bool initialMapBeingShown;
+        bool isNewBestScore;
         GameObject listItem;
         GemScript matchScript;
 
@@ -610,10 +610,10 @@ public partial class Main : MonoBehaviour {
             }
             
             // If the encouragement panel is already showing, the delayed screen is shown instead
-            // of the immediate one below. winScreenGotDestroyed stops it from being animated in
+            // of the immediate one below. screenShownAfterDelay stops it from being animated in
             // twice.
             if(_UIManager.encouragementPanel.activeInHierarchy) {
-                winScreenGotDestroyed = true;
+                screenShownAfterDelay = true;
                 if(showWin) {
                     StartCoroutine(delayShowWinForSeconds());
                 }
@@ -621,7 +621,7 @@ public partial class Main : MonoBehaviour {
                     StartCoroutine(delayShowLoseForSeconds());
                 }
             } else if(showWin) {
-                winScreenGotDestroyed = true;
+                screenShownAfterDelay = true;
                 if(starsEarned == 1) {
                     _UIManager.encouragementPanel.GetComponent<EncouragementScript>().ShowEncouragement(EncouragementScript.EncouragementLevel.low, string.Empty);
                 }
@@ -641,8 +641,7 @@ public partial class Main : MonoBehaviour {
                 // Colours beyond the length of either goal array are left out of the analytics.
                 // Only colours with a positive goal are listed, as color-remaining-.
                 if(i < goalNumGems.Count() && i < numClearedGems.Count()) {
-                    GameObject gem = _listOfGems[i];
-                    GemScript gemRef = gem.GetComponent<GemScript>();
+                    GemScript gemRef = _listOfGems[i].GetComponent<GemScript>();
 
                     if(goalNumGems[i] > 0) {
                         gemsLeft = Mathf.Max(0, goalNumGems[i]-numClearedGems[i]);
@@ -661,11 +660,11 @@ public partial class Main : MonoBehaviour {
                 {"num_FiveMoves_OneBomb_Used", numFiveMovesOneBombUsed.ToString()}
             };
 
-            grid = ListAllGemsInGridByType(ref _arrayOfShapes);
+            gridData = ListAllGemsInGridByType(ref _arrayOfShapes);
             if(nextGem != null) {
                 gemScript = nextGem.GetComponent<GemScript>();
                 gemData = gemScript.type+"_"+gemScript.gemColor;
-                grid.Add("nextGem", gemData);
+                gridData.Add("nextGem", gemData);
             }
             
             // Matches still on the board are recorded for analytics. This also replaces the
@@ -681,7 +680,7 @@ public partial class Main : MonoBehaviour {
                     // matchColor carries over from the previous match when a match has no gems.
                     matchesData += match.type+"-"+match.direction+"-"+matchColor+";";
                 }
-                grid.Add("matchesInGrid", matchesData);
+                gridData.Add("matchesInGrid", matchesData);
             }
 
             if(forced) {
@@ -689,7 +688,7 @@ public partial class Main : MonoBehaviour {
             }
 
             if(showWin) {
-                initialMapBeingShown = false;
+                isNewBestScore = false;
 
                 if(_UIManager.areSFXon) {
                     GetComponent<AudioSource>().PlayOneShot(_UIManager.winningSound);
@@ -719,9 +718,9 @@ public partial class Main : MonoBehaviour {
 
                     analyticsParams.Add("first_Time_Level_Is_Won", "true");
 
-                    analyticsProperty = UIManager.LevelNumToString(lev, "highestLevelWon_level");
+                    highestLevelEventName = UIManager.LevelNumToString(lev, "highestLevelWon_level");
 
-                    AnalyticsManager.logEventWithParameters(analyticsProperty, analyticsParams);
+                    AnalyticsManager.logEventWithParameters(highestLevelEventName, analyticsParams);
                 } else if(_UIManager.levelsDebugLockedOrUnlocked) {
                     _UIManager.progressWasMade = true;
                 }
@@ -749,12 +748,12 @@ public partial class Main : MonoBehaviour {
                         button.GetComponent<LevelButtonScript>().showHideStars(true, starsEarned);
 
                         // The score is saved only when it beats the stored best.
-                        // initialMapBeingShown then tells the leaderboard refresh that it is a new
+                        // isNewBestScore then tells the leaderboard refresh that it is a new
                         // best.
                         if(!MyPlayerPrefs.HasKey(scoreDataKey) || finalScore > MyPlayerPrefs.GetInt(scoreDataKey)) {
                             MyPlayerPrefs.SetIntToBeSaved(scoreDataKey, finalScore);
                             MyPlayerPrefs.SavePlayerDataInPlayerPrefs();
-                            initialMapBeingShown = true;
+                            isNewBestScore = true;
                         }
                     }
                 }
@@ -762,10 +761,10 @@ public partial class Main : MonoBehaviour {
                 _UIManager.HideMap();
 
                 AnalyticsManager.logEventWithParameters("level_win", analyticsParams);
-                AnalyticsManager.logEventWithParameters("level_win_grid_data", grid);
+                AnalyticsManager.logEventWithParameters("level_win_grid_data", gridData);
 
-                BackEndManager.RefreshLeaderBoardForWinScreen(scoreDataKey, finalScore, initialMapBeingShown);
-                if(!winScreenGotDestroyed)
+                BackEndManager.RefreshLeaderBoardForWinScreen(scoreDataKey, finalScore, isNewBestScore);
+                if(!screenShownAfterDelay)
                 {
                     _UIManager.animateInScreen(winScreen);
                 }
@@ -780,11 +779,11 @@ public partial class Main : MonoBehaviour {
                 }
 
                 AnalyticsManager.logEventWithParameters("level_lose", analyticsParams);
-                AnalyticsManager.logEventWithParameters("level_lose_grid_data", grid);
+                AnalyticsManager.logEventWithParameters("level_lose_grid_data", gridData);
 
                 // Every non-tutorial loss costs one life.
                 loseCounter.LoseOneLife();
-                if(!winScreenGotDestroyed) {
+                if(!screenShownAfterDelay) {
                     _UIManager.animateInScreen(loseScreen);
                 }
             }
