@@ -467,8 +467,8 @@ public class BackEndManager : MonoBehaviour
         CounterLives counterLivesScript = uiManager.counterObject.GetComponent<CounterLives>();
         if (MyPlayerPrefs.HasKey("Lives"))
         {
-            int currentbignum = MyPlayerPrefs.GetInt("Lives");
-            for (int i = 1; i <= currentbignum;i++ )
+            int lives = MyPlayerPrefs.GetInt("Lives");
+            for (int i = 1; i <= lives;i++ )
             {
                 counterLivesScript.LoseOneLife();
             }
@@ -572,7 +572,7 @@ public class BackEndManager : MonoBehaviour
     [CommandHandler(Description = "Output the JSON object of MyPlayerPrefs")]
     private void ShowPlayerData()
     {
-        MyPlayerPrefs.OutPutCurrentDataForDebug();
+        MyPlayerPrefs.OutputCurrentDataForDebug();
     }
 
     [CommandHandler(Description = "Get Facebook Token Information")]
@@ -646,11 +646,11 @@ public class BackEndManager : MonoBehaviour
 
         foreach (FriendInfo myFriend in myFriends)
         {
-            string uselessTest;
-            if (convertPlayFabIdToFBId.TryGetValue(myFriend.FriendPlayFabId,out uselessTest))
+            string friendFBId;
+            if (convertPlayFabIdToFBId.TryGetValue(myFriend.FriendPlayFabId,out friendFBId))
             {
                 string fetchname;
-                if (FBFriendsNamesbyFBId.TryGetValue(uselessTest,out fetchname))
+                if (FBFriendsNamesbyFBId.TryGetValue(friendFBId,out fetchname))
                 {
                 }
 
@@ -696,9 +696,9 @@ public class BackEndManager : MonoBehaviour
 
         string fetchid = string.Empty; 
         string fetchname = string.Empty;
-        int fetchpreviousscore=0;
+        int previousLevel=0;
         bool needToRefresh = false;
-        int newValue = 0;
+        int newLevel = 0;
 
         foreach (PlayerLeaderboardEntry myFriend in myFriends)
         {
@@ -712,16 +712,16 @@ public class BackEndManager : MonoBehaviour
                 {
                     fetchname = FBFriendsNamesbyFBId[fetchid];
 
-                    if(currentFBFriendsHighestLevelReachedByPFID.TryGetValue(myFriend.PlayFabId,out fetchpreviousscore))
+                    if(currentFBFriendsHighestLevelReachedByPFID.TryGetValue(myFriend.PlayFabId,out previousLevel))
                     { 
-                        newValue = myFriend.StatValue-maxTutorialLevelNum;
+                        newLevel = myFriend.StatValue-maxTutorialLevelNum;
          
                         FriendListNeedUpdating=true;
-                        if(fetchpreviousscore!=newValue)
+                        if(previousLevel!=newLevel)
                         {
                             needToRefresh = true;
-                            currentFBFriendsHighestLevelReachedByPFID[myFriend.PlayFabId] =  newValue;
-                            if(ShowDebug){Debug.Log("Friend " + fetchname + " on level " + fetchpreviousscore + " is now on level " + newValue);}
+                            currentFBFriendsHighestLevelReachedByPFID[myFriend.PlayFabId] =  newLevel;
+                            if(ShowDebug){Debug.Log("Friend " + fetchname + " on level " + previousLevel + " is now on level " + newLevel);}
                         }
                     }
                    else if (!String.Equals(fetchid,CurrentFBUserID))
@@ -784,13 +784,13 @@ public class BackEndManager : MonoBehaviour
         UserDataRecord userData;
         if (data.TryGetValue("HighestLevelWon", out userData))
         {
-            int numTofetch = int.Parse(userData.Value)-maxTutorialLevelNum;
+            int highestLevel = int.Parse(userData.Value)-maxTutorialLevelNum;
 
             if(currentFBFriendsHighestLevelReachedByPFID.ContainsKey(userid))
             {
-                currentFBFriendsHighestLevelReachedByPFID[userid] = numTofetch;
+                currentFBFriendsHighestLevelReachedByPFID[userid] = highestLevel;
                 if(ShowDebug){
-                    Debug.Log("PlayFab friend not on leaderboard result " + userid + " highest level reached: "+ numTofetch);
+                    Debug.Log("PlayFab friend not on leaderboard result " + userid + " highest level reached: "+ highestLevel);
                 }
                 BuildFBFriendProfilePictureArray();
             }
@@ -950,13 +950,12 @@ public class BackEndManager : MonoBehaviour
         uimanager.startScreenLeaderboardPanelScript.UpdateAndShowLeaderboard();
     }
 
-    private static void RemoveCurrentPlayerFromLeaderBoard(string CurrentFBUserID)
+    private static void RemoveCurrentPlayerFromLeaderBoard(string playerFBId)
     {
         Dictionary<string, LeaderBoard> newPositions = new Dictionary<string, LeaderBoard> ();
         LeaderBoard tempLeaderBoardPos = ScriptableObject.CreateInstance<LeaderBoard> ();
         int currentNum=0;
         bool alreadyFoundSelf = false;
-        bool sameFBuserId = false;
 
         if(LeaderBoardOfFriends.Count == 0)
         {
@@ -968,8 +967,7 @@ public class BackEndManager : MonoBehaviour
         {
             tempLeaderBoardPos = LeaderBoardOfFriends[key];
             currentNum = int.Parse(key);
-             sameFBuserId = String.Equals(CurrentFBUserID, tempLeaderBoardPos.playerFBID);
-           if (sameFBuserId)
+           if (String.Equals(playerFBId, tempLeaderBoardPos.playerFBID))
            {
                 alreadyFoundSelf = true;
            }
@@ -992,13 +990,13 @@ public class BackEndManager : MonoBehaviour
     }
 
 
-    private static void AddCurrentPlayerToLeaderBoard(LeaderBoard CurrentPlayerEntry, int finalScore)
+    private static void AddCurrentPlayerToLeaderBoard(LeaderBoard currentPlayerEntry, int finalScore)
     {
         Dictionary<string, LeaderBoard> newPositions = new Dictionary<string, LeaderBoard> ();
         LeaderBoard tempLeaderBoardPos = ScriptableObject.CreateInstance<LeaderBoard> ();
         int currentNum=0;
         int nextNum = 0;
-        bool AlreadyAdded = false;
+        bool alreadyAdded = false;
         int tempScore;
 
         //track through the dictionary
@@ -1011,17 +1009,17 @@ public class BackEndManager : MonoBehaviour
             //check if the final score is higher and not added
             // add the score and then add one where you were high score, 
             // stil just one position higher
-            if (finalScore >= tempScore && AlreadyAdded == false)
+            if (finalScore >= tempScore && alreadyAdded == false)
             {
-                newPositions.Add(currentNum.ToString(),CurrentPlayerEntry);
+                newPositions.Add(currentNum.ToString(),currentPlayerEntry);
                 nextNum = currentNum + 1;
                 newPositions.Add(nextNum.ToString(), tempLeaderBoardPos);
-                AlreadyAdded = true;
+                alreadyAdded = true;
             }
 
             //this is if we're at a position after our score 
             //increment to make sure we fit in
-            else if(AlreadyAdded)
+            else if(alreadyAdded)
             {
                 currentNum++;
                 newPositions.Add(currentNum.ToString(), tempLeaderBoardPos);
@@ -1033,10 +1031,10 @@ public class BackEndManager : MonoBehaviour
                 newPositions.Add(currentNum.ToString(), tempLeaderBoardPos);
             }
         }
-        if(!AlreadyAdded)
+        if(!alreadyAdded)
         {
             currentNum++;
-            newPositions.Add(currentNum.ToString(),CurrentPlayerEntry);
+            newPositions.Add(currentNum.ToString(),currentPlayerEntry);
         }
 
         LeaderBoardOfFriends = newPositions;
@@ -1045,14 +1043,13 @@ public class BackEndManager : MonoBehaviour
 
     //this is to refresh leaderboard for win screen
     // need to rebuild leaderboard now with current player and current score added
-    public static void RefreshLeaderBoardForWinScreen(string levelLoadedKey, int currentPlayerScore, bool refreshneeded)
+    public static void RefreshLeaderBoardForWinScreen(string levelLoadedKey, int currentPlayerScore, bool refreshNeeded)
     {
         LeaderBoard tempLeaderBoardPos = ScriptableObject.CreateInstance<LeaderBoard> ();
         UIManager uimanager =  GameObject.Find("UIManager").GetComponent<UIManager>();
         BackEndManager backendmanager = uimanager.GetComponent<BackEndManager>();
-        Image newEntryImage = null;
 
-        string tempFriendName = string.Empty;
+        string playerName = string.Empty;
         
 
         if(!FB.IsLoggedIn)
@@ -1062,7 +1059,7 @@ public class BackEndManager : MonoBehaviour
             return;
         }
 
-        if(!refreshneeded)
+        if(!refreshNeeded)
         {
             if(ShowDebug){Debug.Log("No leaderboard to refresh: no better score recorded");}
             uimanager.winScreenLeaderboardPanelScript.UpdateAndShowLeaderboard();
@@ -1086,14 +1083,14 @@ public class BackEndManager : MonoBehaviour
 
         if(FBFriendsNamesbyFBId.ContainsKey(CurrentFBUserID))
         {
-            tempFriendName = FBFriendsNamesbyFBId[CurrentFBUserID];
+            playerName = FBFriendsNamesbyFBId[CurrentFBUserID];
         }
         else
         {
-            tempFriendName = "Me";
+            playerName = "Me";
         }
 
-        tempLeaderBoardPos.playerName = tempFriendName;
+        tempLeaderBoardPos.playerName = playerName;
         tempLeaderBoardPos.playerScore = currentPlayerScore.ToString();
         tempLeaderBoardPos.playerFBID = CurrentFBUserID;
 
@@ -1103,8 +1100,7 @@ public class BackEndManager : MonoBehaviour
         }
         else
         {
-            newEntryImage = Instantiate(backendmanager.fbFriendImagePrefab, new Vector3(1000,1000,0), Quaternion.identity) as Image;
-            tempLeaderBoardPos.playerImage = newEntryImage;
+            tempLeaderBoardPos.playerImage = Instantiate(backendmanager.fbFriendImagePrefab, new Vector3(1000,1000,0), Quaternion.identity) as Image;
         }
         
         AddCurrentPlayerToLeaderBoard(tempLeaderBoardPos, currentPlayerScore);
@@ -1223,12 +1219,12 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    void LoginCallback (ILoginResult result, string UserId)
+    void LoginCallback (ILoginResult result, string userId)
     {
-        AnalyticsManager.logEventWithParameters("FB_login",new Dictionary<string,string>{{"fb_id",UserId}});
+        AnalyticsManager.logEventWithParameters("FB_login",new Dictionary<string,string>{{"fb_id",userId}});
         
-        if(ShowDebug){ Debug.Log("Facebook Login success, id: " + UserId);}
-        StartCoroutine (WaitForFBToken (UserId));
+        if(ShowDebug){ Debug.Log("Facebook Login success, id: " + userId);}
+        StartCoroutine (WaitForFBToken (userId));
     }
 
     IEnumerator WaitForFBTokenTimeout ()
@@ -1243,7 +1239,7 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    IEnumerator WaitForFBToken (string UserId)
+    IEnumerator WaitForFBToken (string userId)
     {
         StartCoroutine (WaitForFBTokenTimeout ()); // timeout method just in case
         if(ShowDebug){Debug.Log("Waiting for FB token");}
@@ -1258,14 +1254,14 @@ public class BackEndManager : MonoBehaviour
             Debug.LogError("Current FB token is null ");
         }
         else{CurrentFBToken = AccessToken.CurrentAccessToken.TokenString;} // this is used for connecting to playfab
-        CurrentFBUserID = UserId;
+        CurrentFBUserID = userId;
 
-        MyPlayerPrefs.SetLoggedInPlayer(UserId);
+        MyPlayerPrefs.SetLoggedInPlayer(userId);
         MyPlayerPrefs.SavePlayerDataInPlayerPrefs();
 
         LoginWithFacebook(AccessToken.CurrentAccessToken.TokenString,false);
 
-        if(ShowDebug){MyPlayerPrefs.OutPutCurrentDataForDebug();}
+        if(ShowDebug){MyPlayerPrefs.OutputCurrentDataForDebug();}
 
         buttonStatusString = disconnectString;
         FBGetProfilePic();
@@ -1354,18 +1350,18 @@ public class BackEndManager : MonoBehaviour
     public string DeserializePictureURLObject(IGraphResult pictureObj)
     {
         IDictionary<string, object> picDictionary = pictureObj.ResultDictionary;
-        object dataDictObject = null;
-        object picDictObject = null;
+        object pictureObject = null;
+        object dataObject = null;
         object urlObject = null;
 
-        if (picDictionary.TryGetValue("picture", out dataDictObject))
+        if (picDictionary.TryGetValue("picture", out pictureObject))
         {
-            Dictionary<string, object> picDict = dataDictObject as Dictionary<string, object>;
+            Dictionary<string, object> picDict = pictureObject as Dictionary<string, object>;
 
 
-            if (picDict.TryGetValue("data", out picDictObject))
+            if (picDict.TryGetValue("data", out dataObject))
             {
-                Dictionary<string, object> picDictData = picDictObject as Dictionary<string, object>;
+                Dictionary<string, object> picDictData = dataObject as Dictionary<string, object>;
 
                 if (picDictData.TryGetValue("url", out urlObject))
                 {
@@ -1376,13 +1372,13 @@ public class BackEndManager : MonoBehaviour
         return null;
     }
 
-    public void LoadPictureCallback(Texture2D texture, string typeofpicture, string userFBId)
+    public void LoadPictureCallback(Texture2D texture, string pictureType, string userFBId)
     {
         Image fbIndicatorPlayer =  Instantiate(fbFriendImagePrefab, new Vector3(1000,1000,0), Quaternion.identity) as Image;
 
         UIManager uimanager =  GameObject.Find("UIManager").GetComponent<UIManager>();
         
-        if(typeofpicture == "profile")
+        if(pictureType == "profile")
         {
             if(ShowDebug){Debug.Log("Loading FB pic as new indicator picture");}
                currentFBUserProfilePicture.sprite = Sprite.Create(texture, new Rect(0,0,texture.width,texture.height),new Vector2(0,0));
@@ -1393,7 +1389,7 @@ public class BackEndManager : MonoBehaviour
                AlreadyLoadedProfilePic = true;
                uimanager.sagaMap.GetComponent<SagaMapScript>().UpdateMapIndicatorProfilePicture();
         }
-        else if(typeofpicture == "friend")
+        else if(pictureType == "friend")
         {
             fbIndicatorPlayer.sprite = Sprite.Create(texture,new Rect(0,0,texture.width,texture.height),new Vector2(0,0));
             if(!FBFriendsProfilePicturesbyId.ContainsKey(userFBId))
@@ -1408,11 +1404,11 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    public IEnumerator LoadPictureEnumerator(string url, string typeofpicture, string userid)
+    public IEnumerator LoadPictureEnumerator(string url, string pictureType, string userid)
     {   
         WWW www = new WWW (url);
         yield return www;
-        LoadPictureCallback(www.texture,typeofpicture, userid);
+        LoadPictureCallback(www.texture,pictureType, userid);
     }
 
     ///////C# Internet Checking//////
@@ -1545,18 +1541,18 @@ public class BackEndManager : MonoBehaviour
         else
         {
             Dictionary<string, string> profile = DeserializeJSONProfile(result);
-            Dictionary<string, string> test = DeserializeJSONProfile(result);
+            Dictionary<string, string> friend = DeserializeJSONProfile(result);
             List<object> friends = DeserializeJSONFriends(result);
             string userName = profile["name"];
             string fetchedFBPlayerID;
             string fetchedNameOfFriend;
             string fetchedPictureURL;
-            string FBidToSave = profile["id"];
+            string userFBId = profile["id"];
 
-            if (!FBFriendsNamesbyFBId.ContainsKey(FBidToSave))
+            if (!FBFriendsNamesbyFBId.ContainsKey(userFBId))
             {
-                FBFriendsNamesbyFBId.Add(FBidToSave,userName);
-                AnalyticsManager.logEventWithParameters("FB_friends",new Dictionary<string,string>{{"fb_id",FBidToSave},{"friends",friends.Count.ToString()}});
+                FBFriendsNamesbyFBId.Add(userFBId,userName);
+                AnalyticsManager.logEventWithParameters("FB_friends",new Dictionary<string,string>{{"fb_id",userFBId},{"friends",friends.Count.ToString()}});
             }
 
             if(ShowDebug){Debug.Log("FB user " + userName + ", you have " + friends.Count + " friends playing this game");}
@@ -1567,18 +1563,18 @@ public class BackEndManager : MonoBehaviour
             if(friends.Count>0)
             {   
                 WaitForAllCallbacks(2*friends.Count, "first call");
-                string tempPFId;
+                string friendPlayFabId;
 
                 for (int i = 0; i < friends.Count; i++)
                 {   
-                    test = GetFriendAtPositionFromFriendList(friends,i);
-                    fetchedPictureURL = test["image_url"];
-                    fetchedNameOfFriend = test["name"];
-                    fetchedFBPlayerID = test["id"];
+                    friend = GetFriendAtPositionFromFriendList(friends,i);
+                    fetchedPictureURL = friend["image_url"];
+                    fetchedNameOfFriend = friend["name"];
+                    fetchedFBPlayerID = friend["id"];
 
-                    if(convertFBIdToPlayFabId.TryGetValue(fetchedFBPlayerID,out tempPFId))
+                    if(convertFBIdToPlayFabId.TryGetValue(fetchedFBPlayerID,out friendPlayFabId))
                     {
-                        if(currentFBFriendsHighestLevelReachedByPFID.ContainsKey(tempPFId))
+                        if(currentFBFriendsHighestLevelReachedByPFID.ContainsKey(friendPlayFabId))
                         {
                            WaitForAllCallbacks(-2, "already have highest level won info"); // subtracting 1 for pic, 1 for data
                         }
@@ -1633,7 +1629,7 @@ public class BackEndManager : MonoBehaviour
         currentFBFriendsProfilePictures = new Dictionary<int, Image>();
 
         string pfid;
-        int currenthighestlevel;
+        int highestLevel;
 
         foreach (string fetchedFBPlayerId in FBFriendsProfilePicturesbyId.Keys)
         {
@@ -1642,12 +1638,12 @@ public class BackEndManager : MonoBehaviour
             if(convertFBIdToPlayFabId.TryGetValue(fetchedFBPlayerId,out pfid))
             {
                 
-                if(currentFBFriendsHighestLevelReachedByPFID.TryGetValue(pfid, out currenthighestlevel))
+                if(currentFBFriendsHighestLevelReachedByPFID.TryGetValue(pfid, out highestLevel))
                 {
                     
-                    if (!currentFBFriendsProfilePictures.ContainsKey(currenthighestlevel))                 
+                    if (!currentFBFriendsProfilePictures.ContainsKey(highestLevel))                 
                     {
-                          currentFBFriendsProfilePictures.Add(currenthighestlevel,FBFriendsProfilePicturesbyId[fetchedFBPlayerId]);
+                          currentFBFriendsProfilePictures.Add(highestLevel,FBFriendsProfilePicturesbyId[fetchedFBPlayerId]);
                     }
                                
                 }
@@ -1680,21 +1676,21 @@ public class BackEndManager : MonoBehaviour
     public List<object> DeserializeJSONFriends(IGraphResult response)
     {
         IDictionary<string, object> profile = response.ResultDictionary;
-        object friendsOnePageToAnother;
+        object friendsPage;
 
         List<object> listOfFriends = new List<object>();
 
         //get friend list for invitable and current
         // this is FB friends who *do not* play our game
-        if (profile.TryGetValue("invitable_friends", out friendsOnePageToAnother))
+        if (profile.TryGetValue("invitable_friends", out friendsPage))
         {
-            listOfFriends = (List<object>)((Dictionary<string, object>)friendsOnePageToAnother)["data"];
+            listOfFriends = (List<object>)((Dictionary<string, object>)friendsPage)["data"];
         }
         
         // this is FB friends who *do* play our game
-        if(profile.TryGetValue("friends", out friendsOnePageToAnother))
+        if(profile.TryGetValue("friends", out friendsPage))
         {
-            listOfFriends.AddRange((List<object>)((Dictionary<string, object>)friendsOnePageToAnother)["data"]);
+            listOfFriends.AddRange((List<object>)((Dictionary<string, object>)friendsPage)["data"]);
         }
 
         return listOfFriends;
@@ -1729,10 +1725,7 @@ public class BackEndManager : MonoBehaviour
 
     static void FetchFriendDataFromPlayFabCallBack(GetPlayFabIDsFromFacebookIDsResult result, string friendFBID)
     {
-        string friendPFID;
-        List<FacebookPlayFabIdPair> data = new List<FacebookPlayFabIdPair>();
-        data = result.Data;
-        friendPFID = data[0].PlayFabId;
+        string friendPFID = result.Data[0].PlayFabId;
 
         if (!string.IsNullOrEmpty(friendPFID))
         {
@@ -1749,7 +1742,7 @@ public class BackEndManager : MonoBehaviour
             //add to friend list in play fab linked with this id
             PlayFabClientAPI.AddFriend(new AddFriendRequest(){
                     FriendPlayFabId = friendPFID
-                }, AddFBFriendtoPlayFabCallBack, AddFBFriendtoPlayFabErrorCallBack);
+                }, AddFBFriendToPlayFabCallBack, AddFBFriendToPlayFabErrorCallBack);
          
 
             List<string> keysToFetch = new List<string>(); 
@@ -1769,7 +1762,7 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    static void AddFBFriendtoPlayFabCallBack(AddFriendResult result)
+    static void AddFBFriendToPlayFabCallBack(AddFriendResult result)
     {
         if(result.Created)
         {
@@ -1786,7 +1779,7 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    static void AddFBFriendtoPlayFabErrorCallBack(PlayFabError error)
+    static void AddFBFriendToPlayFabErrorCallBack(PlayFabError error)
     {
         if(ShowDebug){
             Debug.Log("PlayFab add friend result, code: " + error.HttpCode + " , message: " + error.ErrorMessage);
@@ -1796,20 +1789,20 @@ public class BackEndManager : MonoBehaviour
 
     }
 
-    static void GetPlayFabUserDataCallBack(GetUserDataResult result, string userid)
+    static void GetPlayFabUserDataCallBack(GetUserDataResult result, string friendPFID)
     {
         Dictionary<string,UserDataRecord> data = result.Data;
         UserDataRecord userData;
         if (data.TryGetValue("HighestLevelWon", out userData))
         {
-            int num = int.Parse(userData.Value) - maxTutorialLevelNum;
-            if (currentFBFriendsHighestLevelReachedByPFID.ContainsKey(userid))
+            int friendHighestLevel = int.Parse(userData.Value) - maxTutorialLevelNum;
+            if (currentFBFriendsHighestLevelReachedByPFID.ContainsKey(friendPFID))
             {
-                currentFBFriendsHighestLevelReachedByPFID[userid] = num;
+                currentFBFriendsHighestLevelReachedByPFID[friendPFID] = friendHighestLevel;
             }
             else
             {
-                currentFBFriendsHighestLevelReachedByPFID.Add(userid, num);
+                currentFBFriendsHighestLevelReachedByPFID.Add(friendPFID, friendHighestLevel);
             }
 
             //now we're done checking for PF data.
@@ -1874,8 +1867,7 @@ public class BackEndManager : MonoBehaviour
                     string scorekeyToLookFor = "levelScore_"+numToStore.ToString();
 
                     int keyNum;
-                    string[] slitKey;
-                    string stringNumToStar;
+                    string[] splitKey;
 
                     if(result.UserStatistics.ContainsKey(scorekeyToLookFor))
                     {
@@ -1885,19 +1877,18 @@ public class BackEndManager : MonoBehaviour
                             if(!String.Equals(key,"HighestLevelWon"))
                             {
 
-                                slitKey = key.Split('_');
+                                splitKey = key.Split('_');
 
-                                if(slitKey.Length>1)
+                                if(splitKey.Length>1)
                                 {
 
-                                    keyNum = int.Parse(slitKey[1]);
+                                    keyNum = int.Parse(splitKey[1]);
                                     if(keyNum > numToStore)
                                     {
                                         numToStore = keyNum;
                                     }
 
-                                    stringNumToStar = "levelStars_"+keyNum;
-                                    MyPlayerPrefs.SetIntToBeSaved(stringNumToStar, 3);
+                                    MyPlayerPrefs.SetIntToBeSaved("levelStars_"+keyNum, 3);
 
                                     MyPlayerPrefs.SetIntToBeSaved(key,result.UserStatistics[key]);
                                 }
@@ -1949,23 +1940,23 @@ public class BackEndManager : MonoBehaviour
     static void CheckForDataConflictCallBack(GetUserDataResult result, string userid)
     {
         Dictionary<string,UserDataRecord> currentUserPlayFabData = result.Data;
-        Dictionary<string, string> tempdict = new Dictionary<string, string>();
-        string stringTest;
+        Dictionary<string, string> serverData = new Dictionary<string, string>();
+        string serverValue;
         int serverHighestLevelWon = 0; // need to set to 0: this works for new or previous players
         int selfHighestLevelWon =0; // need to set to 0, player could lack this: new player or new version
         int maxLevelToLoad =0;
         int serverStarNum = 0;
-        int currentStarnum = 0;
+        int currentStarNum = 0;
         int serverScoreNum =0;
         int currentScoreNum = 0;
         string levelStarToGet = string.Empty;
         string levelScoreToGet = string.Empty;
 
-        tempdict = ConvertPlayFabDataResult(currentUserPlayFabData);
+        serverData = ConvertPlayFabDataResult(currentUserPlayFabData);
 
-        if (tempdict.TryGetValue("HighestLevelWon", out stringTest))
+        if (serverData.TryGetValue("HighestLevelWon", out serverValue))
         {
-            serverHighestLevelWon = int.Parse(stringTest);
+            serverHighestLevelWon = int.Parse(serverValue);
   
            //success case for existing player: server has the num, check to see if we have one as well        
             if(MyPlayerPrefs.HasKey("HighestLevelWon"))
@@ -1996,28 +1987,28 @@ public class BackEndManager : MonoBehaviour
                     levelScoreToGet = "levelScore_"+i.ToString();
                     
                     // if we have data (the star number) on server, check equality, etc
-                   if(tempdict.TryGetValue(levelStarToGet,out stringTest))
+                   if(serverData.TryGetValue(levelStarToGet,out serverValue))
                    {
-                        serverStarNum = int.Parse(stringTest);
+                        serverStarNum = int.Parse(serverValue);
                         if(MyPlayerPrefs.HasKey(levelStarToGet))
                         {
-                            currentStarnum = MyPlayerPrefs.GetInt(levelStarToGet);
-                            if(serverStarNum > currentStarnum)
+                            currentStarNum = MyPlayerPrefs.GetInt(levelStarToGet);
+                            if(serverStarNum > currentStarNum)
                             {
                                 if(ShowDebug){
-                                Debug.Log("Higher star value for " + levelStarToGet + " on PlayFab: " + serverStarNum + " then in myprefs: " + currentStarnum);
+                                Debug.Log("Higher star value for " + levelStarToGet + " on PlayFab: " + serverStarNum + " then in myprefs: " + currentStarNum);
 
                                 }
                                 MyPlayerPrefs.SetInt(levelStarToGet, serverStarNum);
 
                             }
-                            else if(serverStarNum < currentStarnum)
+                            else if(serverStarNum < currentStarNum)
                             {
                                 if(ShowDebug){
-                                Debug.Log("setint Higher star value for " + levelStarToGet + " in MyPrefs: " + currentStarnum + " then on playFab: " + serverStarNum);
+                                Debug.Log("setint Higher star value for " + levelStarToGet + " in MyPrefs: " + currentStarNum + " then on playFab: " + serverStarNum);
 
                                 }
-                                MyPlayerPrefs.SetIntToBeSaved(levelStarToGet, currentStarnum);
+                                MyPlayerPrefs.SetIntToBeSaved(levelStarToGet, currentStarNum);
                             }
                         }
                         else
@@ -2033,19 +2024,19 @@ public class BackEndManager : MonoBehaviour
                   {
                         if(MyPlayerPrefs.HasKey(levelStarToGet))
                         {
-                            currentStarnum = MyPlayerPrefs.GetInt(levelStarToGet);
+                            currentStarNum = MyPlayerPrefs.GetInt(levelStarToGet);
                             if(ShowDebug){
-                            Debug.Log("setint Adding to myprefs key: " + levelStarToGet + " value: " + currentStarnum);
+                            Debug.Log("setint Adding to myprefs key: " + levelStarToGet + " value: " + currentStarNum);
                             }
-                            MyPlayerPrefs.SetIntToBeSaved(levelStarToGet,currentStarnum);
+                            MyPlayerPrefs.SetIntToBeSaved(levelStarToGet,currentStarNum);
 
                         }
 
                   }
                   //score keys:
-                  if(tempdict.TryGetValue(levelScoreToGet, out stringTest))
+                  if(serverData.TryGetValue(levelScoreToGet, out serverValue))
                   {
-                        serverScoreNum = int.Parse(stringTest);
+                        serverScoreNum = int.Parse(serverValue);
                         if(MyPlayerPrefs.HasKey(levelScoreToGet))
                         {
                             currentScoreNum = MyPlayerPrefs.GetInt(levelScoreToGet);
@@ -2123,9 +2114,8 @@ public class BackEndManager : MonoBehaviour
 
     public static Dictionary<string, string> ConvertPlayFabDataResult (Dictionary<string,UserDataRecord> currentUserPlayFabData)
     {
-        string levelFromID;
-        UserDataRecord stringUPLData;
-        Dictionary<string, string> tempdict = new Dictionary<string, string>();
+        string value;
+        Dictionary<string, string> convertedData = new Dictionary<string, string>();
         if(ShowDebug){
             Debug.Log("Starting to convert data from playfab, length of data: " + currentUserPlayFabData.Count);
         }
@@ -2135,21 +2125,20 @@ public class BackEndManager : MonoBehaviour
         {
             
             bool tester;
-            stringUPLData = currentUserPlayFabData[key];
-            levelFromID = stringUPLData.Value;
+            value = currentUserPlayFabData[key].Value;
             if (string.Equals(key, "levelScores"))
             {
                 //stored as "level:score;level:score;..."
-                string[] levelScores = levelFromID.Split(';');
+                string[] levelScores = value.Split(';');
                 
                 for(int q = 0; q< levelScores.Length; q++)
                 {
-                    string[] slitScores = levelScores[q].Split(':');
+                    string[] levelAndScore = levelScores[q].Split(':');
                     
-                    if(!tempdict.ContainsKey(slitScores[0]) && slitScores.Length==2)
+                    if(!convertedData.ContainsKey(levelAndScore[0]) && levelAndScore.Length==2)
                     {
                         
-                        tempdict.Add("levelScore_"+slitScores[0],slitScores[1]);
+                        convertedData.Add("levelScore_"+levelAndScore[0],levelAndScore[1]);
                     }
                 }
             }
@@ -2158,43 +2147,43 @@ public class BackEndManager : MonoBehaviour
             {
             //stored as "level:stars;level:stars;..."
 
-                string[] levelStars = levelFromID.Split(';');
+                string[] levelStars = value.Split(';');
 
                 for(int q =0; q<levelStars.Length; q++)
                 {
-                    string[] slitStars = levelStars[q].Split(':');
+                    string[] levelAndStars = levelStars[q].Split(':');
 
-                    if(!tempdict.ContainsKey(slitStars[0]) && slitStars.Length==2)
+                    if(!convertedData.ContainsKey(levelAndStars[0]) && levelAndStars.Length==2)
                     {
-                        tempdict.Add("levelStars_"+slitStars[0],slitStars[1]);
+                        convertedData.Add("levelStars_"+levelAndStars[0],levelAndStars[1]);
                     }
                 }
             }
             else
             {
                 tester = Regex.IsMatch(key,"Star") || Regex.IsMatch(key,"Score");
-                if(!tester && !tempdict.ContainsKey(key))
+                if(!tester && !convertedData.ContainsKey(key))
                 {
 
-                    tempdict.Add(key, levelFromID);
+                    convertedData.Add(key, value);
                 }
             }
         }
 
-        return tempdict;
+        return convertedData;
     }
 
     public static void SavePlayerDataToPlayFab()
     {
         SavingDataToPlayFab =true;
-        string[] constSave = new string[]{"TutorialCompleted","Options","UserID","BundleVersion","FacebookUserID","SaveNum","PlayFabID","Lives"};
+        string[] keysToSave = new string[]{"TutorialCompleted","Options","UserID","BundleVersion","FacebookUserID","SaveNum","PlayFabID","Lives"};
         int highestLevelWon = 0;
         int saveNum = 0;
-        string key, value;
+        string slotKey, queuedKey;
         int numFetched;
         Dictionary<string, string> playerDataToSave = new Dictionary<string, string>();
         Dictionary<string,int> playerStatisticsToSave = new Dictionary<string, int>();
-        Dictionary<string,string> tempD = new Dictionary<string, string>();
+        Dictionary<string,string> queuedValues = new Dictionary<string, string>();
         playerStatisticsToSaveBackUp = new Dictionary<string,int>();
         playerDataToSaveBackUp = new Dictionary<string,string>();
 
@@ -2224,10 +2213,10 @@ public class BackEndManager : MonoBehaviour
 
         
 
-        // loop through the constsave array to save info that we need to, there's a lot so we skip some
-        for(int i = 0; i<constSave.Length;i++)
+        // loop through the keysToSave array to save info that we need to, there's a lot so we skip some
+        for(int i = 0; i<keysToSave.Length;i++)
         {
-            if(string.Equals(constSave[i],"SaveNum"))
+            if(string.Equals(keysToSave[i],"SaveNum"))
             {
                 // if we have the number of keys, loop to save the key and value for each, including facebook id
                 if(MyPlayerPrefs.HasKey("SaveNum"))
@@ -2236,24 +2225,24 @@ public class BackEndManager : MonoBehaviour
                     
                     for(int j = 1; j<=saveNum;j++)
                     {
-                        key = "Save_"+j.ToString();
-                        if(MyPlayerPrefs.HasKey(key))
+                        slotKey = "Save_"+j.ToString();
+                        if(MyPlayerPrefs.HasKey(slotKey))
                         {
-                            value = MyPlayerPrefs.GetString(key);
-                            if(MyPlayerPrefs.HasKey(value))
+                            queuedKey = MyPlayerPrefs.GetString(slotKey);
+                            if(MyPlayerPrefs.HasKey(queuedKey))
                             {
-                                numFetched = MyPlayerPrefs.GetInt(value);
-                                if(!tempD.ContainsKey(value))
+                                numFetched = MyPlayerPrefs.GetInt(queuedKey);
+                                if(!queuedValues.ContainsKey(queuedKey))
                                 {
-                                    tempD.Add(value, numFetched.ToString());
+                                    queuedValues.Add(queuedKey, numFetched.ToString());
                                 }
 
-                                if(Regex.IsMatch(value,"Score")|| Regex.IsMatch(value,"LevelWon"))
+                                if(Regex.IsMatch(queuedKey,"Score")|| Regex.IsMatch(queuedKey,"LevelWon"))
                                 {
-                                    if(!playerStatisticsToSave.ContainsKey(value))
+                                    if(!playerStatisticsToSave.ContainsKey(queuedKey))
                                     {
-                                        playerStatisticsToSave.Add(value,numFetched);
-                                        Debug.Log("Saving stats key: " + value + " , value: "+ numFetched.ToString());
+                                        playerStatisticsToSave.Add(queuedKey,numFetched);
+                                        Debug.Log("Saving stats key: " + queuedKey + " , value: "+ numFetched.ToString());
                                     }
                                 }
                                           
@@ -2262,27 +2251,27 @@ public class BackEndManager : MonoBehaviour
                     }
                 }
             }
-            else if(string.Equals(constSave[i],"BundleVersion") || string.Equals(constSave[i],"FacebookUserID") || 
-            string.Equals(constSave[i],"UserID") || string.Equals(constSave[i],"Options") || string.Equals(constSave[i],"PlayFabID"))
+            else if(string.Equals(keysToSave[i],"BundleVersion") || string.Equals(keysToSave[i],"FacebookUserID") || 
+            string.Equals(keysToSave[i],"UserID") || string.Equals(keysToSave[i],"Options") || string.Equals(keysToSave[i],"PlayFabID"))
             {
-                playerDataToSave.Add(constSave[i],MyPlayerPrefs.GetString(constSave[i]));
+                playerDataToSave.Add(keysToSave[i],MyPlayerPrefs.GetString(keysToSave[i]));
                 
             }
             else
             {
-                if(MyPlayerPrefs.HasKey(constSave[i]))
+                if(MyPlayerPrefs.HasKey(keysToSave[i]))
                 {
-                    numFetched = MyPlayerPrefs.GetInt(constSave[i]);
-                    playerDataToSave.Add(constSave[i],numFetched.ToString());
+                    numFetched = MyPlayerPrefs.GetInt(keysToSave[i]);
+                    playerDataToSave.Add(keysToSave[i],numFetched.ToString());
                 }
             }
         }
 
-        if(tempD.Count>0)
+        if(queuedValues.Count>0)
         {
     
-            playerDataToSave.Add("levelStars",ConvertDataForPlayFabSave(tempD,"levelStars_"));
-            playerDataToSave.Add("levelScores",ConvertDataForPlayFabSave(tempD,"levelScore_"));
+            playerDataToSave.Add("levelStars",ConvertDataForPlayFabSave(queuedValues,"levelStars_"));
+            playerDataToSave.Add("levelScores",ConvertDataForPlayFabSave(queuedValues,"levelScore_"));
         }
 
         if(playerDataToSave.Count>0)
@@ -2302,10 +2291,10 @@ public class BackEndManager : MonoBehaviour
 
         if (playerStatisticsToSave.Count>0)
         {
-            UpdateUserStatisticsRequest request2 = new UpdateUserStatisticsRequest();
-            request2.UserStatistics = playerStatisticsToSave;
+            UpdateUserStatisticsRequest statisticsRequest = new UpdateUserStatisticsRequest();
+            statisticsRequest.UserStatistics = playerStatisticsToSave;
             playerStatisticsToSaveBackUp = playerStatisticsToSave;
-            PlayFabClientAPI.UpdateUserStatistics(request2,UpdateUserStatiticsCallback,UpdateUserStatiticsErrorCallback);
+            PlayFabClientAPI.UpdateUserStatistics(statisticsRequest,UpdateUserStatisticsCallback,UpdateUserStatisticsErrorCallback);
         }
         else
         {
@@ -2314,7 +2303,7 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    static string ConvertDataForPlayFabSave(Dictionary<string, string> playerDataToSave, string levelKeyToUse)
+    static string ConvertDataForPlayFabSave(Dictionary<string, string> queuedValues, string levelKeyToUse)
     {
         int highestLevelWon = 0;
         string keytofetch = string.Empty;
@@ -2326,9 +2315,9 @@ public class BackEndManager : MonoBehaviour
             for(int i =1;i<=highestLevelWon;i++)
             {
                 keytofetch = levelKeyToUse + i.ToString();
-                if(playerDataToSave.ContainsKey(keytofetch))
+                if(queuedValues.ContainsKey(keytofetch))
                 {
-                    returnstring = returnstring + i.ToString() + ":" + playerDataToSave[keytofetch] + ";";
+                    returnstring = returnstring + i.ToString() + ":" + queuedValues[keytofetch] + ";";
                 }
                 else if(MyPlayerPrefs.HasKey(keytofetch))
                 {
@@ -2349,8 +2338,8 @@ public class BackEndManager : MonoBehaviour
         Dictionary<string, string> playerDataToSave = new Dictionary<string, string>();
         Dictionary<string,int> playerStatisticsToSave = new Dictionary<string, int>();
         int highestLevelWon = 0;
-        string keytofetch = string.Empty;
-        string keytofetch2 = string.Empty;
+        string scoreKey = string.Empty;
+        string starsKey = string.Empty;
 
         if(MyPlayerPrefs.HasKey("HighestLevelWon"))
         {   
@@ -2378,11 +2367,11 @@ public class BackEndManager : MonoBehaviour
             }
             for(int i =1;i<=highestLevelWon;i++)
             {
-                keytofetch = "levelScore_"+i.ToString();
-                if(!playerStatisticsToSave.ContainsKey(keytofetch))
+                scoreKey = "levelScore_"+i.ToString();
+                if(!playerStatisticsToSave.ContainsKey(scoreKey))
                 {
 
-                    playerStatisticsToSave.Add(keytofetch,0);
+                    playerStatisticsToSave.Add(scoreKey,0);
                 }
             }
         }
@@ -2396,10 +2385,10 @@ public class BackEndManager : MonoBehaviour
 
             for(int i =1;i<=highestLevelWon;i++)
             {
-                keytofetch2 = "levelStars_"+i.ToString();
-                keytofetch = "levelScore_"+i.ToString();
-                MyPlayerPrefs.DeleteKey(keytofetch2);
-                MyPlayerPrefs.DeleteKey(keytofetch);
+                starsKey = "levelStars_"+i.ToString();
+                scoreKey = "levelScore_"+i.ToString();
+                MyPlayerPrefs.DeleteKey(starsKey);
+                MyPlayerPrefs.DeleteKey(scoreKey);
             }
         }
         MyPlayerPrefs.SavePlayerDataInPlayerPrefs();
@@ -2419,9 +2408,9 @@ public class BackEndManager : MonoBehaviour
 
         if (playerStatisticsToSave.Count>0)
         {
-            UpdateUserStatisticsRequest request2 = new UpdateUserStatisticsRequest();
-            request2.UserStatistics = playerStatisticsToSave;
-            PlayFabClientAPI.UpdateUserStatistics(request2,ResetUserStatiticsCallback,ResetUserStatiticsErrorCallback);
+            UpdateUserStatisticsRequest statisticsRequest = new UpdateUserStatisticsRequest();
+            statisticsRequest.UserStatistics = playerStatisticsToSave;
+            PlayFabClientAPI.UpdateUserStatistics(statisticsRequest,ResetUserStatisticsCallback,ResetUserStatisticsErrorCallback);
         }
         else
         {
@@ -2431,7 +2420,7 @@ public class BackEndManager : MonoBehaviour
         areTherePicturesToShow = true;
     }
 
-    static void ResetUserStatiticsCallback(UpdateUserStatisticsResult result)
+    static void ResetUserStatisticsCallback(UpdateUserStatisticsResult result)
     {
         Debug.Log("PlayFab reset callback: user statistics completed");
     }
@@ -2441,7 +2430,7 @@ public class BackEndManager : MonoBehaviour
         Debug.Log("PlayFab reset Data Callback, data version: "+ result.DataVersion);
     }
 
-    static void ResetUserStatiticsErrorCallback(PlayFabError error)
+    static void ResetUserStatisticsErrorCallback(PlayFabError error)
     {
         Debug.Log("PlayFab user stats reset error, code: " + error.HttpCode + " , error: " + error.ErrorMessage);
         HandlePlayFabError(error.ErrorMessage);
@@ -2453,7 +2442,7 @@ public class BackEndManager : MonoBehaviour
         HandlePlayFabError(error.ErrorMessage);
     }
 
-    static void UpdateUserStatiticsErrorCallback(PlayFabError error)
+    static void UpdateUserStatisticsErrorCallback(PlayFabError error)
     {
         WaitForPlayFabDataAndStatUpdate(-1, "save statistics callback error");
         Debug.LogError("PlayFab save user stats error, retrying, code: " + error.HttpCode + " , error: " + error.ErrorMessage);
@@ -2465,11 +2454,11 @@ public class BackEndManager : MonoBehaviour
             playerStatisticsToSaveAttempt++;
             PlayFabClientAPI.UpdateUserStatistics(new UpdateUserStatisticsRequest(){
                 UserStatistics = playerStatisticsToSaveBackUp
-            },UpdateUserStatiticsCallback,UpdateUserStatiticsErrorCallback);
+            },UpdateUserStatisticsCallback,UpdateUserStatisticsErrorCallback);
         }
     }
 
-    static void UpdateUserStatiticsCallback(UpdateUserStatisticsResult result)
+    static void UpdateUserStatisticsCallback(UpdateUserStatisticsResult result)
     {
         MyPlayerPrefs.SetDataAsSaved(); // this and below sets "saving as not needed since/if complete
         playerStatisticsToSaveBackUp = new Dictionary<string, int>();
@@ -2506,15 +2495,15 @@ public class BackEndManager : MonoBehaviour
     {
         
         Dictionary<string,UserDataRecord> currentUserPlayFabData = result.Data;
-        Dictionary<string, string> tempDict = new Dictionary<string, string>();
-        UserDataRecord uLevelWon;
-        int tempHighestLevelWon=0;
+        Dictionary<string, string> serverData = new Dictionary<string, string>();
+        UserDataRecord highestLevelRecord;
+        int serverHighestLevelWon=0;
         
-        if(currentUserPlayFabData.TryGetValue("HighestLevelWon", out uLevelWon))
+        if(currentUserPlayFabData.TryGetValue("HighestLevelWon", out highestLevelRecord))
         {
-            tempHighestLevelWon = int.Parse(uLevelWon.Value);
+            serverHighestLevelWon = int.Parse(highestLevelRecord.Value);
 
-            if(MyPlayerPrefs.HasKey("HighestLevelWon") && tempHighestLevelWon < MyPlayerPrefs.GetInt("HighestLevelWon"))
+            if(MyPlayerPrefs.HasKey("HighestLevelWon") && serverHighestLevelWon < MyPlayerPrefs.GetInt("HighestLevelWon"))
             {
                 Debug.Log("PlayFabManager load data cancelled: current data has higher level won then PlayFab data");
                 return;
@@ -2523,16 +2512,16 @@ public class BackEndManager : MonoBehaviour
 
         
 
-        tempDict = ConvertPlayFabDataResult(currentUserPlayFabData);
+        serverData = ConvertPlayFabDataResult(currentUserPlayFabData);
 
-        foreach(string key in tempDict.Keys)
+        foreach(string key in serverData.Keys)
         {
-            MyPlayerPrefs.SetValueFromKey(key,tempDict[key]);
+            MyPlayerPrefs.SetValueFromKey(key,serverData[key]);
         }
 
         if(ShowDebug)
         {
-            Debug.Log("PlayFab load data: " + tempDict.Count + " items added to JSON");
+            Debug.Log("PlayFab load data: " + serverData.Count + " items added to JSON");
 
         }
 
@@ -2584,11 +2573,11 @@ public class BackEndManager : MonoBehaviour
         }
     }
 
-    public void LinkFacebookAccountToPlayFab (string FBAccessToken)
+    public void LinkFacebookAccountToPlayFab (string fbAccessToken)
     {
 
         PlayFabClientAPI.LinkFacebookAccount(new LinkFacebookAccountRequest(){
-                 AccessToken = FBAccessToken
+                 AccessToken = fbAccessToken
             }, LinkFacebookAccountToPlayFabCallBack, LinkFacebookAccountToPlayFabErrorCallBack);
 
     }
@@ -2655,7 +2644,7 @@ public class BackEndManager : MonoBehaviour
             }
             else
             {
-                LoginwithCustomId(true);
+                LoginWithCustomId(true);
             }
         }
         else
@@ -2766,7 +2755,7 @@ public class BackEndManager : MonoBehaviour
     /// Logins with the custom id.
     /// </summary>
     ///
-    public static void LoginwithCustomId (bool createaccount)
+    public static void LoginWithCustomId (bool createAccount)
     {
         if(!IsDeviceConnectedToInternet())
         {
@@ -2780,7 +2769,7 @@ public class BackEndManager : MonoBehaviour
 
             if(ShowDebug){Debug.Log ("Testing Custom Device ID: " + customId);}
             var request = new LoginWithCustomIDRequest () {CustomId = customId,
-                TitleId = PlayFabSettings.TitleId,CreateAccount= createaccount};
+                TitleId = PlayFabSettings.TitleId,CreateAccount= createAccount};
             PlayFabClientAPI.LoginWithCustomID (request, OnLoginResult, OnTestDeviceIdHasAccountError, null);
         }else{Debug.LogError("Playfab error, custom ad id for signup not found");}
     }
@@ -2831,7 +2820,7 @@ public class BackEndManager : MonoBehaviour
     /// Logins the with device identifier.
     /// </summary>
     /// 
-    public static void LoginWithDeviceId (bool createAcount)
+    public static void LoginWithDeviceId (bool createAccount)
     {
         if(!IsDeviceConnectedToInternet())
         {
@@ -2846,14 +2835,14 @@ public class BackEndManager : MonoBehaviour
                 if(ShowDebug){
                     UnityEngine.Debug.Log ("Using Android Device ID: " + android_id);
                 }
-                PlayFabClientAPI.LoginWithAndroidDeviceID (new LoginWithAndroidDeviceIDRequest () {AndroidDeviceId = android_id, TitleId = PlayFabSettings.TitleId, CreateAccount = createAcount}, OnLoginResult, OnLoginError, null);
+                PlayFabClientAPI.LoginWithAndroidDeviceID (new LoginWithAndroidDeviceIDRequest () {AndroidDeviceId = android_id, TitleId = PlayFabSettings.TitleId, CreateAccount = createAccount}, OnLoginResult, OnLoginError, null);
             }
             else if (!string.IsNullOrEmpty (ios_id))
             {
                 if(ShowDebug){
                     UnityEngine.Debug.Log ("Using IOS Device ID: " + ios_id);
                 }
-                PlayFabClientAPI.LoginWithIOSDeviceID (new LoginWithIOSDeviceIDRequest () {DeviceId = ios_id, TitleId = PlayFabSettings.TitleId, CreateAccount = createAcount}, OnLoginResult, OnLoginError, null);
+                PlayFabClientAPI.LoginWithIOSDeviceID (new LoginWithIOSDeviceIDRequest () {DeviceId = ios_id, TitleId = PlayFabSettings.TitleId, CreateAccount = createAccount}, OnLoginResult, OnLoginError, null);
             }
         }
     }
@@ -3050,7 +3039,7 @@ public class BackEndManager : MonoBehaviour
             Debug.Log("user inventory itemId: " + userInventoryItem.ItemId + ", instanceId: " + userInventoryItem.ItemInstanceId);
             if(Regex.IsMatch((string)result.CustomData, userInventoryItem.ItemId))
             {
-                Debug.Log(userInventoryItem.ItemId + " matches " + (string)result.CustomData);
+                Debug.Log(userInventoryItem.ItemId + " matches " + result.CustomData);
                 instanceIDToConsume = userInventoryItem.ItemInstanceId;
                 AnalyticsManager.logEventWithParameters("picked_item_to_consume",new Dictionary<string,string>{{"itemId",userInventoryItem.ItemId},{"instanceId",userInventoryItem.ItemInstanceId},
                 {"remainingUses",userInventoryItem.RemainingUses.ToString()}});
@@ -3096,12 +3085,12 @@ public class BackEndManager : MonoBehaviour
        HandlePlayFabError(error.ErrorMessage);
     }
 
-    public void ValidateGoogleReceipt(string JsonDict, string signature, string itemId)
+    public void ValidateGoogleReceipt(string receiptJson, string signature, string itemId)
     {
-        Debug.Log("Validating Google receipt for item " + itemId + " with json: " + JsonDict +  " , signature: " + signature);
+        Debug.Log("Validating Google receipt for item " + itemId + " with json: " + receiptJson +  " , signature: " + signature);
 
         PlayFabClientAPI.ValidateGooglePlayPurchase (new ValidateGooglePlayPurchaseRequest()
-            {ReceiptJson = JsonDict, Signature = signature}, GGValidateReceiptResultCallBack, GGValidateReceiptErrorCallBack, itemId);
+            {ReceiptJson = receiptJson, Signature = signature}, GGValidateReceiptResultCallBack, GGValidateReceiptErrorCallBack, itemId);
     }
 
     public static void GGValidateReceiptResultCallBack(ValidateGooglePlayPurchaseResult result)
@@ -3131,8 +3120,8 @@ public class BackEndManager : MonoBehaviour
     
     public static void ConsumePurchasedItemCallBack (ConsumeItemResult result)
     {
-        GameObject MainGameObject = GameObject.FindGameObjectWithTag("MainGameObject");
-        Main mainScript = MainGameObject.GetComponent<Main>();
+        GameObject mainGameObject = GameObject.FindGameObjectWithTag("MainGameObject");
+        Main mainScript = mainGameObject.GetComponent<Main>();
         UIManager uiManager =  GameObject.Find("UIManager").GetComponent<UIManager>();
         Debug.Log("Item " + result.CustomData + " has been consumed!");
 

@@ -34,7 +34,7 @@ public static class MyPlayerPrefs
 	public static string OPTION_COLORBLIND = "ColorBlind";
 	public static string OPTION_ASKED_FOR_RATING = "AskedForRating"; // Boolean yes/no
 
-	public static void OutPutCurrentDataForDebug()
+	public static void OutputCurrentDataForDebug()
 	{
 		Debug.Log ("MyPlayerPrefs: Your current Json object is: " + MyPlayerPrefs.currentSavedData.ToString() );
 	}
@@ -98,7 +98,7 @@ public static class MyPlayerPrefs
 		int highestLevelWon = 0;
 
 		Debug.Log ("CopyDeviceDataToCurrentFBUser: currentSavedData BEFORE copy: ");
-		OutPutCurrentDataForDebug();
+		OutputCurrentDataForDebug();
 
 		if (!string.IsNullOrEmpty( loggedInPlayer ) && !loggedInPlayer.Equals("default") )
 		{
@@ -157,7 +157,7 @@ public static class MyPlayerPrefs
 
 
 		Debug.Log ("CopyDeviceDataToCurrentFBUser: currentSavedData AFTER copy: ");
-		OutPutCurrentDataForDebug();
+		OutputCurrentDataForDebug();
 
 		// if we have a scene loading bar, it does not know yet that playerIsConnectingToFB
 		// can be set to false because this function is called async. Without having the
@@ -387,7 +387,7 @@ public static class MyPlayerPrefs
 		}
 		else
 		{
-			OutPutCurrentDataForDebug();
+			OutputCurrentDataForDebug();
 			Debug.LogError( "MyPlayerPrefs SetValueFromKey failed to find current logged in player: " + loggedInPlayer + ", tried: " + keyToAdd + " " + value );
 		}
 	}
@@ -466,7 +466,6 @@ public static class MyPlayerPrefs
 		string levelStarsKeyToBeSaved;
 		string levelScoreKeyToBeSaved;
 		int highestLevelWon = 0;
-		int levelScoreFound;
 
 		currentSavedData = new JSONClass();
 
@@ -494,8 +493,7 @@ public static class MyPlayerPrefs
 							levelScoreKeyToBeSaved = myKey + i.ToString();
 							if (PlayerPrefs.HasKey( levelScoreKeyToBeSaved ))
 							{
-								levelScoreFound = PlayerPrefs.GetInt( levelScoreKeyToBeSaved );
-								SetString( levelScoreKeyToBeSaved, levelScoreFound.ToString() );
+								SetString( levelScoreKeyToBeSaved, PlayerPrefs.GetInt( levelScoreKeyToBeSaved ).ToString() );
 							}
 						}
 					}
@@ -506,8 +504,7 @@ public static class MyPlayerPrefs
 							levelStarsKeyToBeSaved = myKey + i.ToString();
 							if (PlayerPrefs.HasKey( levelStarsKeyToBeSaved ))
 							{
-								levelScoreFound = PlayerPrefs.GetInt( levelStarsKeyToBeSaved );
-								SetString( levelStarsKeyToBeSaved, levelScoreFound.ToString() );
+								SetString( levelStarsKeyToBeSaved, PlayerPrefs.GetInt( levelStarsKeyToBeSaved ).ToString() );
 							}
 
 						}
@@ -521,8 +518,7 @@ public static class MyPlayerPrefs
 					}
 					else if ( PlayerPrefs.HasKey( myKey) )
 					{
-						levelScoreFound = PlayerPrefs.GetInt( myKey );
-						SetString( myKey, levelScoreFound.ToString());
+						SetString( myKey, PlayerPrefs.GetInt( myKey ).ToString());
 					}
 				}
 	}
