@@ -42,8 +42,8 @@ public class Match : ScriptableObject {
 		
 		result += "gem count: " + listOfGems.Count + " gems: \n";	
 		// Every entry must be a GameObject with a GemScript, or this cast or lookup fails.
-		foreach (GameObject itr in listOfGems) {
-			result += itr.GetComponent<GemScript>().ToString();
+		foreach (GameObject gem in listOfGems) {
+			result += gem.GetComponent<GemScript>().ToString();
 		}
 		result += "squishDestination " + squishDestination.ToString() + "\n";
 		

@@ -64,7 +64,7 @@ public class SagaMapScript : MonoBehaviour {
 	/// </summary>
 	public void MoveMapIndicatorToNewLevel() {
 		//normalized map position is fraction of map scroll that is scrollable
-		int gap = MyPlayerPrefs.GetInt( "HighestLevelWon" ) - this.uiManager.lastTutorialLevel;
+		int highestLevelWonNonTutorial = MyPlayerPrefs.GetInt( "HighestLevelWon" ) - this.uiManager.lastTutorialLevel;
 		// Offset example: nextAvailableLevel 5 gives 340 - 50 = 290, subtracted from the
 		// indicator's y before dividing by content height.
 		float rebasedNormalizedMapIndicatorY = 340f - (this.uiManager.nextAvailableLevel * 10);
@@ -72,21 +72,20 @@ public class SagaMapScript : MonoBehaviour {
 			LevelButtonScript levelScript = button.GetComponent<LevelButtonScript >();
 			Text buttonText = button.GetComponentInChildren<Text>();
 			int levelButtonNumber = int.Parse( buttonText.text );
-			if (levelButtonNumber == gap ) {
+			if (levelButtonNumber == highestLevelWonNonTutorial ) {
 				// Unlock the current max unlocked level
 				levelScript.UnlockButton ();
 			}
-			if ( levelButtonNumber == (gap + 1))
+			if ( levelButtonNumber == (highestLevelWonNonTutorial + 1))
 			{
-				this.uiManager.nextAvailableLevel = gap + 1;
+				this.uiManager.nextAvailableLevel = highestLevelWonNonTutorial + 1;
 				rebasedNormalizedMapIndicatorY = 340f - (this.uiManager.nextAvailableLevel * 10);
 				// Play Mellow animation until Mellow is on Max unlocked Level
 				Vector3 mapIndicatorNewPosition = new Vector3 ( button.transform.localPosition.x, button.transform.localPosition.y + 20f, button.transform.localPosition.z );
 
 				LevelButtonScript levelButtonToUpdateScript = button.GetComponent<LevelButtonScript >();
 				// Uses the indicator's position after the tween, so recentring shows the new level.
-				float normalizedPos = (mapIndicatorNewPosition.y - rebasedNormalizedMapIndicatorY)/mapScrollRect.content.sizeDelta.y;
-				this.normalizedMapPosition = normalizedPos;
+				this.normalizedMapPosition = (mapIndicatorNewPosition.y - rebasedNormalizedMapIndicatorY)/mapScrollRect.content.sizeDelta.y;
 				mapIndicator.transform.DOLocalMove( mapIndicatorNewPosition, 0.6f ). OnComplete( () =>
 					{
 						// Unlock 1 next level
@@ -193,7 +192,7 @@ public class SagaMapScript : MonoBehaviour {
 							xOffset = -85;
 						}
 
-						Vector3 maximumPositionFromMargin = new Vector3 ( button.transform.localPosition.x + xOffset, button.transform.localPosition.y, button.transform.localPosition.z );
+						Vector3 framePosition = new Vector3 ( button.transform.localPosition.x + xOffset, button.transform.localPosition.y, button.transform.localPosition.z );
 
 						/*
 						 * if pictures have been destroyed (off the map)
@@ -234,7 +233,7 @@ public class SagaMapScript : MonoBehaviour {
 						}
 
 						newProfilePictureFrame.transform.SetParent( this.friendPicturesHolder.transform, false );
-						newProfilePictureFrame.transform.localPosition = maximumPositionFromMargin;
+						newProfilePictureFrame.transform.localPosition = framePosition;
 						newProfilePictureFrame.transform.localScale = new Vector3( 1, 1, 1 );
 
 						newProfilePictureFrame.SetActive( true );
@@ -263,9 +262,9 @@ public class SagaMapScript : MonoBehaviour {
 		{
 			if ( this.fbFriendPictureFrames != null )
 			{
-				foreach( GameObject gameObjectFbSprite in this.fbFriendPictureFrames )
+				foreach( GameObject frame in this.fbFriendPictureFrames )
 				{
-					Destroy( gameObjectFbSprite );
+					Destroy( frame );
 				}
 
 				this.fbFriendPictureFrames = null;
@@ -278,17 +277,17 @@ public class SagaMapScript : MonoBehaviour {
 	/// Returns the highest button number, at least 1.
 	/// </summary>
 	public int UpdateAllLevelsToUnlocked( ) {
-		int maxLevelsWon = 1;
+		int highestLevelNumber = 1;
 
 		foreach (GameObject button in this.levelButtons) {
 			button.GetComponent<LevelButtonScript> ().UnlockButton ();
 			Text buttonText = button.GetComponentInChildren<Text>();
-			if ( int.Parse( buttonText.text ) > maxLevelsWon)
+			if ( int.Parse( buttonText.text ) > highestLevelNumber)
 			{
-				maxLevelsWon = int.Parse( buttonText.text );
+				highestLevelNumber = int.Parse( buttonText.text );
 			}
 		}
-		return maxLevelsWon;
+		return highestLevelNumber;
 	}
 
 	public void UpdateAllLevelsToLocked( ) {

@@ -9,29 +9,29 @@ public class TouchManager : MonoBehaviour {
 
 
 	public void OnEnable(){
-		EasyTouch.On_SwipeStart += On_DragStart;
-		EasyTouch.On_SwipeEnd +=On_DragEnd;
+		EasyTouch.On_SwipeStart += On_SwipeStart;
+		EasyTouch.On_SwipeEnd +=On_SwipeEnd;
 	}
 
 	public void OnDisable(){
-		EasyTouch.On_SwipeStart -= On_DragStart;
-		EasyTouch.On_SwipeEnd -=On_DragEnd;
+		EasyTouch.On_SwipeStart -= On_SwipeStart;
+		EasyTouch.On_SwipeEnd -=On_SwipeEnd;
 	}
 	/// <summary>
 	/// Also unsubscribes here; removing a handler that is not subscribed does nothing, so the
 	/// double removal after OnDisable is harmless.
 	/// </summary>
 	public void OnDestroy(){
-		EasyTouch.On_SwipeStart -= On_DragStart;
-		EasyTouch.On_SwipeEnd -=On_DragEnd;
+		EasyTouch.On_SwipeStart -= On_SwipeStart;
+		EasyTouch.On_SwipeEnd -=On_SwipeEnd;
 
 	}
 
-	public void On_DragStart(Gesture gesture){
+	public void On_SwipeStart(Gesture gesture){
 
 	}
 
-	public void On_DragEnd (Gesture g){
+	public void On_SwipeEnd (Gesture g){
 
 		this.gesture=g;
 	}

@@ -370,8 +370,7 @@ public class UIManager : MonoBehaviour
 			// that has a Main component, or the lookup below fails.
 			if(level > 0)
 			{
-				GameObject go = GameObject.FindGameObjectWithTag("MainGameObject");
-				main = go.GetComponent<Main>( );
+				main = GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>( );
 				
 				menuScreen.SetActive( false );
 				mapMenuScreen.SetActive( false );
@@ -418,8 +417,8 @@ public class UIManager : MonoBehaviour
 			startScreen.SetActive( true );
 			// The dialog is placed at y = 640 (local units) and slides down to 0 over 0.4 s with
 			// an OutBack overshoot.
-			Vector3 screenEndPosition = new Vector3( startScreenDialog.transform.localPosition.x, 640, 0);
-			startScreenDialog.transform.localPosition = screenEndPosition;
+			Vector3 startPosition = new Vector3( startScreenDialog.transform.localPosition.x, 640, 0);
+			startScreenDialog.transform.localPosition = startPosition;
 			startScreenDialog.transform.DOLocalMoveY( 0, 0.40f ).SetEase( DG.Tweening.Ease.OutBack );	
 			// Swipes on the board stay off until endStartScreenAnimation turns them back on.
 			bgtouches.enabled = false;
@@ -469,8 +468,8 @@ public class UIManager : MonoBehaviour
 				screenToAnimate = buyMovesScreenInteriorDialog;
 			}
 			
-			Vector3 screenEndPosition = new Vector3( screenToAnimate.transform.localPosition.x, 640, 0);
-			screenToAnimate.transform.localPosition = screenEndPosition;
+			Vector3 startPosition = new Vector3( screenToAnimate.transform.localPosition.x, 640, 0);
+			screenToAnimate.transform.localPosition = startPosition;
 			screenToAnimate.transform.DOLocalMoveY( 0, 0.40f ).SetEase( DG.Tweening.Ease.OutBack );	
 		}
 		
@@ -611,8 +610,7 @@ public class UIManager : MonoBehaviour
 			if( main != null )
 			{
 				main.ShowGrid( false );
-				EasyTouch bgtouches = main.GetComponent<EasyTouch>();
-				bgtouches.enabled = false;
+				main.GetComponent<EasyTouch>().enabled = false;
 			}
 			
 			backgroundQuadObject.SetActive( false );
@@ -752,8 +750,7 @@ public class UIManager : MonoBehaviour
 			if( main != null )
 			{
 				main.ShowGrid( false );
-				EasyTouch bgtouches = main.GetComponent<EasyTouch>();
-				bgtouches.enabled = false;
+				main.GetComponent<EasyTouch>().enabled = false;
 			}
 			
 			backgroundQuadObject.SetActive( false );
@@ -822,7 +819,7 @@ public class UIManager : MonoBehaviour
 		IEnumerator WaitForMapIndicatorBeforeMove( )
 		{
 			SagaMapScript sagaMapScript = sagaMap.GetComponent<SagaMapScript>();
-			int highestLevelWon = 0;
+			int highestLevelWonNonTutorial = 0;
 			if( BackEndManager.ShowDebug )
 				Debug.Log("SagaMapScript: waiting 0.5s before map indicator move");
 			// Any running indicator animation is stopped, then there is a 0.5 s pause before the
@@ -834,9 +831,9 @@ public class UIManager : MonoBehaviour
 			{
 				// The value is converted to a non-tutorial level number only for the analytics
 				// event.
-				highestLevelWon = MyPlayerPrefs.GetInt( "HighestLevelWon" )-lastTutorialLevel;
+				highestLevelWonNonTutorial = MyPlayerPrefs.GetInt( "HighestLevelWon" )-lastTutorialLevel;
 				
-                AnalyticsManager.logEventWithParameters("Moving_Map_Indicator", new Dictionary<string, string>{{"highestLevelWon",highestLevelWon.ToString()}});
+                AnalyticsManager.logEventWithParameters("Moving_Map_Indicator", new Dictionary<string, string>{{"highestLevelWon",highestLevelWonNonTutorial.ToString()}});
 			}
 			
 			sagaMapScript.MoveMapIndicatorToNewLevel();
@@ -909,8 +906,7 @@ public class UIManager : MonoBehaviour
 		{
 			// nextAvailableLevel is a map (non-tutorial) number. LoadLevel adds the tutorial
 			// offset only while the saga map is active.
-			int loadLevelNum = nextAvailableLevel;
-			LoadLevel( loadLevelNum );
+			LoadLevel( nextAvailableLevel );
 		}
 		
 		public void LoadLevel( int levelNum )
@@ -1161,11 +1157,11 @@ public class UIManager : MonoBehaviour
 			// found again. Matching is done by object name, so renaming these buttons in the scene
 			// breaks this.
 			allChildren = menuScreen.GetComponentsInChildren<Transform>(true);
-			foreach(Transform a in allChildren) {
+			foreach(Transform child in allChildren) {
 				
-				if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_toMap" ) )
+				if( child != null && child.gameObject != null && String.Equals(child.gameObject.name, "btn_toMap" ) )
 				{
-					btn_map = a.gameObject;
+					btn_map = child.gameObject;
 					// Before the tutorial is completed, the map, Facebook and restart buttons are
 					// all hidden.
 					if( MyPlayerPrefs.HasKey( "TutorialCompleted" ) && MyPlayerPrefs.GetInt( "TutorialCompleted" ) == 1 )
@@ -1177,9 +1173,9 @@ public class UIManager : MonoBehaviour
 						btn_map.active = false;
 					}
 				}
-				else if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_connectToFB_light" ))
+				else if( child != null && child.gameObject != null && String.Equals(child.gameObject.name, "btn_connectToFB_light" ))
 				{
-					GameObject btn_facebook = a.gameObject;
+					GameObject btn_facebook = child.gameObject;
 					if( MyPlayerPrefs.HasKey( "TutorialCompleted" ) && MyPlayerPrefs.GetInt( "TutorialCompleted" ) == 1 )
 					{
 						btn_facebook.active = true;
@@ -1189,9 +1185,9 @@ public class UIManager : MonoBehaviour
 						btn_facebook.active = false;
 					}
 				}
-				else if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_restart" ))
+				else if( child != null && child.gameObject != null && String.Equals(child.gameObject.name, "btn_restart" ))
 				{
-					GameObject btn_restart = a.gameObject;
+					GameObject btn_restart = child.gameObject;
 					if( MyPlayerPrefs.HasKey( "TutorialCompleted" ) && MyPlayerPrefs.GetInt( "TutorialCompleted" ) == 1 )
 					{
 						btn_restart.active = true;
@@ -1278,15 +1274,13 @@ public class UIManager : MonoBehaviour
 		
 		private void PauseGameAndDisableSwipes( )
 		{
-			EasyTouch bgtouches = main.GetComponent<EasyTouch>();
-			bgtouches.enabled = false;
+			main.GetComponent<EasyTouch>().enabled = false;
 			main.gameState = Main.GameState.paused;
 		}
 		
 		private void UnpauseGameAndEnableSwipes( )
 		{
-			EasyTouch bgtouches = main.GetComponent<EasyTouch>();
-			bgtouches.enabled = true;
+			main.GetComponent<EasyTouch>().enabled = true;
 			main.gameState = Main.GameState.noInput;
 		}
 		
@@ -1342,8 +1336,7 @@ public class UIManager : MonoBehaviour
 			
 			// Confirming always costs one life, whether the choice leads to a restart or back to
 			// the map.
-			CounterLives countLivesScript = counterObject.GetComponent<CounterLives>( );
-			countLivesScript.LoseOneLife( );
+			counterObject.GetComponent<CounterLives>( ).LoseOneLife( );
 			
 			HideConfirmExitLevelDialog( );
 			// One confirmation dialog serves both exit and restart. This flag, set by the caller,
@@ -1361,7 +1354,7 @@ public class UIManager : MonoBehaviour
 		public void ShowSagaMapFromGameMenuScreen( )
 		{
 			Transform[] allChildren = ConfirmExitLevelDialog.GetComponentsInChildren<Transform>(true);
-			Text startScreenMapButtonText;
+			Text confirmButtonText;
 			GameObject go = GameObject.FindGameObjectWithTag("MainGameObject");
 			// main is looked up again here, so this works even if the cached reference came from
 			// an earlier scene.
@@ -1370,13 +1363,13 @@ public class UIManager : MonoBehaviour
 			
             AnalyticsManager.logEventWithParameters("gameMenu_backToMap_pressed", new Dictionary<string, string>{{"FPS",FPS.ToString()}});
 			
-			foreach(Transform a in allChildren) {
+			foreach(Transform child in allChildren) {
 				
-				if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_toMap" ) )
+				if( child != null && child.gameObject != null && String.Equals(child.gameObject.name, "btn_toMap" ) )
 				{
-					startScreenMapButtonText = a.gameObject.GetComponentInChildren<Text>(true);
+					confirmButtonText = child.gameObject.GetComponentInChildren<Text>(true);
 					// The dialog's button label is changed to match the action being confirmed.
-					startScreenMapButtonText.text = "Exit to Map";
+					confirmButtonText.text = "Exit to Map";
 				}
 					
 			}
@@ -1436,19 +1429,18 @@ public class UIManager : MonoBehaviour
 		{
 			//Ask for confirmation if restarting will cause the player to lose a life
 			Transform[] allChildren = ConfirmExitLevelDialog.GetComponentsInChildren<Transform>(true);
-			Text startScreenMapButtonText;
-			GameObject go = GameObject.FindGameObjectWithTag("MainGameObject");
-			main = go.GetComponent<Main>( );
+			Text confirmButtonText;
+			main = GameObject.FindGameObjectWithTag("MainGameObject").GetComponent<Main>( );
 			NumMovesScript numMovesScript = topUI.GetComponent<NumMovesScript>();
 			
             AnalyticsManager.logEventWithParameters("gameMenu_restartLevel_pressed", new Dictionary<string, string>{{"FPS",FPS.ToString()}});
 			
-			foreach(Transform a in allChildren) {
+			foreach(Transform child in allChildren) {
 				
-				if( a != null && a.gameObject != null && String.Equals(a.gameObject.name, "btn_toMap" ) )
+				if( child != null && child.gameObject != null && String.Equals(child.gameObject.name, "btn_toMap" ) )
 				{
-					startScreenMapButtonText = a.gameObject.GetComponentInChildren<Text>(true);
-					startScreenMapButtonText.text = "Restart Level";
+					confirmButtonText = child.gameObject.GetComponentInChildren<Text>(true);
+					confirmButtonText.text = "Restart Level";
 				}
 					
 			}
