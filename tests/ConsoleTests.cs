@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 13: every [CommandHandler] command runs by its name through the example's `cmd`.
+// Every [CommandHandler] command runs by its name through the example's `cmd`.
 public class ConsoleTests
 {
 	// What the game logs while the commands run.

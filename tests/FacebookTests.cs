@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// Issue 11: Facebook log in and out, friends on the map, friends' leaderboards on the start and win screens.
+// Facebook log in and out, friends on the map, friends' leaderboards on the start and win screens.
 public class FacebookTests
 {
 	// The user fb-1 (Ann) and two friends with accounts: Bob has reached map level 6, Cat level 3.

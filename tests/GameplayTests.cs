@@ -6,7 +6,7 @@ using Example;
 using UnityEngine;
 using Xunit;
 
-// Issue 5: a level played from its start screen to its win or lose screen.
+// A level played from its start screen to its win or lose screen.
 public class GameplayTests
 {
 	static readonly string[] Marks = { "", "a", "c", "r", "b", "br", "ba" };   // README's type marks, in GemScript.gemType order

@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// Issue 10: signing in to the game's server, saving, loading and merging progress, resetting it.
+// Signing in to the game's server, saving, loading and merging progress, resetting it.
 public class OnlineTests
 {
 	// The server's account for this device, as the services file holds it.
