@@ -2,7 +2,7 @@ using UnityEngine;
 using DG.Tweening;
 
 public partial class Main : MonoBehaviour {
-    #region Gravity
+    #region Animation
     /// <summary>
     /// Shakes each gem of the hint match towards the match's squish destination. The gem at the
     /// destination is done in a second pass, after the others, because it reuses the shakeSign left
